@@ -1,0 +1,174 @@
+using System;
+
+namespace PrideRen.EventModel
+{
+	/// <summary>
+	/// Subscription for a payload event; holds its action and filter through delegate references.
+	/// </summary>
+	public class EventSubscription<TPayload> : IEventSubscription
+	{
+		readonly IDelegateReference actionReference_;
+		readonly IDelegateReference filterReference_;
+		readonly ExecutionStrategy<TPayload> executionStrategy_;
+
+		public EventSubscription(IDelegateReference actionRef, IDelegateReference filterRef, int threadId = -1) {
+			if (actionRef == null) throw new ArgumentNullException("actionRef");
+			// Reading Target here resolves a weak reference, so a target already collected fails
+			// as a wrong type.
+			if (!(actionRef.Target is Action<TPayload>)) {
+				throw new ArgumentException(typeof(Action<TPayload>).FullName + " is a wrong type for actionRef",
+					"actionRef");
+			}
+
+			if (filterRef == null) throw new ArgumentNullException("filterReference");
+			if (!(filterRef.Target is Predicate<TPayload>)) {
+				throw new ArgumentException(typeof(Predicate<TPayload>).FullName + " is a wrong type for filterRef",
+					"filterRef");
+			}
+
+			actionReference_ = actionRef;
+			filterReference_ = filterRef;
+
+			// One strategy object per subscription is reused; GetExecutionStrategy refills its
+			// delegates on each call.
+			executionStrategy_ = new ExecutionStrategy<TPayload>();
+			executionStrategy_.subscriptionThreadId = threadId;
+			executionStrategy_.invokeAction = InvokeAction;
+		}
+
+		public Action<TPayload> Action {
+			get { return (Action<TPayload>)this.actionReference_.Target; }
+		}
+
+		public Predicate<TPayload> Filter {
+			get { return (Predicate<TPayload>)this.filterReference_.Target; }
+		}
+
+		public SubscriptionToken SubscriptionToken { get; set; }
+
+		/// <summary>
+		/// Null means the action or filter has been collected, and the subscription should not run.
+		/// </summary>
+		public virtual IExecutionStrategy GetExecutionStrategy() {
+			if (Action == null || Filter == null) {
+				return null;
+			}
+
+			// Stores strong references, so the targets stay alive while the strategy keeps them.
+			executionStrategy_.action = Action;
+			executionStrategy_.filter = Filter;
+			return executionStrategy_;
+		}
+
+		public virtual void InvokeAction(Action<TPayload> action, TPayload argument) {
+			if (action == null) throw new ArgumentNullException("action");
+
+			action(argument);
+		}
+	}
+
+	/// <summary>
+	/// Subscription for a payload-free event; the filter reference may be null.
+	/// </summary>
+	public class EventSubscription : IEventSubscription
+	{
+		readonly IDelegateReference actionReference_;
+		readonly IDelegateReference filterReference_;
+		readonly ExecutionStrategy executionStrategy_;
+
+		public EventSubscription(IDelegateReference actionRef, IDelegateReference filterRef, int threadId = -1) {
+			if (actionRef == null) throw new ArgumentNullException("actionRef");
+			if (!(actionRef.Target is Action)) {
+				throw new ArgumentException(typeof(Action).FullName + " is a wrong type for actionRef",
+					"actionRef");
+			}
+
+			// A null filter reference is allowed here, but Filter then returns null and
+			// GetExecutionStrategy yields null, so the action never runs.
+			if (filterRef != null && !(filterRef.Target is Func<bool>)) {
+				throw new ArgumentException(typeof(Func<bool>).FullName + " is a wrong type for filterRef",
+					"filterRef");
+			}
+
+			actionReference_ = actionRef;
+			filterReference_ = filterRef;
+
+			executionStrategy_ = new ExecutionStrategy();
+			executionStrategy_.subscriptionThreadId = threadId;
+			executionStrategy_.invokeAction = InvokeAction;
+		}
+
+		public Action Action {
+			get { return (Action)this.actionReference_.Target; }
+		}
+
+		public Func<bool> Filter {
+			get { return this.filterReference_ == null
+							? null
+							: (Func<bool>) this.filterReference_.Target; }
+		}
+
+		public SubscriptionToken SubscriptionToken { get; set; }
+
+		public virtual IExecutionStrategy GetExecutionStrategy() {
+			if (Action == null || Filter == null) {
+				return null;
+			}
+
+			executionStrategy_.action = Action;
+			executionStrategy_.filter = Filter;
+			return executionStrategy_;
+		}
+
+		public virtual void InvokeAction(Action action) {
+			if (action == null) throw new ArgumentNullException("action");
+			action();
+		}
+	}
+
+	/// <summary>
+	/// Posts the action to the current BaseThreadDispatcher instead of calling it inline.
+	/// </summary>
+	public class MainThreadEventSubscription<TPayload> : EventSubscription<TPayload>
+	{
+		public MainThreadEventSubscription(IDelegateReference actionRef, IDelegateReference filterRef)
+			: base(actionRef, filterRef, -1) { }
+
+		public override void InvokeAction(Action<TPayload> action, TPayload argument) {
+			Threading.BaseThreadDispatcher.Current.PostTask(() => action(argument));
+		}
+	}
+
+	public class MainThreadEventSubscription : EventSubscription
+	{
+		public MainThreadEventSubscription(IDelegateReference actionRef, IDelegateReference filterRef)
+			: base(actionRef, filterRef, -1) { }
+
+		public override void InvokeAction(Action action) {
+			Threading.BaseThreadDispatcher.Current.PostTask(action);
+		}
+	}
+
+	/// <summary>
+	/// Queues the action on the thread pool, so it runs after Publish returns, on no fixed thread.
+	/// </summary>
+	public class BackgroundEventSubscription<TPayload> : EventSubscription<TPayload>
+	{
+		public BackgroundEventSubscription(IDelegateReference actionRef, IDelegateReference filterRef)
+			: base(actionRef, filterRef, -1) { }
+
+		public override void InvokeAction(Action<TPayload> Action, TPayload argument) {
+			System.Threading.ThreadPool.QueueUserWorkItem(o => Action(argument));
+		}
+	}
+
+	public class BackgroundEventSubscription : EventSubscription
+	{
+		public BackgroundEventSubscription(IDelegateReference actionRef, IDelegateReference filterRef)
+			: base(actionRef, filterRef, -1) { }
+
+		public override void InvokeAction(Action Action) {
+			System.Threading.ThreadPool.QueueUserWorkItem(o => Action());
+		}
+	}
+}

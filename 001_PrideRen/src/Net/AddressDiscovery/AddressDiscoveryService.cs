@@ -1,0 +1,159 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+
+namespace PrideRen.Net.AddressDiscovery
+{
+	/// <summary>
+	/// Runs every registered adapter in order and gathers all of their results into one list; the
+	/// default adapter is registered first.
+	/// </summary>
+	public static class AddressDiscoveryService
+	{
+		public interface IAdapter
+		{
+			void Discover(string host, ref List<IPAddress> result);
+			void Discover(IPAddress ipAddress, ref List<IPAddress> result);
+		}
+
+		static readonly List<IAdapter> _adapters;
+
+		public static readonly IAdapter DefaultAdapter;
+
+		static AddressDiscoveryService()
+		{
+			DefaultAdapter = new DefaultDiscoveryAdapter();
+			var adapters = new List<IAdapter>();
+			adapters.Add(DefaultAdapter);
+			_adapters = adapters;
+		}
+
+		/// <summary>
+		/// This removes the default adapter too, so after Clear a lookup returns an empty list
+		/// until adapters are registered again.
+		/// </summary>
+		public static void Clear() { _adapters.Clear(); }
+
+		public static void Register(IAdapter adapter)
+		{
+			if (adapter == null)
+			{
+				throw new ArgumentException("Can't Register null IAdapter");
+			}
+			if (_adapters.Contains(adapter))
+			{
+				Logs.Add("Can't Register duplicate IAdapter", LoggerLevel.ERROR);
+			}
+			else
+			{
+				_adapters.Add(adapter);
+			}
+		}
+
+		public static void UnRegister(IAdapter adapter)
+		{
+			if (adapter == null)
+			{
+				Logs.Add("Can't UnRegister null IAdapter", LoggerLevel.ERROR);
+				throw new ArgumentException("Can't UnRegister null IAdapter");
+			}
+			// silently don't remove if IAdapter doesn't registered to AddressDiscoveryService
+			_adapters.Remove(adapter);
+		}
+
+		public static List<IPAddress> Discover(string host)
+		{
+			var result = new List<IPAddress>();
+			IPAddress ipAddress;
+			// A literal address bypasses the adapters' host lookups and goes through the IPAddress
+			// path.
+			if (IPAddress.TryParse(host, out ipAddress))
+				Discover(ipAddress, ref result);
+			else
+			{
+				// The try wraps the whole loop, so the first adapter that throws stops the
+				// remaining adapters, and results already added are kept.
+				try
+				{
+					for (int i = 0, count = _adapters.Count; i != count; ++i)
+					{
+						var adapter = _adapters[i];
+						adapter.Discover(host, ref result);
+					}
+				}
+				catch (Exception e)
+				{
+					Logs.Add("Discover Error, will skip an IAdapter");
+					Logs.Add(e);
+				}
+			}
+			return result;
+		}
+
+		public static List<IPAddress> Discover(IPAddress ipAddress)
+		{
+			var result = new List<IPAddress>();
+			Discover(ipAddress, ref result);
+			return result;
+		}
+
+		static void Discover(IPAddress ipAddress, ref List<IPAddress> result)
+		{
+			try
+			{
+				for (int i = 0, count = _adapters.Count; i != count; ++i)
+				{
+					var adapter = _adapters[i];
+					adapter.Discover(ipAddress, ref result);
+				}
+			}
+			catch (Exception e)
+			{
+				Logs.Add("Discover Error, will skip an IAdapter");
+				Logs.Add(e);
+			}
+		}
+	}
+
+    /// <summary>
+    /// Adds resolved addresses as they are, and for an IPv4 address also adds its IPv4-mapped IPv6
+    /// form.
+    /// </summary>
+    public class DefaultDiscoveryAdapter : AddressDiscoveryService.IAdapter
+    {
+        private const int BytesInIpAdress = 16;
+
+        public void Discover(string host, ref List<IPAddress> result)
+        {
+            // Dns.GetHostAddresses throws for hosts that cannot be resolved; the service's catch
+            // handles that.
+            IPAddress[] addresses = Dns.GetHostAddresses(host);
+            if (null != addresses && addresses.Length > 0)
+            {
+                for (int i = 0, imax=addresses.Length; i < imax; ++i)
+                {
+                    result.Add(addresses[i]);
+                }
+            }
+        }
+
+        public void Discover(IPAddress ipAddress, ref List<IPAddress> result)
+        {
+            result.Add(ipAddress);
+            if (ipAddress.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6)
+                return;
+
+            var values = ipAddress.Address;
+            var _IPv6 = new byte[BytesInIpAdress];
+            // Bytes 10 and 11 set to 0xFF, with bytes 0 to 9 left zero, form the ::ffff: prefix.
+            _IPv6[10] = 255;
+            _IPv6[11] = 255;
+            _IPv6[12] = (byte)(values & 0x000000ff);
+            _IPv6[13] = (byte)((values & 0x0000ff00) >> 8);
+            _IPv6[14] = (byte)((values & 0x00ff0000) >> 16);
+            _IPv6[15] = (byte)((values & 0xff000000) >> 24);
+            IPAddress extraAddr = new IPAddress(_IPv6);
+            result.Add(extraAddr);
+        }
+    }
+}

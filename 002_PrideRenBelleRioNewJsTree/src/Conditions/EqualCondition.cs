@@ -1,0 +1,27 @@
+using System;
+using PrideRen.BelleRio.NewJsTree.Values;
+using PrideRen.StreamSerialization.TreeNodeContainer;
+
+namespace PrideRen.BelleRio.NewJsTree.Conditions
+{
+    /// <summary>
+    /// True when both argument values compare equal; both values are evaluated every time against
+    /// the same context.
+    /// </summary>
+    class EqualCondition : JsCondition
+    {
+        private JsValue _firstArg;
+        private JsValue _secondArg;
+
+        public override bool Invoke(IContext context)
+        {
+            return _firstArg.Invoke(context) == _secondArg.Invoke(context);
+        }
+
+        public override void ParseArguments(TreeNode args, Func<TreeNode, JsMethod> parser)
+        {
+            _firstArg = JsValue.ToValue(parser(args.ListValue[0]));
+            _secondArg = JsValue.ToValue(parser(args.ListValue[1]));
+        }
+    }
+}

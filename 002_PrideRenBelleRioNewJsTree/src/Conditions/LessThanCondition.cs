@@ -1,0 +1,27 @@
+using System;
+using PrideRen.BelleRio.NewJsTree.Values;
+using PrideRen.StreamSerialization.TreeNodeContainer;
+
+namespace PrideRen.BelleRio.NewJsTree.Conditions
+{
+    /// <summary>
+    /// Compares two numeric values; the first argument is the left operand, so swapping the
+    /// argument order turns this into a greater-than check.
+    /// </summary>
+    class LessThanCondition : JsCondition
+    {
+        private JsValue _firstArg;
+        private JsValue _secondArg;
+
+        public override bool Invoke(IContext context)
+        {
+            return _firstArg.Invoke(context) < _secondArg.Invoke(context);
+        }
+
+        public override void ParseArguments(TreeNode args, Func<TreeNode, JsMethod> parser)
+        {
+            _firstArg = JsValue.ToValue(parser(args.ListValue[0]));
+            _secondArg = JsValue.ToValue(parser(args.ListValue[1]));
+        }
+    }
+}

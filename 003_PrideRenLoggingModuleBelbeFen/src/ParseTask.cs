@@ -1,0 +1,5 @@
+using PrideRen.ThreadingModule;
+namespace PrideRen.LoggingModule.BelbeFen
+{
+	public delegate void ParseTask(ResultParse result);
+}

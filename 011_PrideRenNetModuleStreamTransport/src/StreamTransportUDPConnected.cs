@@ -1,0 +1,11 @@
+using PrideRen.EventModel;
+
+namespace PrideRen.NetModule.StreamTransport
+{
+    /// <summary>
+    /// Payload-free event; subscribers receive no arguments.
+    /// </summary>
+    public class StreamTransportUDPConnected : CompositeEvent
+    {
+    }
+}

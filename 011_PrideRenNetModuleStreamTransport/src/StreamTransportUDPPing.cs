@@ -1,0 +1,12 @@
+using PrideRen.EventModel;
+using PrideRen.NetModule.StreamSocket;
+
+namespace PrideRen.NetModule.StreamTransport
+{
+    /// <summary>
+    /// Carries the ping command reported by the datagram connection, on the main thread.
+    /// </summary>
+    public class StreamTransportUDPPing : CompositeEvent<StreamCommand>
+    {
+    }
+}
