@@ -27,7 +27,9 @@ public static partial class Logs
     {
         None,
         Simple,
-        Full
+        Full,
+        LowecaseNoSpacingBetweenBytes,
+        ASCII_ONLY_WITHOUT_ADDRESS
     }
 
     private static readonly byte[] WhiteSpace = new byte[] { 32 /*Space*/ };
@@ -157,14 +159,19 @@ public static partial class Logs
             return;
         }
 
-        if (format == FormatHexDump.None)
+        if (format == FormatHexDump.None || format == FormatHexDump.LowecaseNoSpacingBetweenBytes)
         {
             int newLineLength = IOHelper.NewLine.Length;
             // Two hex characters per byte plus the newline, so 3 bytes take 6 + 1 = 7 bytes.
             var dataBytesLength = (length * 2);
             bytesLog = new byte[dataBytesLength + newLineLength];
             Logs.HexDump(bytes, bytesLog, offset, length);
+            if (format == FormatHexDump.LowecaseNoSpacingBetweenBytes)
+                for (int i = 0; i < dataBytesLength; i++)
+                    bytesLog[i] = (byte)char.ToLowerInvariant((char)bytesLog[i]);
         }
+        else if (format == FormatHexDump.ASCII_ONLY_WITHOUT_ADDRESS)
+            bytesLog = Logs.AsciiDump(bytes, offset, length, (length >= 65536) ? 32 : 16);
         else
             bytesLog = Logs.FormatedHexDump(bytes, offset, length, (length >= 65536) ? 32 : 16, 4, (length >= 65536) ? 4 : 2, format==FormatHexDump.Full);
 

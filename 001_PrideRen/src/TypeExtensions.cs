@@ -128,7 +128,7 @@ namespace PrideRen
 
         public static bool IsDictionary(this Type type)
         {
-            if (!type.IsGenericType) return type.IsAssignableFrom(typeof(global::System.Collections.IDictionary));
+            if (!type.IsGenericType) return typeof(global::System.Collections.IDictionary).IsAssignableFrom(type);
             // Only Dictionary<,> itself matches. Other generic dictionaries and subclasses do not.
             Type typeDefinition = type.GetGenericTypeDefinition();
             return typeDefinition != null
@@ -137,7 +137,7 @@ namespace PrideRen
 
         public static bool IsList(this Type type)
         {
-            if (!type.IsGenericType) return type.IsAssignableFrom(typeof(global::System.Collections.IList));
+            if (!type.IsGenericType) return typeof(global::System.Collections.IList).IsAssignableFrom(type);
             Type typeDefinition = type.GetGenericTypeDefinition();
             return typeDefinition != null
                 && typeDefinition == typeof(List<>);

@@ -107,7 +107,7 @@ namespace PrideRen.NetModule.StreamTransport
                 if (isNeedLogBuffer)
                 {
                     var size = Size;
-                    Logs.HexDump(string.Format("BriterexReceiveStreamTransportBuffer.Deserialize: size={0}", size), LoggerLevel.DEBUG, stream.GetBuffer(), 0, size, Logs.FormatHexDump.FULL);
+                    Logs.HexDump(string.Format("BriterexReceiveStreamTransportBuffer.Deserialize: size={0}", size), LoggerLevel.DEBUG, stream.GetBuffer(), 0, size, Logs.FormatHexDump.Full);
                 }
             }
         }

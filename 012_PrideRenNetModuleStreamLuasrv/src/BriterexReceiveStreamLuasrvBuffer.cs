@@ -69,7 +69,7 @@ namespace PrideRen.NetModule.StreamLuasrv
                                       stream.GetBuffer(), 
                                       0,
                                       count,
-                                      Logs.FormatHexDump.WITH_INDEX);
+                                      Logs.FormatHexDump.Simple);
                 }
             }
         }

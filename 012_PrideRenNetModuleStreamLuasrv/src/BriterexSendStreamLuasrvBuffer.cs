@@ -49,7 +49,7 @@ namespace PrideRen.NetModule.StreamLuasrv
                                       stream.GetBuffer(), 
                                       startPosition, 
                                       count,
-                                      Logs.FormatHexDump.NORMAL);
+                                      Logs.FormatHexDump.Full);
                 }
                 AfterSerialize(size);
 

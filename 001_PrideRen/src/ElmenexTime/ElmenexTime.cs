@@ -59,13 +59,12 @@ namespace PrideRen.ElmenexTime
 		}
 
 		/// <summary>
-		/// The offset is built from DateTime ticks (100 ns each) but read back as Stopwatch ticks,
-		/// so the two agree only when Frequency is 10,000,000.
+		/// DateTime ticks (100 ns each) are turned into microseconds, then into Stopwatch ticks.
 		/// </summary>
 		public void SetTime(DateTime dateTime) {
 			// Elapsed ticks are subtracted here so that adding them back on read gives dateTime at
 			// this moment plus the time since.
-			offset = dateTime.Ticks - UnixEpoch - timer.ElapsedTicks;
+			offset = (dateTime.Ticks - UnixEpoch) / 10 * TicksPerMicrosecond - timer.ElapsedTicks;
 		}
 
 		/// <summary>

@@ -13,7 +13,6 @@ namespace PrideRen.EventModel
 		private readonly WeakReference weakReference_;
 		private readonly MethodInfo method_;
 		private readonly Type delegateType_;
-		private Delegate _createdDelegate;
 
 		public DelegateReference(Delegate @delegate, bool keepReferenceAlive) {
 			// A null delegate is reported as ArgumentException, not ArgumentNullException.
@@ -36,17 +35,9 @@ namespace PrideRen.EventModel
 					return this.delegate_;
 				}
 
-				// Caching the rebuilt delegate strongly holds its target, which keeps it alive
-				// from the first successful read on.
-				if (this._createdDelegate != null) {
-					return this._createdDelegate;
-				}
-
-				// A null result is cached too, so this retries on each read until the target is
-				// found.
-				this._createdDelegate = this.TryGetDelegate();
-
-				return this._createdDelegate;
+				// The delegate is rebuilt on each read and not kept, so only the weak reference
+				// holds the target.
+				return this.TryGetDelegate();
 			}
 		}
 

@@ -62,6 +62,31 @@ namespace PrideRen.FileSystem
                 file.Write(writeBuffer, 0, locStep);
         }
 
+        /// <summary>
+        /// Writes the text as UTF-8, encoded through writeBuffer piece by piece, then NewLine when
+        /// newLine is true. A null text writes nothing but the new line.
+        /// </summary>
+        public static void WriteText(string text, Stream file, byte[] writeBuffer, bool newLine)
+        {
+            if (!string.IsNullOrEmpty(text))
+            {
+                Encoder encoder = Encoding.UTF8.GetEncoder();
+                char[] chars = text.ToCharArray();
+                int charIndex = 0;
+                bool completed = false;
+                while (!completed)
+                {
+                    int charsUsed, bytesUsed;
+                    encoder.Convert(chars, charIndex, chars.Length - charIndex, writeBuffer, 0, writeBuffer.Length, true, out charsUsed, out bytesUsed, out completed);
+                    charIndex += charsUsed;
+                    if (bytesUsed > 0)
+                        file.Write(writeBuffer, 0, bytesUsed);
+                }
+            }
+            if (newLine)
+                WriteNewLine(file, writeBuffer);
+        }
+
         private static readonly long
         EPOCH_YR = 1970;    /* EPOCH = Jan 1 1970 00:00:00 */
         private static readonly long SECS_DAY = 24L * 60L * 60L;

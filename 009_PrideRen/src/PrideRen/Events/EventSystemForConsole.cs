@@ -22,9 +22,6 @@ namespace PrideRen.Events
         {
             startDateTime = DateTime.Now;
             lastUpdateTime = 0f;
-            // The timer starts before GlobalEvents and the dispatcher exist, so an early tick can
-            // see BaseThreadDispatcher.Current still null.
-            timer = new Timer(Update, null, UpdateIntervalMs, UpdateIntervalMs);
             if (!GlobalEvents.InternalInit(new EventAggregator()))
             {
                 Logs.AddFormat("<{0}>.Init() GlobalEvents isn't initiated successfully",LoggerLevel.ERROR, selfType);
@@ -41,6 +38,9 @@ namespace PrideRen.Events
                 });
 
             mainUpdateEvent = GlobalEvents.GetEvent<MainUpdate>();
+            // The timer starts once GlobalEvents and the dispatcher exist, so no tick runs after
+            // a failed Init.
+            timer = new Timer(Update, null, UpdateIntervalMs, UpdateIntervalMs);
 
             return true;
         }

@@ -47,7 +47,7 @@ namespace PrideRen.Threading
         public ThreadDispatcher()
         {
             Counter = 0;
-            DebugLevel = DebugLevel.Disabled;
+            DebugLevel = DebugLevel.None;
             TaskExecutionThreshold = TimeSpan.FromMilliseconds(1000);
             // The creating thread is treated as main from here on; IsCurrentThreadMain compares
             // against it.
@@ -175,7 +175,7 @@ namespace PrideRen.Threading
                 {
                     try
                     {
-                        if (DebugLevel == DebugLevel.Enabled)
+                        if (DebugLevel == DebugLevel.ShowSlowTargets)
                         {
                             TrackAndExecuteTask();
                         }

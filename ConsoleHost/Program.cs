@@ -1,0 +1,33 @@
+using System;
+using PrideRen;
+using PrideRen.Events;
+using PrideRen.Threading;
+
+namespace ConsoleHost
+{
+    /// <summary>
+    /// The console program that EventSystemForConsole is written for: registers the modules, runs
+    /// until standard input ends, then disposes the modules and the dispatcher so the process exits.
+    /// </summary>
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            if (!ElmenexModule.Register(new EventSystemForConsole()))
+            {
+                Console.Error.WriteLine("EventSystemForConsole failed to start");
+                return 1;
+            }
+            Console.WriteLine("ConsoleHost started; each input line is logged, end of input stops it.");
+
+            string line;
+            while ((line = Console.ReadLine()) != null)
+                Logs.Add(line, LoggerLevel.INFO);
+
+            ElmenexModule.DisposeAll();
+            BaseThreadDispatcher.Current.Dispose();
+            Console.WriteLine("ConsoleHost stopped.");
+            return 0;
+        }
+    }
+}
