@@ -9,7 +9,7 @@ namespace PrideRen.EventModel
 	{
 		readonly IDelegateReference actionReference_;
 		readonly IDelegateReference filterReference_;
-		readonly ExecutionStrategy<TPayload> executionStrategy_;
+		readonly int threadId_;
 
 		public EventSubscription(IDelegateReference actionRef, IDelegateReference filterRef, int threadId = -1) {
 			if (actionRef == null) throw new ArgumentNullException("actionRef");
@@ -28,12 +28,7 @@ namespace PrideRen.EventModel
 
 			actionReference_ = actionRef;
 			filterReference_ = filterRef;
-
-			// One strategy object per subscription is reused; GetExecutionStrategy refills its
-			// delegates on each call.
-			executionStrategy_ = new ExecutionStrategy<TPayload>();
-			executionStrategy_.subscriptionThreadId = threadId;
-			executionStrategy_.invokeAction = InvokeAction;
+			threadId_ = threadId;
 		}
 
 		public Action<TPayload> Action {
@@ -50,14 +45,20 @@ namespace PrideRen.EventModel
 		/// Null means the action or filter has been collected, and the subscription should not run.
 		/// </summary>
 		public virtual IExecutionStrategy GetExecutionStrategy() {
-			if (Action == null || Filter == null) {
+			Action<TPayload> action = Action;
+			Predicate<TPayload> filter = Filter;
+			if (action == null || filter == null) {
 				return null;
 			}
 
-			// Stores strong references, so the targets stay alive while the strategy keeps them.
-			executionStrategy_.action = Action;
-			executionStrategy_.filter = Filter;
-			return executionStrategy_;
+			// A new strategy for each publish: one kept by the subscription would hold the
+			// subscriber strongly.
+			ExecutionStrategy<TPayload> executionStrategy = new ExecutionStrategy<TPayload>();
+			executionStrategy.subscriptionThreadId = threadId_;
+			executionStrategy.invokeAction = InvokeAction;
+			executionStrategy.action = action;
+			executionStrategy.filter = filter;
+			return executionStrategy;
 		}
 
 		public virtual void InvokeAction(Action<TPayload> action, TPayload argument) {
@@ -74,7 +75,7 @@ namespace PrideRen.EventModel
 	{
 		readonly IDelegateReference actionReference_;
 		readonly IDelegateReference filterReference_;
-		readonly ExecutionStrategy executionStrategy_;
+		readonly int threadId_;
 
 		public EventSubscription(IDelegateReference actionRef, IDelegateReference filterRef, int threadId = -1) {
 			if (actionRef == null) throw new ArgumentNullException("actionRef");
@@ -92,10 +93,7 @@ namespace PrideRen.EventModel
 
 			actionReference_ = actionRef;
 			filterReference_ = filterRef;
-
-			executionStrategy_ = new ExecutionStrategy();
-			executionStrategy_.subscriptionThreadId = threadId;
-			executionStrategy_.invokeAction = InvokeAction;
+			threadId_ = threadId;
 		}
 
 		public Action Action {
@@ -111,13 +109,18 @@ namespace PrideRen.EventModel
 		public SubscriptionToken SubscriptionToken { get; set; }
 
 		public virtual IExecutionStrategy GetExecutionStrategy() {
-			if (Action == null || Filter == null) {
+			Action action = Action;
+			Func<bool> filter = Filter;
+			if (action == null || filter == null) {
 				return null;
 			}
 
-			executionStrategy_.action = Action;
-			executionStrategy_.filter = Filter;
-			return executionStrategy_;
+			ExecutionStrategy executionStrategy = new ExecutionStrategy();
+			executionStrategy.subscriptionThreadId = threadId_;
+			executionStrategy.invokeAction = InvokeAction;
+			executionStrategy.action = action;
+			executionStrategy.filter = filter;
+			return executionStrategy;
 		}
 
 		public virtual void InvokeAction(Action action) {
