@@ -1,6 +1,5 @@
 using System;
 using PrideRen.BelleRio.NewJsTree.Exceptions;
-using PrideRen.Destructables;
 using PrideRen.StreamSerialization.TreeNodeContainer;
 
 namespace PrideRen.BelleRio.NewJsTree

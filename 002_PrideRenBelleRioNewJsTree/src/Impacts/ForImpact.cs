@@ -1,5 +1,4 @@
 using System;
-using PrideRen.Destructables;
 using PrideRen.StreamSerialization.TreeNodeContainer;
 using PrideRen.BelleRio.NewJsTree.Values;
 using PrideRen.BelleRio.NewJsTree.Service;

@@ -1,5 +1,4 @@
 using System;
-using PrideRen.Destructables;
 using PrideRen.BelleRio.NewJsTree.Logging;
 
 namespace PrideRen.BelleRio.NewJsTree.Impacts

@@ -2,7 +2,6 @@ using PrideRen.BelleRio.NewJsTree.Service;
 using PrideRen.StreamSerialization.TreeNodeContainer;
 using PrideRen.BelleRio.NewJsTree.Exceptions;
 using System;
-using PrideRen.Destructables;
 
 namespace PrideRen.BelleRio.NewJsTree.Impacts
 {

@@ -2,7 +2,6 @@ using PrideRen.StreamSerialization.TreeNodeContainer;
 using PrideRen.BelleRio.NewJsTree.Values;
 using PrideRen.BelleRio.NewJsTree.Service;
 using System;
-using PrideRen.Destructables;
 
 namespace PrideRen.BelleRio.NewJsTree.Impacts
 {

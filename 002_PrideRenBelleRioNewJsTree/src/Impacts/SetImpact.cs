@@ -1,7 +1,6 @@
 using PrideRen.BelleRio.NewJsTree.Service;
 using PrideRen.StreamSerialization.TreeNodeContainer;
 using System;
-using PrideRen.Destructables;
 
 namespace PrideRen.BelleRio.NewJsTree.Impacts
 {

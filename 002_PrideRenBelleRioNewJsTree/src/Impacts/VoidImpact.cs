@@ -1,6 +1,5 @@
 using PrideRen.StreamSerialization.TreeNodeContainer;
 using System;
-using PrideRen.Destructables;
 
 namespace PrideRen.BelleRio.NewJsTree.Impacts
 {

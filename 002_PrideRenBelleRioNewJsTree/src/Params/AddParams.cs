@@ -1,5 +1,5 @@
 using System;
-using PrideRen.Destructables;
+using PrideRen.BelleRio.NewJsTree.Service;
 using PrideRen.StreamSerialization.TreeNodeContainer;
 
 

@@ -1,6 +1,5 @@
 using System;
 using PrideRen.BelleRio.NewJsTree.Conditions;
-using PrideRen.Destructables;
 using PrideRen.StreamSerialization.TreeNodeContainer;
 
 namespace PrideRen.BelleRio.NewJsTree.Params

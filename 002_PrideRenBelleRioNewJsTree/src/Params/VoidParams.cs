@@ -1,5 +1,4 @@
 using System;
-using PrideRen.Destructables;
 using PrideRen.StreamSerialization.TreeNodeContainer;
 
 namespace PrideRen.BelleRio.NewJsTree.Params

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using PrideRen.BelleRio.NewJsTree.Exceptions;
 using PrideRen.BelleRio.NewJsTree.Impacts;
 using PrideRen.BelleRio.NewJsTree.Conditions;
-using PrideRen.Destructables;
 using PrideRen.StreamSerialization.TreeNodeContainer;
 
 namespace PrideRen.BelleRio.NewJsTree.Service
@@ -14,7 +13,7 @@ namespace PrideRen.BelleRio.NewJsTree.Service
         /// Runs element against newContextObject and then restores the previous context object; a
         /// null object runs fallback instead, or throws when there is none.
         /// </summary>
-        public static object SwitchContext(IContext context, JsMethod element, object newContextObject, JsMethod fallback)
+        public static object SwitchContext(IContext context, JsMethod element, object newContextObject, JsMethod fallback = null)
         {
             object result;
             if (newContextObject != null)
