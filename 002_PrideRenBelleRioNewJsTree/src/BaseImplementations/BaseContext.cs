@@ -188,6 +188,7 @@ namespace PrideRen.BelleRio.NewJsTree.BaseImplementations
 			newContext.Activator = Activator;
 			newContext.Error = Error;
 			newContext.Content = Content;
+			newContext.Log = Log;
 
 			if (Members != null)
 			{

@@ -22,8 +22,8 @@ namespace PrideRen.BelleRio.NewJsTree.Impacts
                 if (!_impact.Invoke(context))
                     break;
             }
-            // A value of zero or less here means the cap ran out before the impact returned false.
-            if (counter <= 0)
+            // A negative value here means the cap ran out before the impact returned false.
+            if (counter < 0)
                 throw new InfiniteWhileLoopException();
             // The result depends on whether an error is recorded, not on the last impact's result.
             return string.IsNullOrEmpty(context.Error);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using PrideRen.BelleRio.NewJsTree.Service;
+using PrideRen.StreamSerialization.TreeNodeContainer;
 
 namespace PrideRen.BelleRio.NewJsTree.Params
 {
@@ -70,8 +71,10 @@ namespace PrideRen.BelleRio.NewJsTree.Params
             if (internalParams == null)
                 return defaultValue;
 
-            // The cast needs the stored value to be a bool or null; a TreeNode or number throws
-            // InvalidCastException.
+            // params.add stores raw values as TreeNodes; other values must be a bool or null, and a
+            // number throws InvalidCastException.
+            if (internalParams.ContainsKey(key) && internalParams[key] is TreeNode node)
+                return node.BoolValue;
             return internalParams.ContainsKey(key) ? ((bool?)internalParams[key] ?? defaultValue) : defaultValue;
         }
 
