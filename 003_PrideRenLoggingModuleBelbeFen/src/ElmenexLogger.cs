@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using LoggerLevel = global::LoggerLevel.Level;
+using Level = global::LoggerLevel.Level;
 
 namespace PrideRen.LoggingModule.BelbeFen
 {
@@ -191,7 +191,7 @@ namespace PrideRen.LoggingModule.BelbeFen
         
 
         [Unity.IL2CPP.CompilerServices.Il2CppSetOption(Unity.IL2CPP.CompilerServices.Option.NullChecks, false)]
-        public void Add(string text, object debug, LoggerLevel level, StackTrace stackTrace)
+        public void Add(string text, object debug, Level level, StackTrace stackTrace)
         {
             if (writer == null) { return; }
 

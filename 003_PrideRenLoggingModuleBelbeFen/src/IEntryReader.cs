@@ -1,5 +1,4 @@
 using System;
-using UnityEngine;
 using System.IO;
 
 namespace PrideRen.LoggingModule.BelbeFen

@@ -1,5 +1,5 @@
 using PrideRen.ElmenexTime;
-using LoggerLevel = global::LoggerLevel.Level;
+using Level = global::LoggerLevel.Level;
 using System;
 using System.Diagnostics;
 using System.Threading;
@@ -85,7 +85,7 @@ namespace PrideRen.LoggingModule.BelbeFen
         }
 
         [SecuritySafeCritical]
-        public void Add(string title, object data, LoggerLevel level, StackTrace stackTrace)
+        public void Add(string title, object data, Level level, StackTrace stackTrace)
         {
             if (isDisposed) { return; }
 

@@ -4,7 +4,6 @@ using System.Threading;
 using System.Reflection;
 using System.IO;
 using System;
-using UnityEngine;
 using Ionic.Zip;
 using Unity.IL2CPP.CompilerServices;
 using PrideRen.FileSystem;

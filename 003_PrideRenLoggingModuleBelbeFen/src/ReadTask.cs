@@ -1,4 +1,3 @@
-using PrideRen.ThreadingModule;
 
 namespace PrideRen.LoggingModule.BelbeFen
 {
