@@ -256,6 +256,9 @@ namespace PrideRen.LoggingModule.BelbeFen
                     else { File.Move(sourceIdxName, destIdxName); }
                 }
             }
+
+            // Depth 0 keeps no copy: the old log goes, or the writer would wait for it forever.
+            if (depth == 0) { File.Delete(fileName); File.Delete(fileName + ".index"); }
         }
 
         [Unity.IL2CPP.CompilerServices.Il2CppSetOption(Unity.IL2CPP.CompilerServices.Option.NullChecks, false)]

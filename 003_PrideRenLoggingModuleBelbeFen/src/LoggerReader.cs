@@ -211,9 +211,6 @@ namespace PrideRen.LoggingModule.BelbeFen
 
             logStream.Read(bytes, 0, overLen);
 
-            // The lengths in the index are byte counts, but the Substring calls below use char
-            // counts. Multi-byte UTF-8 makes the string shorter than the byte length, so the
-            // lengths are clamped to what the decoded string holds.
             string line2 = Encoding.UTF8.GetString(bytes, 0, overLen);
 
 
@@ -252,26 +249,15 @@ namespace PrideRen.LoggingModule.BelbeFen
                 // Only the debug and trace parts go into the line. The first title bytes are
                 // skipped. The part called debug is stored as the title, and the part called trace
                 // as the debug data.
-                int debugPosition = title + debug;
-
-                if (line2.Length < debugPosition)
-                {
-                    debug = line2.Length - title; 
-                }
-
-                if (line2.Length < (debugPosition + trackLen))
-                {
-                    trackLen = line2.Length - debugPosition;
-                }
-
+                // The lengths in the index are byte counts, so each part is decoded on its own.
                 if (debug > 0)
                 {
-                    line.InsertTitle(line2.Substring(title, debug));
+                    line.InsertTitle(Encoding.UTF8.GetString(bytes, title, debug));
                 }
 
                 if (trackLen > 0)
                 {
-                    line.InsertDebugData(line2.Substring(title+debug, trackLen));
+                    line.InsertDebugData(Encoding.UTF8.GetString(bytes, title + debug, trackLen));
                 }
 
                 

@@ -269,10 +269,14 @@ namespace PrideRen.LoggingModule.BelbeFen
 						Stopwatch stopwatch = new Stopwatch();
 						long countWriteBytes = 0L;
 						long lastLength = 0L;
+						bool run = true;
 						// After Dispose the loop keeps running until every state is empty, so
 						// records already buffered are still written.
-						while (this.isRun || statesNotEmpty)
+						while (run || statesNotEmpty)
 						{
+							// Read before the drain, so a pass that sees the stop also takes what was
+							// buffered before it.
+							run = this.isRun;
 							this.AddEntries(ref statesNotEmpty);
 							this.CalculateBPS(stopwatch, ref countWriteBytes);
 							// Waits at most sleepTime ms; Resume can wake it early.
