@@ -1,6 +1,7 @@
 using System;
 using PrideRen;
 using PrideRen.Events;
+using PrideRen.LoggingModule.BelbeFen;
 using PrideRen.Threading;
 
 namespace ConsoleHost
@@ -8,13 +9,31 @@ namespace ConsoleHost
     /// <summary>
     /// The console program that EventSystemForConsole is written for: registers the modules, runs
     /// until standard input ends, then disposes the modules and the dispatcher so the process exits.
+    /// Its first argument names the log file.
     /// </summary>
     public static class Program
     {
+        /// <summary>Earlier logs kept beside the current one: log.1 (the last run) to log.3.</summary>
+        const int LogRotationDepth = 3;
+
         public static int Main(string[] args)
         {
+            if (args.Length < 1)
+            {
+                Console.Error.WriteLine("usage: ConsoleHost <log file>");
+                return 1;
+            }
+            // The logger comes first, so everything the other modules log reaches the file.
+            ElmenexLogger logger = new ElmenexLogger(args[0], LogRotationDepth);
+            if (!ElmenexModule.Register(logger))
+            {
+                logger.Dispose();
+                Console.Error.WriteLine("ElmenexLogger failed to start");
+                return 1;
+            }
             if (!ElmenexModule.Register(new EventSystemForConsole()))
             {
+                ElmenexModule.DisposeAll();
                 Console.Error.WriteLine("EventSystemForConsole failed to start");
                 return 1;
             }
