@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using LoggerLevel = global::LoggerLevel.Level;
+using Level = global::LoggerLevel.Level;
 
 namespace PrideRen.LoggingModule.BelbeFen
 {
@@ -191,7 +191,7 @@ namespace PrideRen.LoggingModule.BelbeFen
         
 
         [Unity.IL2CPP.CompilerServices.Il2CppSetOption(Unity.IL2CPP.CompilerServices.Option.NullChecks, false)]
-        public void Add(string text, object debug, LoggerLevel level, StackTrace stackTrace)
+        public void Add(string text, object debug, Level level, StackTrace stackTrace)
         {
             if (writer == null) { return; }
 
@@ -256,6 +256,9 @@ namespace PrideRen.LoggingModule.BelbeFen
                     else { File.Move(sourceIdxName, destIdxName); }
                 }
             }
+
+            // Depth 0 keeps no copy: the old log goes, or the writer would wait for it forever.
+            if (depth == 0) { File.Delete(fileName); File.Delete(fileName + ".index"); }
         }
 
         [Unity.IL2CPP.CompilerServices.Il2CppSetOption(Unity.IL2CPP.CompilerServices.Option.NullChecks, false)]
