@@ -120,22 +120,22 @@ namespace PrideRen.StreamSerialization
 			}
 
 			int listIndex = -1;
-			ParseElementResult elementResult = containerIslist ? streamParser.ParseListElement(out listIndex) : streamParser.ParseObjectElement();
+			ParseElementResult elementResult = containerIslist ? streamParser.ParseListElement(ref listIndex) : streamParser.ParseObjectElement();
 
 			var contextAsObject = serializable;
 
-			// BoundarySucceded means this element is the last one, so it is still processed before
-			// the loop stops. Any other result ends the loop without processing.
-			while (elementResult == ParseElementResult.ValueSucceded || elementResult == ParseElementResult.BoundarySucceded)
+			// ContainerEndAndBufferWithValue means this element is the last one, so it is still
+			// processed before the loop stops. Any other result ends the loop without processing.
+			while (elementResult == ParseElementResult.NextElementExistsAndBufferWithValue || elementResult == ParseElementResult.ContainerEndAndBufferWithValue)
 			{
 				streamSerializer.DesrializationCallback(streamParser, ref contextAsObject);
 
-				if (elementResult == ParseElementResult.BoundarySucceded)
+				if (elementResult == ParseElementResult.ContainerEndAndBufferWithValue)
 				{
 					break;
 				}
 
-				elementResult = containerIslist ? streamParser.ParseListElement(out listIndex) : streamParser.ParseObjectElement();
+				elementResult = containerIslist ? streamParser.ParseListElement(ref listIndex) : streamParser.ParseObjectElement();
 			}
 
 			// The context is copied back before the error check, so the caller's object keeps the
@@ -172,20 +172,20 @@ namespace PrideRen.StreamSerialization
 			var list = new T();
 
 			int listIndex = -1;
-			ParseElementResult elementResult = streamParser.ParseListElement(out listIndex);
+			ParseElementResult elementResult = streamParser.ParseListElement(ref listIndex);
 
-			while (elementResult == ParseElementResult.ValueSucceded || elementResult == ParseElementResult.BoundarySucceded)
+			while (elementResult == ParseElementResult.NextElementExistsAndBufferWithValue || elementResult == ParseElementResult.ContainerEndAndBufferWithValue)
 			{
 				// The element is read from the parser's current position, so getElementFunc must
 				// consume exactly one value or later elements shift.
 				list.Add(getElementFunc.Invoke(streamParser));
 
-				if (elementResult == ParseElementResult.BoundarySucceded)
+				if (elementResult == ParseElementResult.ContainerEndAndBufferWithValue)
 				{
 					break;
 				}
 
-				elementResult = streamParser.ParseListElement(out listIndex);
+				elementResult = streamParser.ParseListElement(ref listIndex);
 			}
 
 			if (elementResult == ParseElementResult.Error)
@@ -222,13 +222,13 @@ namespace PrideRen.StreamSerialization
 			var dictionary = new T();
 
 			ParseElementResult elementResult = streamParser.ParseObjectElement();
-			while (elementResult == ParseElementResult.ValueSucceded || elementResult == ParseElementResult.BoundarySucceded)
+			while (elementResult == ParseElementResult.NextElementExistsAndBufferWithValue || elementResult == ParseElementResult.ContainerEndAndBufferWithValue)
 			{
 				// The key is read before the value because reading the value may overwrite the
 				// buffer's key.
 				dictionary.Add(GeKeyAs<TKey>(streamParser.GetBuffer()), getElementFunc.Invoke(streamParser));
 
-				if (elementResult == ParseElementResult.BoundarySucceded)
+				if (elementResult == ParseElementResult.ContainerEndAndBufferWithValue)
 				{
 					break;
 				}
@@ -557,13 +557,13 @@ namespace PrideRen.StreamSerialization
 		#region Utils
 
 		/// <summary>
-		/// Any result except Success, including None, Error or a container start, is refused before
-		/// the buffer is read.
+		/// Any result except NextValue, including Undefined, Error or a container start, is refused
+		/// before the buffer is read.
 		/// </summary>
 		private static void CheckLastValueResult(IStreamParser streamParser, Type type)
 		{
 			var lastValueResult = streamParser.GetLastValueResult();
-			if (lastValueResult != ParseValueResult.Success)
+			if (lastValueResult != ParseValueResult.NextValue)
 			{
 				throw new Exception(string.Format("DeserializeValue<{0}>: Unexpected lastValueResult: {1}", type, lastValueResult));
 			}
@@ -658,6 +658,10 @@ namespace PrideRen.StreamSerialization
 			else if (type == SByteType)
 			{
 				return buffer.ValueType == BufferValueType.Integer ? (T)(object)Convert.ToSByte(buffer.Integer) : (T)(object)Convert.ToSByte(buffer.Real);
+			}
+			else if (type == BoolType)
+			{
+				return (T)(object)buffer.Boolean;
 			}
 			else if (type == CharType)
 			{

@@ -38,11 +38,15 @@ namespace PrideRen.StreamSerialization
             IStreamSerializer streamSerializer = GetStreamSerializer(typeof(T));
             object obj = updatableData;
             streamSerializer.Update(streamParser, ref obj);
+            updatableData = (T)obj;
         }
 
+        /// <summary>
+        /// Looks up the object's own type, so a command passed as its base type finds its serializer.
+        /// </summary>
         public static void Serialize<T>(IStreamComposer streamComposer, T serializableData)
         {
-            IStreamSerializer streamSerializer = GetStreamSerializer(typeof(T));
+            IStreamSerializer streamSerializer = GetStreamSerializer(serializableData != null ? serializableData.GetType() : typeof(T));
             streamSerializer.Serialize(streamComposer, serializableData);
         }
 

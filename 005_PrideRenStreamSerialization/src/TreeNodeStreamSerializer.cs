@@ -62,7 +62,7 @@ namespace PrideRen.StreamSerialization
 
 			// Parses only when nothing has been read yet; inside a container the caller has
 			// already parsed the element.
-			if (streamParser.GetLastValueResult() == ParseValueResult.None)
+			if (streamParser.GetLastValueResult() == ParseValueResult.Undefined)
 			{
 				parseResult = streamParser.ParseValue();
 			}
@@ -81,7 +81,7 @@ namespace PrideRen.StreamSerialization
 
 			ParseValueResult parseResult = streamParser.GetLastValueResult();
 
-			if (streamParser.GetLastValueResult() == ParseValueResult.None)
+			if (streamParser.GetLastValueResult() == ParseValueResult.Undefined)
 			{
 				parseResult = streamParser.ParseValue();
 			}
@@ -113,7 +113,7 @@ namespace PrideRen.StreamSerialization
 			ParseValueResult lastValueResult = streamParser.GetLastValueResult();
 			// Scalars are read from the buffer. Array and object starts are read element by
 			// element through the recursive calls below.
-			if (lastValueResult != ParseValueResult.ArraySucceded && lastValueResult != ParseValueResult.ObjectSucceded)
+			if (lastValueResult != ParseValueResult.ListStart && lastValueResult != ParseValueResult.ObjectStart)
 			{
 				switch (buffer.ValueType)
 				{
@@ -156,7 +156,7 @@ namespace PrideRen.StreamSerialization
 			{
 				switch (lastValueResult)
 				{
-					case ParseValueResult.ArraySucceded:
+					case ParseValueResult.ListStart:
 					{
 						// Each child goes back through Serialization.Deserialize, so TreeNode must
 						// be in the registry for nested values.
@@ -164,7 +164,7 @@ namespace PrideRen.StreamSerialization
 						break;
 					}
 
-					case ParseValueResult.ObjectSucceded:
+					case ParseValueResult.ObjectStart:
 					{
 						// Object keys are always kept as strings here, using the string path of
 						// the key conversion.

@@ -209,6 +209,18 @@ namespace PrideRen.StreamSerialization {
 			}
 
 			/// <summary>
+			/// Sets the key from text as its UTF-8 bytes, cut like Set(byte*, int); ToString gives
+			/// the text back only when it is ASCII.
+			/// </summary>
+			public unsafe void Set(string value) {
+				byte[] valueBytes = Encoding.UTF8.GetBytes(value);
+				fixed(byte* pSrc = valueBytes) {
+					Set(pSrc, valueBytes.Length);
+				}
+				originalString = value;
+			}
+
+			/// <summary>
 			/// Copies this key into otherBytes, the opposite way from Set, and returns the number
 			/// of bytes written.
 			/// </summary>

@@ -9,7 +9,7 @@ namespace PrideRen.StreamSerialization.HexTreeNode
     public sealed partial class HexTreeNodeCreator
     {
         /// <summary>
-        /// Kept as given; it is not read in this class.
+        /// "0A0B" in ASCII: the start of an AMF3 dynamic object, which a line must begin with.
         /// </summary>
         private static readonly byte[] briterexPattern = new byte[] { 48, 65, 48, 66 };
 
