@@ -1,0 +1,115 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.ExceptionServices;
+using System.Text;
+using System.Threading;
+using PrideRen.LoggingModule;
+using PrideRen.StreamSerialization;
+using PrideRen.StreamSerialization.BriterexSerialization;
+using PrideRen.StreamSerialization.HexTreeNode;
+using PrideRen.StreamSerialization.TreeNodeContainer;
+using Xunit;
+
+namespace PrideRen.Tests
+{
+	public class Part005SerializationTests
+	{
+		/// <summary>
+		/// Runs the body on a new thread with a registry of the TreeNode serializer plus the given ones:
+		/// the registry is cached per thread, so a fresh thread sees this one and no other test's.
+		/// </summary>
+		static void WithRegistry(Action body, params IStreamSerializer[] extra) {
+			Func<Dictionary<Type, IStreamSerializer>> saved = Serialization.SetSerializedTypes;
+			Serialization.SetSerializedTypes = () => {
+				var types = new Dictionary<Type, IStreamSerializer> { { typeof(TreeNode), new TreeNodeStreamSerializer() } };
+				foreach (IStreamSerializer serializer in extra) types[serializer.GetTargetType()] = serializer;
+				return types;
+			};
+			Exception error = null;
+			Thread thread = new Thread(() => { try { body(); } catch (Exception e) { error = e; } });
+			try {
+				thread.Start();
+				thread.Join();
+			} finally {
+				Serialization.SetSerializedTypes = saved;
+			}
+			if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+		}
+
+		/// <summary>Serializes through the registry as the send buffers do, static type given by T.</summary>
+		static byte[] Compose<T>(T value) {
+			MemoryStream stream = new MemoryStream();
+			BriterexComposer composer = new BriterexComposer(stream);
+			Serialization.Serialize(composer, value);
+			int end = (int)stream.Position;
+			composer.Write();
+			return stream.ToArray().AsSpan(0, end).ToArray();
+		}
+
+		/// <summary>Reads one value as the receive buffers do: a reused parser, a longer stream.</summary>
+		static TreeNode Parse(BriterexParser parser, MemoryStream stream, int start) {
+			parser.Clear();
+			stream.Position = start;
+			return Serialization.Deserialize<TreeNode>(parser);
+		}
+
+		static byte[] Hex(string hex) {
+			return Convert.FromHexString(hex);
+		}
+
+		static TreeNode Dict(params (string key, TreeNode value)[] pairs) {
+			var dictionary = new Dictionary<string, TreeNode>();
+			foreach (var pair in pairs) dictionary.Add(pair.key, pair.value);
+			TreeNode node = new TreeNode();
+			node.SetValue(dictionary);
+			return node;
+		}
+
+		static TreeNode List(params TreeNode[] items) {
+			TreeNode node = new TreeNode();
+			node.SetValue(new List<TreeNode>(items));
+			return node;
+		}
+
+		[Fact]
+		public void TreeNodeRoundTripsThroughComposerAndParser() {
+			WithRegistry(() => {
+				TreeNode tree = Dict(
+					("null", new TreeNode()), ("yes", new TreeNode(true)), ("no", new TreeNode(false)),
+					("small", new TreeNode(-5L)), ("int29max", new TreeNode(0x0FFFFFFFL)), ("int29min", new TreeNode(-0x10000000L)),
+					("real", new TreeNode(-2.75)), ("empty", new TreeNode("")), ("text", new TreeNode("привет, мир")),
+					("long", new TreeNode(new string('x', 300))),
+					("list", List(new TreeNode(1L), List(), Dict(), List(Dict(("a", new TreeNode("b")))))),
+					("dict", Dict(("inner", Dict(("deep", List(new TreeNode(0.5))))))));
+				byte[] bytes = Compose(tree);
+
+				// The frame is followed by other bytes, as in a reused buffer; the parser stops at the value's end.
+				MemoryStream stream = new MemoryStream();
+				stream.Write(new byte[] { 0, 0, 0, 0 });
+				stream.Write(bytes);
+				stream.Write(Hex("0A0B010378040101"));
+				BriterexParser parser = new BriterexParser(stream);
+				TreeNode back = Parse(parser, stream, 4);
+				Assert.True(tree.Equals(back));
+				Assert.Equal(4 + bytes.Length, stream.Position);
+
+				// The same parser reads the next frame after Clear.
+				Assert.Equal(1L, Parse(parser, stream, 4 + bytes.Length).DictionaryValue["x"].LongValue);
+			});
+		}
+
+		[Fact]
+		public void ComposerWritesAmf3() {
+			WithRegistry(() => {
+				Assert.Equal(Hex("0A0B0107636D64060970696E6701"), Compose(Dict(("cmd", new TreeNode("ping")))));
+				Assert.Equal(Hex("0A0B0107636D64060B656E74657207656E76060764657601"), Compose(Dict(("cmd", new TreeNode("enter")), ("env", new TreeNode("dev")))));
+				Assert.Equal(Hex("060B68656C6C6F"), Compose(new TreeNode("hello")));
+				// U29 takes 1 to 4 bytes, an integer outside 29 bits is a double, a list is a dense array.
+				Assert.Equal(Hex("090B01" + "047F" + "048100" + "04FFFFFFFF" + "0541B0000000000000" + "0905010203"),
+					Compose(List(new TreeNode(127L), new TreeNode(128L), new TreeNode(-1L), new TreeNode(0x10000000L), List(new TreeNode(false), new TreeNode(true)))));
+			});
+		}
+	}
+}
