@@ -111,5 +111,105 @@ namespace PrideRen.Tests
 					Compose(List(new TreeNode(127L), new TreeNode(128L), new TreeNode(-1L), new TreeNode(0x10000000L), List(new TreeNode(false), new TreeNode(true)))));
 			});
 		}
+
+		[Fact]
+		public void ParserReadsReferencesAndRejectsWhatItCannotRead() {
+			WithRegistry(() => {
+				// The second object refers to the first one's traits and to the string "a"; so does the last value.
+				MemoryStream stream = new MemoryStream(Hex("0907010A0B010361040101" + "0A0100040201" + "0600"));
+				TreeNode read = Parse(new BriterexParser(stream), stream, 0);
+				Assert.True(List(Dict(("a", new TreeNode(1L))), Dict(("a", new TreeNode(2L))), new TreeNode("a")).Equals(read));
+
+				// Date marker, string reference not read yet, truncated object, array reference, sealed traits.
+				foreach (string hex in new[] { "0801", "0602", "0A0B010361", "0900", "0A130103610361" }) {
+					BriterexParser parser = new BriterexParser();
+					parser.SetStream(new MemoryStream(Hex(hex)));
+					Assert.ThrowsAny<Exception>(() => Serialization.Deserialize<TreeNode>(parser));
+				}
+			});
+		}
+
+		[Fact]
+		public void SerializeLooksUpTheObjectsOwnType() {
+			// The net buffers pass commands as StreamCommand; here the static type is object.
+			WithRegistry(() => Assert.Equal(Hex("060B68656C6C6F"), Compose<object>(new TreeNode("hello"))));
+		}
+
+		struct Flagged { public int v; public bool on; }
+
+		/// <summary>A serializer in the generated code's manner, on Commons, for a struct.</summary>
+		class FlaggedSerializer : IStreamSerializer
+		{
+			public Type GetTargetType() { return typeof(Flagged); }
+			public object Deserialize(IStreamParser parser) { parser.ParseValue(); return Commons.DeserializeContainer(parser, this); }
+			public void Update(IStreamParser parser, ref object value) { parser.ParseValue(); Commons.ProcessContainer(parser, this, ref value, true, false); }
+			public void DesrializationCallback(IStreamParser parser, ref object context) {
+				Flagged flagged = (Flagged)context;
+				if (parser.GetBuffer().key.ToString() == "v") flagged.v = Commons.DeserializeValue<int>(parser);
+				else flagged.on = Commons.DeserializeValue<bool>(parser);
+				context = flagged;
+			}
+			public void Serialize(IStreamComposer composer, object value) { throw new NotSupportedException(); }
+			public SerializationState SerializationCallback(IStreamComposer composer, ref object value) { throw new NotSupportedException(); }
+		}
+
+		[Fact]
+		public void UpdateWritesBackAndReadsBooleans() {
+			WithRegistry(() => {
+				byte[] bytes = Compose(Dict(("v", new TreeNode(5L)), ("on", new TreeNode(true))));
+				Flagged flagged = new Flagged();
+				Serialization.Update(new BriterexParser(new MemoryStream(bytes)), ref flagged);
+				Assert.Equal(5, flagged.v);
+				Assert.True(flagged.on);
+			}, new FlaggedSerializer());
+		}
+
+		class CaptureLogger : ILogger
+		{
+			public object debug;
+			public void Add(string title, object debug, LoggerLevel.Level level, StackTrace stackTrace) { this.debug = debug; }
+			public void Dispose() { }
+		}
+
+		[Fact]
+		public void HexTreeNodeCreatorTurnsAHexDumpLineIntoTreeText() {
+			WithRegistry(() => {
+				CaptureLogger logger = new CaptureLogger();
+				Logs.InternalInit(logger);
+				string line;
+				try {
+					Logs.HexDump("sent", LoggerLevel.DEBUG, Compose(Dict(("cmd", new TreeNode("ping")))), 0, -1, Logs.FormatHexDump.None);
+					line = Encoding.ASCII.GetString((byte[])logger.debug).TrimEnd('\n');
+				} finally {
+					Logs.Dispose();
+				}
+				HexTreeNodeCreator creator = new HexTreeNodeCreator();
+				string error;
+				Assert.Equal("[(Dictionary)]\n    \"cmd\" = ping\n[/(Dictionary)]\n", creator.TransformLine<BriterexParser>(line, out error));
+				Assert.Null(error);
+
+				// Lines it does not take are given back unchanged: empty, lowercase, odd length, not hex, not an object.
+				foreach (string other in new[] { "", "0a0b0107636d64060970696e6701", "0A0B0", "0A0B01X7", "060B68656C6C6F" }) {
+					Assert.Equal(other, creator.TransformLine<BriterexParser>(other, out error));
+					Assert.Null(error);
+				}
+				// A line that fails to parse is given back with the details in error.
+				Assert.Equal("0A0B0103", creator.TransformLine<BriterexParser>("0A0B0103", out error));
+				Assert.Contains("0A0B0103", error);
+			});
+		}
+
+		[Fact]
+		public void InitIsFalseWithoutAProvider() {
+			const string name = "PrideRen.StreamSerialization.Codegen.SerializationProvider";
+			bool loaded = false;
+			foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
+				loaded |= assembly.GetType(name) != null;
+			// No provider in the given assembly: Init searches every loaded one, and finds one only
+			// where an assembly holding it is loaded.
+			StreamSerializationModule module = new StreamSerializationModule();
+			module.SetSerializationProviderAssembly(typeof(Serialization).Assembly);
+			Assert.Equal(loaded, module.Init());
+		}
 	}
 }
