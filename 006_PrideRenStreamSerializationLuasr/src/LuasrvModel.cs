@@ -515,7 +515,8 @@ namespace PrideRen.StreamSerialization.LuasrvModel
 
 		private void Update(T updateValue, TE extra, bool parentBubbles)
 		{
-			if (updateValue.IsCollection)
+			// A null value removes the node, as a Null or false one does.
+			if (updateValue != null && updateValue.IsCollection)
 			{
 				if (ProcessChilds(UpdateChild, updateValue, extra, parentBubbles))
 				{
@@ -524,7 +525,7 @@ namespace PrideRen.StreamSerialization.LuasrvModel
 			}
 			else
 			{
-				if (parent != null && !updateValue.HasRealValue)
+				if (parent != null && (updateValue == null || !updateValue.HasRealValue))
 				{
 					parent.RemoveChild(key, updateValue, extra, parentBubbles);
 				}
@@ -693,7 +694,7 @@ namespace PrideRen.StreamSerialization.LuasrvModel
 			{
 				return lines;
 			}
-			lines.Add(new DebugLine(string.Format("{0}{1}", keyText, flagsText), depth, ViewMode.StartLine));
+			lines.Add(new DebugLine(string.Format("{0}{1}", keyText, flagsText), depth, ViewMode.Opening));
 			for (ChildNode<T, TE> node = childs; node != null; node = node.Next)
 			{
 				LuasrvModel<T, TE> child = node.model;
@@ -703,10 +704,10 @@ namespace PrideRen.StreamSerialization.LuasrvModel
 				}
 				else
 				{
-					lines.Add(new DebugLine("null", depth, ViewMode.Single));
+					lines.Add(new DebugLine("null", depth, ViewMode.Standard));
 				}
 			}
-			lines.Add(new DebugLine(keyText, depth, ViewMode.EndLine));
+			lines.Add(new DebugLine(keyText, depth, ViewMode.Closing));
 			return lines;
 		}
 	}

@@ -259,6 +259,20 @@ namespace PrideRen.StreamSerialization.TreeNodeContainer {
 		}
 
 		/// <summary>
+		/// Lets callers holding a TreeNode as an object (LuasrvModel's T) compare by value.
+		/// </summary>
+		public override bool Equals(object obj) {
+			return Equals(obj as TreeNode);
+		}
+
+		/// <summary>
+		/// Only the type: equal nodes share it, while doubles compare within a tolerance.
+		/// </summary>
+		public override int GetHashCode() {
+			return (int)nodeType;
+		}
+
+		/// <summary>
 		/// Only the root, at depth 0, gets opening and closing header lines; nested collections are
 		/// framed by their key lines at depth+1 and their children at depth+2.
 		/// </summary>
