@@ -4,6 +4,7 @@ using System.Threading;
 using PrideRen.EventModel;
 using PrideRen;
 using PrideRen.BasicEvents;
+using EventModelUtils = PrideRen.EventModelUtils;
 
 public class EventsSystemHost : MonoBehaviour {
 	private float screenWidth;
@@ -58,7 +59,7 @@ public class EventsSystemHost : MonoBehaviour {
 	}
 
 	public virtual void OnApplicationQuit() {
-		EventModelUtils.OneSceneOnlyEvent<UnityApplictionEvent, UnityApplictionEventArgs>.GlobalPublish(new UnityApplictionEventArgs(UnityApplictionEventType.OnApplicationQuit));
+		EventModelUtils.OneSceneOnlyEvent<UnityApplictionEvent, UnityApplictionEventArgs>.GlobalPublish(new UnityApplictionEventArgs(UnityApplictionEventType.ApplicationQuit));
 	}
 	
 	public void SetInitThread(int initThreadId, System.Type initiatorType) {
