@@ -138,8 +138,12 @@ namespace PrideRen.Tests
 			try {
 				EventsSystemHost host = events.Host;
 				TestHost.OnMain(() => {
+					// The host alone refuses, before GlobalEvents is touched.
+					GlobalEvents.Dispose();
 					Assert.False(events.Init());
+					Assert.False(GlobalEvents.IsInitiated);
 					// Another module finds GlobalEvents taken and makes no host.
+					GlobalEvents.InternalInit(new EventAggregator());
 					EventSystem other = new EventSystem();
 					Assert.False(other.Init());
 					Assert.Null(other.Host);
