@@ -46,10 +46,6 @@ namespace UnityEngine
 		public static Vector2 operator -(Vector2 a, Vector2 b) {
 			return new Vector2(a.x - b.x, a.y - b.y);
 		}
-
-		public override string ToString() {
-			return string.Format(CultureInfo.InvariantCulture, "({0:F1}, {1:F1})", x, y);
-		}
 	}
 
 	public struct Vector3
@@ -78,10 +74,6 @@ namespace UnityEngine
 			return string.Format("({0}, {1}, {2})", x.ToString(format, CultureInfo.InvariantCulture),
 				y.ToString(format, CultureInfo.InvariantCulture), z.ToString(format, CultureInfo.InvariantCulture));
 		}
-
-		public override string ToString() {
-			return ToString("F1");
-		}
 	}
 
 	public struct Quaternion
@@ -103,10 +95,10 @@ namespace UnityEngine
 			this.height = height;
 		}
 
-		public float x { get; set; }
-		public float y { get; set; }
-		public float width { get; set; }
-		public float height { get; set; }
+		public float x { get; }
+		public float y { get; }
+		public float width { get; }
+		public float height { get; }
 	}
 
 	public struct Color
@@ -142,10 +134,6 @@ namespace UnityEngine
 
 		static byte ToByte(float channel) {
 			return (byte)Math.Round(Math.Max(0f, Math.Min(1f, channel)) * 255f);
-		}
-
-		public override string ToString() {
-			return string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
 		}
 	}
 

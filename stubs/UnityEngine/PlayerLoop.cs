@@ -24,17 +24,9 @@ namespace UnityEngine
 			Time.deltaTime = deltaTime;
 			Time.time += deltaTime;
 			List<GameObject> objects = new List<GameObject>(GameObject.scene);
-			foreach (Component component in Live(objects)) {
-				if (component.started) continue;
-				component.started = true;
-				Send(component, "Start");
-			}
-			foreach (Component component in Live(objects)) {
-				if (component.started) Send(component, "Update");
-			}
-			foreach (Component component in Live(objects)) {
-				if (component.started) Send(component, "LateUpdate");
-			}
+			Pass(objects, "Start");
+			Pass(objects, "Update");
+			Pass(objects, "LateUpdate");
 			Input.EndFrame();
 		}
 
@@ -51,6 +43,20 @@ namespace UnityEngine
 			Time.deltaTime = 0;
 			Time.time = 0;
 			Input.Reset();
+		}
+
+		static void Pass(List<GameObject> objects, string message) {
+			foreach (Component component in Live(objects)) {
+				// An object switched off earlier in the pass is skipped.
+				if (!component.gameObject.activeInHierarchy) continue;
+				if (message == "Start") {
+					if (component.started) continue;
+					component.started = true;
+				} else if (!component.started) {
+					continue;
+				}
+				Send(component, message);
+			}
 		}
 
 		static List<Component> Live(List<GameObject> objects) {
