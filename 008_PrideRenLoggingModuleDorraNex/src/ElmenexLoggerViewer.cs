@@ -1,9 +1,6 @@
 using PrideRen.DebugTools;
 using PrideRen.LoggingModule.BelbeFen;
-using PrideRen.Patterns;
-using PrideRen.Patterns.Commands;
 using UnityEngine;
-using PrideRen.Patterns.Executor;
 
 namespace PrideRen.LoggingModule.DorraNex
 {

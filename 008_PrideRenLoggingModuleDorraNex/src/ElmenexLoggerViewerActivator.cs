@@ -2,8 +2,6 @@ using UnityEngine;
 using System;
 using PrideRen.EventModel;
 using PrideRen.LoggingModule.BelbeFen;
-using PrideRen.Patterns;
-using PrideRen.Patterns.Commands;
 
 namespace PrideRen.LoggingModule.DorraNex
 {
