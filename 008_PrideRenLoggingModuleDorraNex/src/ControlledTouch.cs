@@ -48,8 +48,8 @@ namespace PrideRen.LoggingModule.DorraNex
         /// </summary>
         public bool IsTouched
         {
-            // Relies on the enum order: every state declared after Failed counts as touched.
-            get { return (int)LastState > (int)ControlledTouchState.Failed; }
+            // Relies on the enum order: Touched and every state declared after it count as touched.
+            get { return (int)LastState >= (int)ControlledTouchState.Touched; }
         }
 
         /// <summary>

@@ -517,7 +517,7 @@ namespace PrideRen.LoggingModule.DorraNex
         {
             // Swaps the view and load buffer indices; the freshly loaded buffer becomes the
             // visible one.
-            int swap = currentLoadLines;
+            int swap = currentViewLines;
             currentViewLines = currentLoadLines;
             currentLoadLines = swap;
 
@@ -589,6 +589,7 @@ namespace PrideRen.LoggingModule.DorraNex
             {
                 if (foundAll)
                 {
+                    Clear();
                     deLogger.SetEntryReaderFilter(null, filePath);
                     return;
                 }

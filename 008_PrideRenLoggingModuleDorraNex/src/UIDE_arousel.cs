@@ -145,12 +145,12 @@ namespace PrideRen.LoggingModule.DorraNex
 		public void To(int offset)
 		{
 			float currentOffset = content.anchoredPosition.y;
-			// The row counts as visible only if it lies strictly between the top and the last full
+			// The row counts as visible if it lies between the top, inclusive, and the last full
 			// row slot. Otherwise it is scrolled to the top when it is above, or to the bottom
 			// when it is below.
 			float contentOffset = currentOffset + viewportHeight - uiEntryHeight;
 			float entryContentOffset = offset * uiEntryHeight;
-			if (currentOffset < entryContentOffset && contentOffset > entryContentOffset)
+			if (currentOffset <= entryContentOffset && contentOffset > entryContentOffset)
 			{
 				return;
 			}
