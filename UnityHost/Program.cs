@@ -1,8 +1,13 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
 using PrideRen;
 using PrideRen.BasicEvents;
 using PrideRen.DebugToolsUnity;
 using PrideRen.EventModelUtils;
+using PrideRen.LoggingModule.BelbeFen;
+using PrideRen.LoggingModule.DorraNex;
 using PrideRen.Threading;
 using PrideRen.Unity.Events;
 using UnityEngine;
@@ -13,12 +18,15 @@ namespace UnityHost
 {
     /// <summary>
     /// Does Unity's part for the engine scripts: registers the modules, puts the LiveLog prefab in
-    /// the scene, runs the UnityEngine stand-in's frames and prints what LiveLog shows; quitting
-    /// disposes the modules and the dispatcher so the process exits.
+    /// the scene, runs the UnityEngine stand-in's frames and prints what LiveLog shows, opens the
+    /// log viewer with Ctrl+L and prints its rows; quitting disposes the modules and the dispatcher
+    /// so the process exits. Its first argument names the log file (UnityHost.log in the temp folder by default).
     /// </summary>
     public static class Program
     {
         const float FrameTime = 1f / 60;
+        /// <summary>Earlier logs kept beside the current one, as the viewer's file list shows them.</summary>
+        const int LogRotationDepth = 3;
 
         public static int Main(string[] args)
         {
@@ -26,13 +34,27 @@ namespace UnityHost
             Screen.height = 720;
             Application.isEditor = true;
 
-            // The file logger (003) registers here, before the events.
+            // The file logger comes first, so everything the other modules log reaches the file.
+            ElmenexLogger logger = new ElmenexLogger(args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "UnityHost.log"), LogRotationDepth);
+            if (!ElmenexModule.Register(logger))
+            {
+                logger.Dispose();
+                Console.Error.WriteLine("ElmenexLogger failed to start");
+                return 1;
+            }
             if (!ElmenexModule.Register(new EventSystem()))
             {
+                ElmenexModule.DisposeAll();
                 Console.Error.WriteLine("EventSystem failed to start");
                 return 1;
             }
-            // The log viewer (008) registers here, with the file logger.
+            if (!ElmenexModule.Register(new ElmenexLoggerViewer(logger)))
+            {
+                ElmenexModule.DisposeAll();
+                Console.Error.WriteLine("ElmenexLoggerViewer failed to start");
+                return 1;
+            }
+            Logs.Add("UnityHost started", Screen.width + "x" + Screen.height, LoggerLevel.INFO);
 
             GameObject liveLog = Object.Instantiate(Resources.Load("LiveLog") as GameObject);
             Text label = liveLog.transform.Find("bg/lbl").GetComponent<Text>();
@@ -56,17 +78,67 @@ namespace UnityHost
                     Screen.width = 720;
                     Screen.height = 1280;
                 }
-                // The viewer (008) is opened here with Ctrl+L.
                 PlayerLoop.RunFrame(FrameTime);
                 if (label.text == shown) continue;
                 shown = label.text;
+                Logs.Add("LiveLog after frame " + (i + 1), shown, LoggerLevel.DEBUG);
                 Console.WriteLine("LiveLog after frame {0} (alpha {1}):\n{2}\n", i + 1, canvasGroup.alpha, shown);
             }
+
+            ShowLogViewer();
 
             PlayerLoop.Quit();
             ElmenexModule.DisposeAll();
             BaseThreadDispatcher.Current.Dispose();
             return 0;
+        }
+
+        /// <summary>
+        /// The player opens the log viewer (008) with Ctrl+L in the editor; frames run at the frame
+        /// rate until its list shows the last entry logged, then the host prints the visible rows,
+        /// top first, with their background colour.
+        /// </summary>
+        static void ShowLogViewer()
+        {
+            Logs.Add("Opening the log viewer", LoggerLevel.WARNING);
+            Input.SetKey(KeyCode.LeftControl, true);
+            Input.SetKey(KeyCode.L, true);
+            Input.SetKey(KeyCode.L, false);
+            PlayerLoop.RunFrame(FrameTime);
+            Input.SetKey(KeyCode.LeftControl, false);
+
+            UIDELogger viewer = GameObject.Find("LoggerViewer(Clone)").GetComponent<UIDELogger>();
+            List<UIDELoggerEntry> rows = null;
+            for (int i = 0; i < 300; i++)
+            {
+                Thread.Sleep((int)(FrameTime * 1000));
+                PlayerLoop.RunFrame(FrameTime);
+                rows = VisibleRows(viewer.carousel);
+                if (rows.Count > 0 && rows[rows.Count - 1].title.text.Contains("]: Opening the log viewer")) break;
+            }
+            Console.WriteLine("Log viewer rows:");
+            foreach (UIDELoggerEntry row in rows)
+            {
+                Console.WriteLine("{0}  [{1}]", row.title.text.TrimEnd(), row.background.color.ToHex());
+            }
+        }
+
+        /// <summary>
+        /// The drawn rows inside the list's viewport: rows hang from the content's top, one
+        /// row height each.
+        /// </summary>
+        static List<UIDELoggerEntry> VisibleRows(UIDEСarousel carousel)
+        {
+            float top = carousel.content.anchoredPosition.y;
+            float bottom = top + ((RectTransform)carousel.transform).rect.height;
+            List<UIDELoggerEntry> rows = new List<UIDELoggerEntry>();
+            foreach (UIDELoggerEntry row in carousel.content.GetComponentsInChildren<UIDELoggerEntry>())
+            {
+                float rowTop = -row.rectTransform.offsetMax.y;
+                if (row.title.text != null && rowTop >= top && rowTop < bottom) rows.Add(row);
+            }
+            rows.Sort((a, b) => b.rectTransform.offsetMax.y.CompareTo(a.rectTransform.offsetMax.y));
+            return rows;
         }
     }
 }
