@@ -40,6 +40,8 @@ namespace PrideRen.Tests
 		public void Dispose() {
 			TestHost.OnMain(PlayerLoop.Quit);
 			Application.logMessageReceived -= OnEngineLog;
+			Application.isEditor = false;
+			Screen.width = Screen.height = 0;
 			StopLogger();
 			GlobalEvents.Dispose();
 			Directory.Delete(dir, true);
@@ -321,7 +323,7 @@ namespace PrideRen.Tests
 			Assert.True(FramesUntil(() => ui.debugInfo.debugInfo.text != null && ui.debugInfo.debugInfo.text.Contains("]: <color=red>entry 1</color>\n")));
 			TestHost.OnMain(ui.OnClickNextSearch);
 			Assert.True(FramesUntil(() => ui.debugInfo.debugInfo.text.Contains("]: <color=red>entry 1</color>0\n")));
-			Assert.True(FramesUntil(() => Rgba(Rows(ui)[10 - (int)(ui.carousel.content.anchoredPosition.y / RowHeight)].background.color) == Rgba(Color.black)));
+			Assert.True(FramesUntil(() => Rows(ui).Any(r => r.title.text.EndsWith("]: entry 10\n") && Rgba(r.background.color) == Rgba(Color.black))));
 			TestHost.OnMain(ui.OnClickPrevSearch);
 			Assert.True(FramesUntil(() => ui.debugInfo.debugInfo.text.Contains("]: <color=red>entry 1</color>\n")));
 			Assert.Empty(engineErrors);
