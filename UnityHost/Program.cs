@@ -20,7 +20,8 @@ namespace UnityHost
     /// Does Unity's part for the engine scripts: registers the modules, puts the LiveLog prefab in
     /// the scene, runs the UnityEngine stand-in's frames and prints what LiveLog shows, opens the
     /// log viewer with Ctrl+L and prints its rows; quitting disposes the modules and the dispatcher
-    /// so the process exits. Its first argument names the log file (UnityHost.log in the temp folder by default).
+    /// so the process exits. Its first argument names the log file (UnityHost.log in the temp
+    /// folder by default).
     /// </summary>
     public static class Program
     {

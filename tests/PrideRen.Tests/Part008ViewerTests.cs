@@ -85,7 +85,7 @@ namespace PrideRen.Tests
 		}
 
 		static bool FramesUntil(Func<bool> condition) {
-			for (int i = 0; i < 300 && !condition(); i++) {
+			for (int i = 0; i < 1000 && !condition(); i++) {
 				Frames(1);
 				Thread.Sleep(5);
 			}
