@@ -12,6 +12,7 @@ using PrideRen.BelleRio.NewJsTree.Values;
 using PrideRen.LoggingModule;
 using PrideRen.StreamSerialization.TreeNodeContainer;
 using Xunit;
+using static PrideRen.Tests.Trees;
 
 namespace PrideRen.Tests
 {
@@ -82,12 +83,6 @@ namespace PrideRen.Tests
 			TreeNode node = new TreeNode();
 			node.SetValue(new Dictionary<string, TreeNode> { { "func", new TreeNode(func) }, { "args", list } });
 			return node;
-		}
-
-		static TreeNode List(params TreeNode[] items) {
-			TreeNode list = new TreeNode();
-			list.SetValue(new List<TreeNode>(items));
-			return list;
 		}
 
 		static TreeNode Const(double value) => Node("value.vconst", new TreeNode(value));

@@ -11,6 +11,7 @@ using PrideRen.StreamSerialization.BriterexSerialization;
 using PrideRen.StreamSerialization.HexTreeNode;
 using PrideRen.StreamSerialization.TreeNodeContainer;
 using Xunit;
+using static PrideRen.Tests.Trees;
 
 namespace PrideRen.Tests
 {
@@ -57,20 +58,6 @@ namespace PrideRen.Tests
 
 		static byte[] Hex(string hex) {
 			return Convert.FromHexString(hex);
-		}
-
-		static TreeNode Dict(params (string key, TreeNode value)[] pairs) {
-			var dictionary = new Dictionary<string, TreeNode>();
-			foreach (var pair in pairs) dictionary.Add(pair.key, pair.value);
-			TreeNode node = new TreeNode();
-			node.SetValue(dictionary);
-			return node;
-		}
-
-		static TreeNode List(params TreeNode[] items) {
-			TreeNode node = new TreeNode();
-			node.SetValue(new List<TreeNode>(items));
-			return node;
 		}
 
 		[Fact]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using PrideRen.StreamSerialization.TreeNodeContainer;
 using Xunit;
+using static PrideRen.Tests.Trees;
 using Model = PrideRen.StreamSerialization.LuasrvModel.LuasrvModel<PrideRen.StreamSerialization.TreeNodeContainer.TreeNode, string>;
 using TriggerType = PrideRen.StreamSerialization.LuasrvModel.TriggerType;
 
@@ -10,20 +11,6 @@ namespace PrideRen.Tests
 {
 	public class Part006LuasrvModelTests
 	{
-		static TreeNode Dict(params (string key, TreeNode value)[] pairs) {
-			var dictionary = new Dictionary<string, TreeNode>();
-			foreach (var pair in pairs) dictionary.Add(pair.key, pair.value);
-			TreeNode node = new TreeNode();
-			node.SetValue(dictionary);
-			return node;
-		}
-
-		static TreeNode List(params TreeNode[] items) {
-			TreeNode node = new TreeNode();
-			node.SetValue(new List<TreeNode>(items));
-			return node;
-		}
-
 		static List<TreeNode> At(params string[] keys) {
 			return keys.Select(key => new TreeNode(key)).ToList();
 		}

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using PrideRen.EventModel;
+using PrideRen.StreamSerialization.TreeNodeContainer;
 using PrideRen.Threading;
 using Xunit;
 
@@ -62,6 +64,24 @@ namespace PrideRen.Tests
 				Thread.Sleep(5);
 			}
 			return true;
+		}
+	}
+
+	/// <summary>TreeNode dictionaries and lists for the tests.</summary>
+	static class Trees
+	{
+		public static TreeNode Dict(params (string key, TreeNode value)[] pairs) {
+			var dictionary = new Dictionary<string, TreeNode>();
+			foreach (var pair in pairs) dictionary.Add(pair.key, pair.value);
+			TreeNode node = new TreeNode();
+			node.SetValue(dictionary);
+			return node;
+		}
+
+		public static TreeNode List(params TreeNode[] items) {
+			TreeNode node = new TreeNode();
+			node.SetValue(new List<TreeNode>(items));
+			return node;
 		}
 	}
 }
