@@ -1,6 +1,5 @@
 namespace PrideRen.NetModule.StreamSocket
 {
-	using Elmenex.Runtime.NetSerialization;
     using System.IO;
 
 	/// <summary>

@@ -6,7 +6,6 @@ using System.Net.Sockets;
 using System.Threading;
 using PrideRen.Net;
 using PrideRen.Net.AddressDiscovery;
-using PrideRen.Net.NetUtility;
 
 namespace PrideRen.NetModule.StreamSocket {
     /// <summary>
