@@ -683,8 +683,8 @@ namespace PrideRen.NetModule.StreamSocket {
                         if (bufferSize > packetSize) {
                             Logs.Add("ThreadStreamSocket.Receive(): Epic fail! Is receiveBuffer.Size > packetSize.", LoggerLevel.ERROR);
                         }
-                        //Десериализуем пакет в конкретную команду и добавляем а список задач
-                        receiveBuffer.Deserialize();
+                        // The frame is dumped as it came, before Deserialize transforms the
+                        // body in place.
                         if (dumpFile != null) {
                             try {
                                 dumpHeaderBuffer[0] = 1;//0 - send, 1 - recv
@@ -706,6 +706,8 @@ namespace PrideRen.NetModule.StreamSocket {
                                 dumpFile = null;
                             }
                         }
+                        //Десериализуем пакет в конкретную команду и добавляем а список задач
+                        receiveBuffer.Deserialize();
                         receiveBuffer.Clear();
                     }
                 }

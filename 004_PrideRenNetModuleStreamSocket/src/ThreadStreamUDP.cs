@@ -257,6 +257,8 @@ namespace PrideRen.NetModule.StreamSocket
 					{
 						Logs.Add("ThreadStreamUDP: can't create socket!", LoggerLevel.ERROR);
 						isConnected = false;
+						// Tells the owner that the bind failed and the stream is idle again.
+						Error?.Invoke(null);
 						continue;
 					}
 

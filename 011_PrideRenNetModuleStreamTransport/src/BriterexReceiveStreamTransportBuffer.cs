@@ -73,7 +73,7 @@ namespace PrideRen.NetModule.StreamTransport
                         int end = index;
                         // The run ends at the first byte that is not an ASCII letter (65–90 or
                         // 97–122).
-                        for (; end < count; end++)
+                        for (; end < startPosition + count; end++)
                         {
                             byte b = buffer[end];
 
@@ -114,7 +114,7 @@ namespace PrideRen.NetModule.StreamTransport
 
 		private int Search(byte[] buffer, int offset, int count, byte[] pattern) {
 			int pattenLength = pattern.Length;
-			int end = count - pattenLength;
+			int end = offset + count - pattenLength;
 			for (int begin = offset; begin <= end; begin ++) {
 				int index = 0;
 				for (; index < pattenLength; index ++) {

@@ -39,6 +39,7 @@ namespace PrideRen.NetModule.StreamTransport
         private BriterexSendStreamTransportBuffer socketSendBuffer;
         private BriterexReceiveStreamTransportBuffer socketReceiveBuffer;
         private StreamCommand socketEnter = null;
+        private ConnectionInfo socketInfo;
         private bool isSocketConnected = false;
 
         private readonly int numberOfReconnections;
@@ -297,6 +298,10 @@ namespace PrideRen.NetModule.StreamTransport
             datagramSendBuffer = null;
             datagramReceiveBuffer = null;
             datagram = null;
+
+            if (instance == this) {
+                instance = null;
+            }
         }
 
         /// <summary>
@@ -402,8 +407,9 @@ namespace PrideRen.NetModule.StreamTransport
             countDatagramReconnections = 0;
 
             // TCP connection info
-            isSocketConnected = true;
             ConnectionInfo ci = ConnectionInfo.ParseSocketInfo(tcpConnectionInfo);
+            isSocketConnected = true;
+            socketInfo = ci;
 
             // Kept in a field because OnReconnecting queues the same command again on each retry.
             socketEnter = new EnterStreamCommand(env, cid, ccid, key, lang, platform);
@@ -509,6 +515,8 @@ namespace PrideRen.NetModule.StreamTransport
         /// The SocketError code is dropped; only the exception is published.
         /// </summary>
         private void OnSocketError(Exception exception, SocketError socketError) {
+            // Every error ends the session or the connect attempt.
+            isSocketConnected = false;
             BaseThreadDispatcher.Current.InvokeOnMainThread(()=>{
                 GlobalEvents.GetEvent<StreamTransportError>().Publish(exception);
             });
@@ -520,17 +528,21 @@ namespace PrideRen.NetModule.StreamTransport
         private void OnReconnecting() {
             // Re-queues the enter command while within numberOfReconnections; 0 never retries.
             // With 2, the first two callbacks retry and the third resets the socket.
-            if (countSocketReconnections < numberOfReconnections) {
+            // A session ended by Disconnect is not reconnected.
+            if (isTransportConnected && countSocketReconnections < numberOfReconnections) {
                 countSocketReconnections++;
 
                 isSocketConnected = true;
                 socket.AddCommand(socketEnter);
+                socket.Connect(socketInfo, new PingStreamCommand(), true);
             } else {
                 socket.Reset(); // for reconnect callback fire
             }
         }
 
         private void OnDatagramError(Exception exception) {
+            // Every error ends the datagram session or its bind.
+            isDatagramConnected = false;
 			BaseThreadDispatcher.Current.InvokeOnMainThread(()=>{
 				GlobalEvents.GetEvent<StreamTransportUDPError>().Publish (exception);
 			});

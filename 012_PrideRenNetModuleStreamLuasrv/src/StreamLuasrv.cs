@@ -47,6 +47,11 @@ namespace PrideRen.NetModule.StreamLuasrv
         private StreamCommand socketEnter;
 
         /// <summary>
+        /// Kept so each reconnection connects to the same server.
+        /// </summary>
+        private ConnectionInfo connectionInfo;
+
+        /// <summary>
         /// Set before the socket actually connects, so it means "connection requested" rather than
         /// "connection established".
         /// </summary>
@@ -259,6 +264,8 @@ namespace PrideRen.NetModule.StreamLuasrv
             socketReceiveBuffer = null;
             socket = null;
             reader = null;
+            if (instance == this)
+                instance = null;
         }
 
         public void ReadDump(
@@ -275,9 +282,9 @@ namespace PrideRen.NetModule.StreamLuasrv
             if (reader != null) return;
 
             if (reader == null) {
-                // The replay buffer has no processor, so it parses the file contents without
-                // decompressing them.
-                var buffer = new BriterexReceiveStreamLuasrvBuffer(onReadSend, startBufferSize, null);
+                // Send records are dumped as sent, so the replay buffer inflates them as the session
+                // did.
+                var buffer = new BriterexReceiveStreamLuasrvBuffer(onReadSend, startBufferSize, processor == null ? null : new CompressionProcessor(CompressionLevel.Default));
                 reader = new DumpReader(socket.DumpFileName, buffer, socketReceiveBuffer, notWait, scale);
                 reader.End += () => {
                     if (onReadEnd != null) onReadEnd();
@@ -311,12 +318,13 @@ namespace PrideRen.NetModule.StreamLuasrv
             // rejected.
             isSocketConnected = true;
             socketEnter = new EnterStreamCommand(env, cid, key, lang, platform);
+            this.connectionInfo = connectionInfo;
 
             // The queue is reset before the enter command is added, so login is the first command
             // sent.
             socket.Reset();
             socket.AddCommand(socketEnter);
-            socket.Connect(connectionInfo, new PingStreamCommand(), connectAdditionalData: false);
+            socket.Connect(connectionInfo, new PingStreamCommand(), continueDump: false);
         }
 
         public void Disconnect()
@@ -328,6 +336,8 @@ namespace PrideRen.NetModule.StreamLuasrv
             // Disconnecting is published even when no connection is active.
             if (socket != null && isSocketConnected)
             {
+                // A session ended here is not reconnected.
+                countSocketReconnections = numberOfReconnections;
                 socket.Disconnect();
             }
         }
@@ -343,6 +353,8 @@ namespace PrideRen.NetModule.StreamLuasrv
 
         private void OnSocketError(Exception exception, SocketError socketError)
         {
+            // Every error ends the session or the connect attempt.
+            isSocketConnected = false;
             BaseThreadDispatcher.Current.InvokeOnMainThread(() => GlobalEvents.GetEvent<StreamLuasrvError>().Publish(exception));
         }
 
@@ -355,6 +367,7 @@ namespace PrideRen.NetModule.StreamLuasrv
                 // Marked connected again so Connect stays blocked during the retry.
                 isSocketConnected = true;
                 socket.AddCommand(socketEnter);
+                socket.Connect(connectionInfo, new PingStreamCommand(), continueDump: true);
             } else
                 socket.Reset();
         }

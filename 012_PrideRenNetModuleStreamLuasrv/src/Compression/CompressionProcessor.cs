@@ -63,7 +63,7 @@ namespace PrideRen.NetModule.StreamLuasrv.Compression
 			deflate.NextIn = offset;
 			deflate.AvailableBytesIn = size;
 
-			System.Threading.Interlocked.Add(ref sizeBeforeCompressing, size - offset);
+			System.Threading.Interlocked.Add(ref sizeBeforeCompressing, size);
 			
 			int rc = 0;
 			int compressionOutputBufferLen = 0x4000;
@@ -118,7 +118,7 @@ namespace PrideRen.NetModule.StreamLuasrv.Compression
 			inflate.NextIn = offset;
 			inflate.AvailableBytesIn = size;
 
-			System.Threading.Interlocked.Add(ref sizeBeforeDecompressing, size - offset);
+			System.Threading.Interlocked.Add(ref sizeBeforeDecompressing, size);
 
 			int rc = 0;
 			int compressionOutputBufferLen = 0x4000;
