@@ -764,16 +764,9 @@ namespace PrideRen.NetModule.StreamSocket {
                     }
                     socket = null;
                 }
-                try {
-                    if (result != null) {
-                        // The wait handle is closed for every attempt, whether it succeeded or
-                        // failed.
-                        result.AsyncWaitHandle.Close();
-                    }
-                } catch (Exception e) {
-                    Logs.Add("Exception in AsyncWaitHandle::Close", LoggerLevel.ERROR);
-                    Logs.Add(e);
-                }
+                // The wait handle is not closed: on .NET a connect that completes at once hands
+                // out the shared handle of Task.CompletedTask, and closing that one makes every
+                // later such connect fail.
                 result = null;
                 if (socket != null) {
                     break;

@@ -7,9 +7,15 @@ namespace PrideRen.NetModule.StreamTransport
     public partial class StreamTransport
     {
         /// <summary>
+        /// True from Connected to Disconnected: while the socket has a session.
+        /// </summary>
+        private volatile bool isSocketSession;
+
+        /// <summary>
         /// Handle socket connected.
         /// </summary>
         private void OnConnected() {
+            isSocketSession = true;
             BaseThreadDispatcher.Current.InvokeOnMainThread(()=>{
                 GlobalEvents.GetEvent<StreamTransportConnected>().Publish();
             });
@@ -20,6 +26,7 @@ namespace PrideRen.NetModule.StreamTransport
         /// socket connected again when it retries.
         /// </summary>
         private void OnDisconnected() {
+            isSocketSession = false;
             isSocketConnected = false;
             BaseThreadDispatcher.Current.InvokeOnMainThread(()=>{
                 GlobalEvents.GetEvent<StreamTransportDisconnected>().Publish();

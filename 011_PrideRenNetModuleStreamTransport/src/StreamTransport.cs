@@ -515,8 +515,10 @@ namespace PrideRen.NetModule.StreamTransport
         /// The SocketError code is dropped; only the exception is published.
         /// </summary>
         private void OnSocketError(Exception exception, SocketError socketError) {
-            // Every error ends the session or the connect attempt.
-            isSocketConnected = false;
+            // A connect that failed raises only Error.
+            if (!isSocketSession) {
+                isSocketConnected = false;
+            }
             BaseThreadDispatcher.Current.InvokeOnMainThread(()=>{
                 GlobalEvents.GetEvent<StreamTransportError>().Publish(exception);
             });
@@ -535,13 +537,14 @@ namespace PrideRen.NetModule.StreamTransport
                 isSocketConnected = true;
                 socket.AddCommand(socketEnter);
                 socket.Connect(socketInfo, new PingStreamCommand(), true);
-            } else {
+            } else if (!isSocketConnected) {
+                // Skipped when Connect was called since the drop: the reset would drop its enter.
                 socket.Reset(); // for reconnect callback fire
             }
         }
 
         private void OnDatagramError(Exception exception) {
-            // Every error ends the datagram session or its bind.
+            // Raised where a bind failed or a datagram session ended.
             isDatagramConnected = false;
 			BaseThreadDispatcher.Current.InvokeOnMainThread(()=>{
 				GlobalEvents.GetEvent<StreamTransportUDPError>().Publish (exception);

@@ -5,8 +5,14 @@ namespace PrideRen.NetModule.StreamLuasrv
 {
     public partial class StreamLuasrv
     {
+        /// <summary>
+        /// True from Connected to Disconnected: while the socket has a session.
+        /// </summary>
+        private volatile bool isSocketSession;
+
         private void OnConnected()
         {
+            isSocketSession = true;
             BaseThreadDispatcher.Current.InvokeOnMainThread(() => GlobalEvents.GetEvent<StreamLuasrvConnected>().Publish());
         }
 
@@ -16,6 +22,7 @@ namespace PrideRen.NetModule.StreamLuasrv
         /// </summary>
         private void OnDisconnected()
         {
+            isSocketSession = false;
             isSocketConnected = false;
             BaseThreadDispatcher.Current.InvokeOnMainThread(() => GlobalEvents.GetEvent<StreamLuasrvDisconnected>().Publish());
         }

@@ -353,8 +353,9 @@ namespace PrideRen.NetModule.StreamLuasrv
 
         private void OnSocketError(Exception exception, SocketError socketError)
         {
-            // Every error ends the session or the connect attempt.
-            isSocketConnected = false;
+            // A connect that failed raises only Error.
+            if (!isSocketSession)
+                isSocketConnected = false;
             BaseThreadDispatcher.Current.InvokeOnMainThread(() => GlobalEvents.GetEvent<StreamLuasrvError>().Publish(exception));
         }
 
@@ -368,7 +369,8 @@ namespace PrideRen.NetModule.StreamLuasrv
                 isSocketConnected = true;
                 socket.AddCommand(socketEnter);
                 socket.Connect(connectionInfo, new PingStreamCommand(), continueDump: true);
-            } else
+            } else if (!isSocketConnected)
+                // Skipped when Connect was called since the drop: the reset would drop its enter.
                 socket.Reset();
         }
 

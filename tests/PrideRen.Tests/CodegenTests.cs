@@ -21,14 +21,20 @@ namespace PrideRen.Tests
 		/// whose registry cache is empty.
 		/// </summary>
 		internal static void WithProvider(Action body) {
-			var module = new StreamSerializationModule();
-			module.SetSerializationProviderAssembly(typeof(SerializationProvider).Assembly);
-			Assert.True(module.Init());
+			UseProvider();
 			Exception error = null;
 			Thread thread = new Thread(() => { try { body(); } catch (Exception e) { error = e; } });
 			thread.Start();
 			thread.Join();
 			if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+		}
+
+		/// <summary>StreamSerializationModule given the Codegen assembly, as the console program registers it.</summary>
+		internal static void UseProvider() {
+			var module = new StreamSerializationModule();
+			module.SetSerializationProviderAssembly(typeof(SerializationProvider).Assembly);
+			Assert.True(module.Init());
+			Assert.NotNull(Serialization.SetSerializedTypes);
 		}
 
 		static MemoryStream Compose(StreamCommand command) {
