@@ -37,6 +37,13 @@ namespace PrideRen.NetModule.StreamSocket
 				Action action = this.endHandler;
 				do
 				{
+					// The reading thread starts in the constructor and may be done before the
+					// caller subscribes: a handler added after the end runs at once.
+					if ((object)action == Ended)
+					{
+						value();
+						return;
+					}
 					action2 = action;
 					// Lock-free subscribe: retries until no other thread changed the handler list
 					// between the read and the swap.
@@ -143,9 +150,10 @@ namespace PrideRen.NetModule.StreamSocket
 			this.info.sendBuffer = null;
 			this.waitHandle.Close();
 			this.readingThread = null;
-			if (this.endHandler != null)
+			Action action = Interlocked.Exchange<Action>(ref this.endHandler, Ended);
+			if (action != null)
 			{
-				this.endHandler();
+				action();
 			}
 		}
 
@@ -248,6 +256,11 @@ namespace PrideRen.NetModule.StreamSocket
 		}
 
 		private Action endHandler;
+
+		/// <summary>
+		/// Takes the place of the handlers once the reading has ended.
+		/// </summary>
+		private static readonly Action Ended = () => { };
 
 		private volatile EventWaitHandle waitHandle;
 

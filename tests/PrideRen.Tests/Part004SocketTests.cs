@@ -200,9 +200,11 @@ namespace PrideRen.Tests
 		static long Replay(string dump, bool notWait, float scale, out string[] sent, out string[] got) {
 			var sendRecords = new RecordingBuffer();
 			var receiveRecords = new RecordingBuffer();
+			var end = new ManualResetEventSlim();
 			Stopwatch watch = Stopwatch.StartNew();
-			new DumpReader(dump, sendRecords, receiveRecords, notWait, scale);
-			Assert.True(SpinWait.SpinUntil(() => receiveRecords.frames.Count == 2, 5000), "replay did not end");
+			// Subscribed as the modules do, after the reading thread started: it may be done already.
+			new DumpReader(dump, sendRecords, receiveRecords, notWait, scale).End += end.Set;
+			Assert.True(end.Wait(5000), "replay did not end");
 			long ms = watch.ElapsedMilliseconds;
 			sent = sendRecords.frames.Select(f => string.Join("-", f)).ToArray();
 			got = receiveRecords.frames.Select(f => string.Join("-", f)).ToArray();
