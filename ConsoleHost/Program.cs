@@ -1,6 +1,8 @@
 using System;
 using PrideRen;
 using PrideRen.Events;
+using PrideRen.StreamSerialization;
+using PrideRen.StreamSerialization.Codegen;
 using PrideRen.Threading;
 
 namespace ConsoleHost
@@ -18,6 +20,17 @@ namespace ConsoleHost
                 Console.Error.WriteLine("EventSystemForConsole failed to start");
                 return 1;
             }
+            // Serialization with the generated provider, then the net modules on the server
+            // addresses that follow the log file on the command line.
+            StreamSerializationModule serialization = new StreamSerializationModule();
+            serialization.SetSerializationProviderAssembly(typeof(SerializationProvider).Assembly);
+            if (!ElmenexModule.Register(serialization))
+            {
+                ElmenexModule.DisposeAll();
+                Console.Error.WriteLine("StreamSerializationModule found no SerializationProvider");
+                return 1;
+            }
+            NetSessions.Connect(args, 1);
             Console.WriteLine("ConsoleHost started; each input line is logged, end of input stops it.");
 
             string line;
