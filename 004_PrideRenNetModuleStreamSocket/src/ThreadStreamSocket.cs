@@ -6,7 +6,6 @@ using System.Net.Sockets;
 using System.Threading;
 using PrideRen.Net;
 using PrideRen.Net.AddressDiscovery;
-using PrideRen.Net.NetUtility;
 
 namespace PrideRen.NetModule.StreamSocket {
     /// <summary>
@@ -684,8 +683,8 @@ namespace PrideRen.NetModule.StreamSocket {
                         if (bufferSize > packetSize) {
                             Logs.Add("ThreadStreamSocket.Receive(): Epic fail! Is receiveBuffer.Size > packetSize.", LoggerLevel.ERROR);
                         }
-                        //Десериализуем пакет в конкретную команду и добавляем а список задач
-                        receiveBuffer.Deserialize();
+                        // The frame is dumped as it came, before Deserialize transforms the
+                        // body in place.
                         if (dumpFile != null) {
                             try {
                                 dumpHeaderBuffer[0] = 1;//0 - send, 1 - recv
@@ -707,6 +706,8 @@ namespace PrideRen.NetModule.StreamSocket {
                                 dumpFile = null;
                             }
                         }
+                        //Десериализуем пакет в конкретную команду и добавляем а список задач
+                        receiveBuffer.Deserialize();
                         receiveBuffer.Clear();
                     }
                 }
@@ -763,16 +764,9 @@ namespace PrideRen.NetModule.StreamSocket {
                     }
                     socket = null;
                 }
-                try {
-                    if (result != null) {
-                        // The wait handle is closed for every attempt, whether it succeeded or
-                        // failed.
-                        result.AsyncWaitHandle.Close();
-                    }
-                } catch (Exception e) {
-                    Logs.Add("Exception in AsyncWaitHandle::Close", LoggerLevel.ERROR);
-                    Logs.Add(e);
-                }
+                // The wait handle is not closed: on .NET a connect that completes at once hands
+                // out the shared handle of Task.CompletedTask, and closing that one makes every
+                // later such connect fail.
                 result = null;
                 if (socket != null) {
                     break;

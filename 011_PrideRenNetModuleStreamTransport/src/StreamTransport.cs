@@ -39,6 +39,7 @@ namespace PrideRen.NetModule.StreamTransport
         private BriterexSendStreamTransportBuffer socketSendBuffer;
         private BriterexReceiveStreamTransportBuffer socketReceiveBuffer;
         private StreamCommand socketEnter = null;
+        private ConnectionInfo socketInfo;
         private bool isSocketConnected = false;
 
         private readonly int numberOfReconnections;
@@ -297,6 +298,10 @@ namespace PrideRen.NetModule.StreamTransport
             datagramSendBuffer = null;
             datagramReceiveBuffer = null;
             datagram = null;
+
+            if (instance == this) {
+                instance = null;
+            }
         }
 
         /// <summary>
@@ -402,8 +407,9 @@ namespace PrideRen.NetModule.StreamTransport
             countDatagramReconnections = 0;
 
             // TCP connection info
-            isSocketConnected = true;
             ConnectionInfo ci = ConnectionInfo.ParseSocketInfo(tcpConnectionInfo);
+            isSocketConnected = true;
+            socketInfo = ci;
 
             // Kept in a field because OnReconnecting queues the same command again on each retry.
             socketEnter = new EnterStreamCommand(env, cid, ccid, key, lang, platform);
@@ -509,6 +515,10 @@ namespace PrideRen.NetModule.StreamTransport
         /// The SocketError code is dropped; only the exception is published.
         /// </summary>
         private void OnSocketError(Exception exception, SocketError socketError) {
+            // A connect that failed raises only Error.
+            if (!isSocketSession) {
+                isSocketConnected = false;
+            }
             BaseThreadDispatcher.Current.InvokeOnMainThread(()=>{
                 GlobalEvents.GetEvent<StreamTransportError>().Publish(exception);
             });
@@ -520,17 +530,22 @@ namespace PrideRen.NetModule.StreamTransport
         private void OnReconnecting() {
             // Re-queues the enter command while within numberOfReconnections; 0 never retries.
             // With 2, the first two callbacks retry and the third resets the socket.
-            if (countSocketReconnections < numberOfReconnections) {
+            // A session ended by Disconnect is not reconnected.
+            if (isTransportConnected && countSocketReconnections < numberOfReconnections) {
                 countSocketReconnections++;
 
                 isSocketConnected = true;
                 socket.AddCommand(socketEnter);
-            } else {
+                socket.Connect(socketInfo, new PingStreamCommand(), true);
+            } else if (!isSocketConnected) {
+                // Skipped when Connect was called since the drop: the reset would drop its enter.
                 socket.Reset(); // for reconnect callback fire
             }
         }
 
         private void OnDatagramError(Exception exception) {
+            // Raised where a bind failed or a datagram session ended.
+            isDatagramConnected = false;
 			BaseThreadDispatcher.Current.InvokeOnMainThread(()=>{
 				GlobalEvents.GetEvent<StreamTransportUDPError>().Publish (exception);
 			});
