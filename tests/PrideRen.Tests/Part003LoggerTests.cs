@@ -35,6 +35,14 @@ namespace PrideRen.Tests
 			return log;
 		}
 
+		/// <summary>Starts a logger and waits until the one INFO entry it is given is written.</summary>
+		ElmenexLogger Run(int depth, string text) {
+			ElmenexLogger log = Start(depth);
+			Logs.Add(text, LoggerLevel.INFO);
+			WaitCount(log, 1);
+			return log;
+		}
+
 		/// <summary>Disposes the logger and waits for its writer and reader threads to end.</summary>
 		static void Stop() {
 			ElmenexModule.DisposeAll();
@@ -166,18 +174,12 @@ namespace PrideRen.Tests
 
 		[Fact]
 		public void RotationShiftsOldLogsWithTheirIndexAndDepthZeroStartsAfresh() {
-			ElmenexLogger log = Start(2);
-			Logs.Add("first run", LoggerLevel.INFO);
-			WaitCount(log, 1);
+			ElmenexLogger log = Run(2, "first run");
 			Stop();
-			log = Start(2);
-			Logs.Add("second run", LoggerLevel.INFO);
-			WaitCount(log, 1);
+			log = Run(2, "second run");
 			Stop();
 
-			log = Start(2);
-			Logs.Add("third run", LoggerLevel.INFO);
-			WaitCount(log, 1);
+			log = Run(2, "third run");
 			Assert.Equal(LogPath + ".1", log.GetFilePath(1));
 			Assert.Equal(LogPath + ".2", log.GetFilePath(5));
 			Assert.True(File.Exists(LogPath + ".2.index"));
@@ -187,9 +189,7 @@ namespace PrideRen.Tests
 			Stop();
 
 			// Depth 0 keeps no copy: the old log is dropped and logging goes on.
-			log = Start(0);
-			Logs.Add("depth zero", LoggerLevel.INFO);
-			WaitCount(log, 1);
+			log = Run(0, "depth zero");
 			Assert.Equal(new[] { "depth zero\n" }, Titles(Parse(log, 5)));
 			Assert.True(LoggerWriter.IsStarted);
 		}
@@ -243,13 +243,9 @@ namespace PrideRen.Tests
 
 		[Fact]
 		public void ReadExportsEveryFileZippedOrOneByOne() {
-			ElmenexLogger log = Start(2);
-			Logs.Add("old run", LoggerLevel.INFO);
-			WaitCount(log, 1);
+			ElmenexLogger log = Run(2, "old run");
 			Stop();
-			log = Start(2);
-			Logs.Add("new run", LoggerLevel.INFO);
-			WaitCount(log, 1);
+			log = Run(2, "new run");
 			byte[] current = File.ReadAllBytes(LogPath), previous = File.ReadAllBytes(LogPath + ".1");
 
 			List<ResultRead> results = new List<ResultRead>();
