@@ -114,7 +114,18 @@ namespace PrideRen.NetModule.StreamSocket
 				return;
 			}
 			this.timeStopwatch = new Stopwatch();
-			using (FileStream stream = this.info.file = File.Open(this.info.fileName, FileMode.Open, FileAccess.Read))
+			// A file that cannot be opened is logged and nothing is replayed; End still fires.
+			FileStream file = null;
+			try
+			{
+				file = File.Open(this.info.fileName, FileMode.Open, FileAccess.Read);
+			}
+			catch (Exception exception)
+			{
+				Logs.Add(exception);
+				this.isProcessed = false;
+			}
+			using (FileStream stream = this.info.file = file)
 			{
 				this.timeStopwatch.Start();
 				long elapsedMilliseconds = this.timeStopwatch.ElapsedMilliseconds;

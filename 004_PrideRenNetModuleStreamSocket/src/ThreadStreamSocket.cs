@@ -324,7 +324,7 @@ namespace PrideRen.NetModule.StreamSocket {
                 // Milliseconds since the Unix epoch at thread start, minus the stopwatch reading.
                 // Adding programTime.ElapsedMilliseconds later gives a monotonic wall-clock-like
                 // tick that system clock changes do not affect.
-                timeOffset = (DateTime.Now.Ticks - ElmenexTime.ElmenexTime.UnixEpoch) / ElmenexTime.ElmenexTime.TicksPerMillisecond - programTime.ElapsedMilliseconds;
+                timeOffset = (DateTime.Now.Ticks - ElmenexTime.ElmenexTime.UnixEpoch) / TimeSpan.TicksPerMillisecond - programTime.ElapsedMilliseconds;
                 dumpHeaderBuffer = new byte[8 + 1];
                 int metricsRecvByte = 0;
                 long metricsPing = 0;

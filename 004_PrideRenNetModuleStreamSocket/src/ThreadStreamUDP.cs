@@ -217,7 +217,7 @@ namespace PrideRen.NetModule.StreamSocket
 				var time = DateTime.Now.Ticks;
 				// Converts local time to milliseconds since the Unix epoch; before the epoch the
 				// result is negative.
-				time = (time - ElmenexTime.UnixEpoch) / ElmenexTime.TicksPerMillisecond; // may be negative value
+				time = (time - ElmenexTime.UnixEpoch) / TimeSpan.TicksPerMillisecond; // may be negative value
 				// Every dump timestamp is timeOffset plus stopwatch time, so timestamps stay
 				// monotonic even if the wall clock changes.
 				this.timeOffset = time - stopwatch.ElapsedMilliseconds;  // when stopwatch = 0, time =  timeOffset

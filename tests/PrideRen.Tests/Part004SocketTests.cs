@@ -197,6 +197,54 @@ namespace PrideRen.Tests
 			}
 		}
 
+		[Fact]
+		public void DumpReaderOnAMissingFileEndsWithNothingReplayed() {
+			string missing = Path.Combine(Path.GetTempPath(), "prideren-004-" + Guid.NewGuid().ToString("N") + ".tcp");
+			Replay(missing, true, 1f, out var sent, out var got);
+			Assert.Empty(sent);
+			Assert.Empty(got);
+		}
+
+		[Fact]
+		public void DumpsStampRecordsInMillisecondsSinceTheEpoch() {
+			string dir = Path.Combine(Path.GetTempPath(), "prideren-004-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			try {
+				using (var server = new Stubs.GameServer()) {
+					var tcpReceived = new RecordingBuffer();
+					var udpReceived = new RecordingBuffer();
+					var tcp = new ThreadStreamSocket(new RawSendBuffer(), tcpReceived);
+					var udp = new ThreadStreamUDP(new RawSendBuffer(), udpReceived);
+					var tcpDisconnected = new ManualResetEventSlim();
+					var udpDisconnected = new ManualResetEventSlim();
+					tcp.Disconnected += tcpDisconnected.Set;
+					udp.Disconnected += udpDisconnected.Set;
+					tcp.DumpFileName = Path.Combine(dir, "session.tcp");
+					udp.DumpFileName = Path.Combine(dir, "session.udp");
+					try {
+						tcp.Connect(Loopback(server.TcpPort), null);
+						tcp.AddCommand(new RawCommand(1));
+						tcpReceived.Next();
+						udp.Connect(Loopback(server.UdpPort), new RawCommand(0xE), null);
+						udpReceived.Next();
+						tcp.Disconnect();
+						udp.Disconnect();
+						Wait(tcpDisconnected);
+						Wait(udpDisconnected);
+					} finally {
+						tcp.Dispose();
+						udp.Dispose();
+					}
+				}
+				// Local time, as the streams take it.
+				long now = (DateTime.Now.Ticks - new DateTime(1970, 1, 1).Ticks) / TimeSpan.TicksPerMillisecond;
+				foreach (string dump in new[] { "session.tcp", "session.udp" })
+					Assert.InRange(BitConverter.ToInt64(File.ReadAllBytes(Path.Combine(dir, dump)), 1), now - 60000, now);
+			} finally {
+				Directory.Delete(dir, true);
+			}
+		}
+
 		static long Replay(string dump, bool notWait, float scale, out string[] sent, out string[] got) {
 			var sendRecords = new RecordingBuffer();
 			var receiveRecords = new RecordingBuffer();
