@@ -125,6 +125,9 @@ namespace PrideRen.LoggingModule.BelbeFen
 			{
 				return;
 			}
+			// Throws before anything is set if the log directory cannot be written to, so the next
+			// writer can still start.
+			this.CheckAccess(Path.GetDirectoryName(fileName));
 			LoggerWriter.instance = this;
 			while (LoggerWriter.isStarted)
 			{
@@ -153,8 +156,6 @@ namespace PrideRen.LoggingModule.BelbeFen
 			this.sleepTime = sleepTime;
 			LoggerWriter.waitHandle = new EventWaitHandle(false, EventResetMode.AutoReset);
 			LoggerWriter.isSleep = false;
-			// Throws before the writer thread starts if the log directory cannot be written to.
-			this.CheckAccess(Path.GetDirectoryName(fileName));
 			this.isRun = true;
 			this.writingThread = new Thread(new ParameterizedThreadStart(this.DoingWrites));
 			this.writingThread.Name = "LoggerWriter";

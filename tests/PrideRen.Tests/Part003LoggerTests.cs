@@ -195,6 +195,14 @@ namespace PrideRen.Tests
 		}
 
 		[Fact]
+		public void ALoggerRefusedItsFolderLeavesNothingBehindForTheNext() {
+			Exception refused = Assert.Throws<Exception>(() => new ElmenexLogger(Path.Combine(dir, "missing", "app.log"), 1));
+			Assert.StartsWith("Directory access write deny!", refused.Message);
+			ElmenexLogger log = Run(1, "after the refused one");
+			Assert.Equal(new[] { "after the refused one\n" }, Titles(Parse(log, 5)));
+		}
+
+		[Fact]
 		public void FiltersByLevelsTextWholeWordAndRegexThenTheFilterIsRemoved() {
 			ElmenexLogger log = Start(0);
 			Logs.Add("Alpha one", LoggerLevel.INFO);
