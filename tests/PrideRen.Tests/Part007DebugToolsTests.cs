@@ -85,6 +85,18 @@ namespace PrideRen.Tests
 		}
 
 		[Fact]
+		public void LiveLogWithoutItsLabelKeepsRecordsWithoutShowingThem() {
+			InScene(() => {
+				GameObject liveLog = new GameObject("LiveLog");
+				liveLog.AddComponent<CanvasGroup>();
+				liveLog.AddComponent<LiveLog>();
+				LiveLog.IsShowDebugInfo = true;
+				LiveLog.Add("a", "x");
+				Assert.Equal("a x", LiveLog.GetAllRecordsText());
+			});
+		}
+
+		[Fact]
 		public void TransformPathsAndSceneSearch() {
 			InScene(() => {
 				GameObject root = new GameObject("Root");

@@ -170,7 +170,7 @@ namespace PrideRen.DebugToolsUnity
 			// Adding a record can make the overlay visible again, but only while display is
 			// switched on.
 			if(!IsVisible && IsShowDebugInfo) IsVisible = true;
-			if(IsShowDebugInfo) _lblText.text = GetAllRecordsText();
+			if(IsShowDebugInfo && !_isWrong) _lblText.text = GetAllRecordsText();
 		}
 	}
 }
