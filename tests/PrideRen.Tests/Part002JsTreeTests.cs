@@ -151,6 +151,9 @@ namespace PrideRen.Tests
 				JsMethod blind = Trees().CreateBlindTree(Node("no.such", Const(1)));
 				Assert.ThrowsAny<Exception>(() => blind.BlindInvoke(new BaseContext()));
 				Assert.Contains("JsTree there is no handler for no.such JsTree func", logger.Titles);
+				// Without arguments an unknown code is not a broken method but null, as the README says.
+				Assert.Null(Trees().CreateTree<bool>(Dict(("func", new TreeNode("no.args")))));
+				Assert.Contains("JsTree there is no handler for no.args JsTree func", logger.Titles);
 
 				Assert.Throws<NotEnoughDataException>(() => new JsTreeNew().CreateTree<bool>(Node("cond.ctrue")));
 			}
