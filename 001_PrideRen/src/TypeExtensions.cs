@@ -18,8 +18,9 @@ namespace PrideRen
                 return t.Name;
             string typeName = t.Name;
             // Generic type names carry an arity suffix after a backtick, so "Dictionary`2" is cut
-            // to "Dictionary".
-            typeName = typeName.Substring(0, typeName.IndexOf('`'));
+            // to "Dictionary"; a nested type of a generic, such as List<int>.Enumerator, has none.
+            if (typeName.IndexOf('`') >= 0)
+                typeName = typeName.Substring(0, typeName.IndexOf('`'));
             if (includeArgs)
             {
                 // Arguments are rendered recursively and joined without spaces, so

@@ -8,6 +8,7 @@ using System.Net;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
+using PrideRen.DebugTools;
 using PrideRen.EventModel;
 using PrideRen.EventModelUtils;
 using PrideRen.Events;
@@ -400,6 +401,13 @@ namespace PrideRen.Tests
 			Assert.True(typeof(ArrayList).IsList());
 			Assert.False(typeof(object).IsList());
 			Assert.True(typeof(Dictionary<string, int>).IsDictionary());
+		}
+
+		[Fact]
+		public void TypeNamesOfANestedTypeOfAGeneric() {
+			// List<int>.Enumerator is generic, but its name has no arity suffix.
+			Assert.Equal("Enumerator<Int32>", typeof(List<int>.Enumerator).ClearName());
+			Assert.Equal("Enumerator<int>", typeof(List<int>.Enumerator).TypeToString());
 		}
 
 		[Fact]

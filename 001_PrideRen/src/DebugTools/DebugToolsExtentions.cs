@@ -66,8 +66,9 @@ namespace PrideRen.DebugTools
 				var name = type.Name;
 				var indexOfTag = name.IndexOf('`');
 				// Generic type names end in a backtick and arity, which is cut off; Dictionary`2
-				// becomes Dictionary.
-				StringBuilder sb = new StringBuilder(name.Substring(0, indexOfTag));
+				// becomes Dictionary. A nested type of a generic, such as List<int>.Enumerator, has
+				// none and keeps its name.
+				StringBuilder sb = new StringBuilder(indexOfTag >= 0 ? name.Substring(0, indexOfTag) : name);
 				if (onlyNonGenericPart) {
 					return sb.ToString();
 				}
