@@ -421,6 +421,22 @@ namespace PrideRen.Tests
 			Assert.Equal(new[] { IPAddress.Parse("127.0.0.1"), IPAddress.Parse("::ffff:127.0.0.1") },
 				AddressDiscoveryService.Discover("127.0.0.1"));
 			Assert.Contains(AddressDiscoveryService.Discover("localhost"), IPAddress.IsLoopback);
+
+			// A host the default adapter cannot resolve still goes to the adapters after it.
+			var adapter = new FixedAdapter();
+			AddressDiscoveryService.Register(adapter);
+			try {
+				Assert.Equal(new[] { FixedAdapter.Address }, AddressDiscoveryService.Discover("no-such-host.invalid"));
+			} finally {
+				AddressDiscoveryService.UnRegister(adapter);
+			}
+		}
+
+		class FixedAdapter : AddressDiscoveryService.IAdapter
+		{
+			public static readonly IPAddress Address = IPAddress.Parse("10.1.2.3");
+			public void Discover(string host, ref List<IPAddress> result) { result.Add(Address); }
+			public void Discover(IPAddress ipAddress, ref List<IPAddress> result) { }
 		}
 	}
 }

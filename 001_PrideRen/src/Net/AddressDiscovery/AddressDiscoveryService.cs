@@ -71,20 +71,20 @@ namespace PrideRen.Net.AddressDiscovery
 				Discover(ipAddress, ref result);
 			else
 			{
-				// The try wraps the whole loop, so the first adapter that throws stops the
-				// remaining adapters, and results already added are kept.
-				try
+				// An adapter that throws is skipped; the remaining adapters still run, and results
+				// already added are kept.
+				for (int i = 0, count = _adapters.Count; i != count; ++i)
 				{
-					for (int i = 0, count = _adapters.Count; i != count; ++i)
+					try
 					{
 						var adapter = _adapters[i];
 						adapter.Discover(host, ref result);
 					}
-				}
-				catch (Exception e)
-				{
-					Logs.Add("Discover Error, will skip an IAdapter");
-					Logs.Add(e);
+					catch (Exception e)
+					{
+						Logs.Add("Discover Error, will skip an IAdapter");
+						Logs.Add(e);
+					}
 				}
 			}
 			return result;
