@@ -99,18 +99,18 @@ namespace PrideRen.Net.AddressDiscovery
 
 		static void Discover(IPAddress ipAddress, ref List<IPAddress> result)
 		{
-			try
+			for (int i = 0, count = _adapters.Count; i != count; ++i)
 			{
-				for (int i = 0, count = _adapters.Count; i != count; ++i)
+				try
 				{
 					var adapter = _adapters[i];
 					adapter.Discover(ipAddress, ref result);
 				}
-			}
-			catch (Exception e)
-			{
-				Logs.Add("Discover Error, will skip an IAdapter");
-				Logs.Add(e);
+				catch (Exception e)
+				{
+					Logs.Add("Discover Error, will skip an IAdapter");
+					Logs.Add(e);
+				}
 			}
 		}
 	}
