@@ -345,6 +345,7 @@ namespace PrideRen.Tests
 			Assert.Equal(2.5, dictionary.ExtractDouble("number"));
 			Assert.Equal(7, dictionary.ExtractInt("missing", 7));
 			Assert.Equal("два", dictionary.ExtractNode("list").ListValue[1].StringValue);
+			Assert.Same(list, dictionary.ExtractNode("missing", list));
 
 			var same = new TreeNode();
 			same.CreateDictionary();

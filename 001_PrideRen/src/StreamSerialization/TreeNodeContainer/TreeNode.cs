@@ -378,8 +378,7 @@ namespace PrideRen.StreamSerialization.TreeNodeContainer {
 	public static class TreeNodeHelper
 	{
 		/// <summary>
-		/// Returns defValue when the node is null or is not a dictionary, but a key that is missing
-		/// still sets result to null through TryGetValue.
+		/// Returns defValue when the node is null, is not a dictionary or lacks the key.
 		/// </summary>
 		public static TreeNode ExtractNode(this TreeNode node, string key, TreeNode defValue = null) {
 			var result = defValue;
@@ -391,7 +390,7 @@ namespace PrideRen.StreamSerialization.TreeNodeContainer {
 			if (dictionary!=null && dictionary.TryGetValue (key, out result)) {
 				return result;
 			}
-			return result;
+			return defValue;
 		}
 
 		public static int ExtractInt(this TreeNode node, string key, int defValue = 0) {
