@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Reflection;
 using PrideRen.BelleRio.NewJsTree;
 using PrideRen.BelleRio.NewJsTree.BaseImplementations;
 using PrideRen.BelleRio.NewJsTree.ContextInterfaces;
@@ -8,6 +9,7 @@ using PrideRen.BelleRio.NewJsTree.Exceptions;
 using PrideRen.BelleRio.NewJsTree.Impacts;
 using PrideRen.BelleRio.NewJsTree.Logging;
 using PrideRen.BelleRio.NewJsTree.Params;
+using PrideRen.BelleRio.NewJsTree.Service;
 using PrideRen.BelleRio.NewJsTree.Values;
 using PrideRen.LoggingModule;
 using PrideRen.StreamSerialization.TreeNodeContainer;
@@ -234,6 +236,12 @@ namespace PrideRen.Tests
 			Assert.Equal(new[] { 1.0, 8, 3 }, squad.Units.ConvertAll(u => ((Unit)u).Hp));
 			Assert.Same(squad, context.Object);
 			Assert.Equal(12.0, Eval<double>(Node("value.aggrSum", Node("unit.hp")), context));
+
+			// Evenly: eight hits over the three members, 3 + 3 + 2, all applied.
+			JsImpact hit = (JsImpact)Trees().CreateTree<bool>(Node("unit.hit", Const(1)));
+			typeof(JsTools).GetMethod("GenericEvenly", BindingFlags.NonPublic | BindingFlags.Static)
+				.Invoke(null, new object[] { context, squad.Units, new[] { hit, hit, hit, hit, hit, hit, hit, hit }, null, null });
+			Assert.Equal(4.0, Eval<double>(Node("value.aggrSum", Node("unit.hp")), context));
 
 			Assert.Throws<BadContextException>(() => Eval<bool>(Node("impact.eachMember", Node("impact.ivoid"),
 				Node("cond.ctrue"), new TreeNode(0L), new TreeNode(true)), new BaseContext(new Unit())));

@@ -160,12 +160,11 @@ namespace PrideRen.BelleRio.NewJsTree.Service
             if (count <= 0)
                 return false;
 
-            // Example: 7 impacts over 3 members gives 2 impacts per group, and 7 % 2 = 1 is passed
+            // Example: 7 impacts over 3 members gives 2 impacts per group, and 7 % 3 = 1 is passed
             // as spare.
             int eachGroupCount = impacts.Length / count;
-            // count never exceeds impacts.Length, so eachGroupCount is at least 1 here and the
-            // modulo cannot divide by zero.
-            int spareActions = impacts.Length % eachGroupCount;
+            // count is at least 1 here, so the modulo cannot divide by zero.
+            int spareActions = impacts.Length % count;
             var dynamicImpact = new GenericEvenlyImpact(impacts, eachGroupCount, spareActions);
 
             // Random trimming is skipped only when every member gets exactly one impact.
