@@ -189,6 +189,9 @@ namespace PrideRen.Tests
 			Assert.NotNull(plain.Unsubscribe(plainHandler));
 			plain.Publish();
 			Assert.Equal(1, plainCalls);
+			// A payload-free subscription may have no filter reference at all.
+			new EventSubscription(new DelegateReference(plainHandler, true), null).GetExecutionStrategy().Execute();
+			Assert.Equal(2, plainCalls);
 
 			// A weak subscription goes once its subscriber is collected.
 			var weakEvent = new CompositeEvent<string>();

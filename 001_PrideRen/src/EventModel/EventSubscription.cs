@@ -84,8 +84,7 @@ namespace PrideRen.EventModel
 					"actionRef");
 			}
 
-			// A null filter reference is allowed here, but Filter then returns null and
-			// GetExecutionStrategy yields null, so the action never runs.
+			// A null filter reference is allowed here: the action then runs on every publish.
 			if (filterRef != null && !(filterRef.Target is Func<bool>)) {
 				throw new ArgumentException(typeof(Func<bool>).FullName + " is a wrong type for filterRef",
 					"filterRef");
@@ -110,7 +109,7 @@ namespace PrideRen.EventModel
 
 		public virtual IExecutionStrategy GetExecutionStrategy() {
 			Action action = Action;
-			Func<bool> filter = Filter;
+			Func<bool> filter = filterReference_ != null ? Filter : () => true;
 			if (action == null || filter == null) {
 				return null;
 			}
