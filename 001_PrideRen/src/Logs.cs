@@ -149,10 +149,10 @@ public static partial class Logs
         if (iLogger == null)
             return;
         byte[] bytesLog = null;
-        // A negative length means the full array length. A zero length logs the text alone, with
-        // no dump.
+        // A negative length means the rest of the array after offset. A zero length logs the text
+        // alone, with no dump.
         if (length < 0)
-            length = bytes.Length;
+            length = bytes.Length - offset;
         if(length == 0)
         {
             AddWithCheck(text, null, level);

@@ -116,6 +116,7 @@ namespace PrideRen.Tests
 				Logs.HexDump("full", LoggerLevel.DEBUG, bytes, 0, 4, Logs.FormatHexDump.Full);
 				Logs.HexDump("ascii", LoggerLevel.DEBUG, bytes, 2, 5, Logs.FormatHexDump.ASCII_ONLY_WITHOUT_ADDRESS);
 				Logs.HexDump("empty", LoggerLevel.DEBUG, bytes, 0, 0);
+				Logs.HexDump("rest", LoggerLevel.DEBUG, bytes, 16, -1, Logs.FormatHexDump.None);
 			} finally {
 				Logs.Dispose();
 			}
@@ -128,6 +129,8 @@ namespace PrideRen.Tests
 			Assert.Equal("0000: 01 3F 48 65 " + new string(' ', 39) + " .?He\n", text(3));
 			Assert.Equal("Hello\n", text(4));
 			Assert.Null(logger.Entries[5].Item2);
+			// A negative length is the rest of the array after the offset.
+			Assert.Equal("2E2E\n", text(6));
 		}
 
 		class Listener
