@@ -462,7 +462,7 @@ namespace PrideRen.StreamSerialization.LuasrvModel
 					{
 						triggerValues = true;
 					}
-					if (child.RemoveNotProcessedChilds(extra, triggerValue) || (child.flags & FlagProcessed) != 0)
+					if (child.RemoveNotProcessedChilds(extra, parentBubbles || (child.flags & FlagBubbles) != 0) || (child.flags & FlagProcessed) != 0)
 					{
 						triggerValues = (child.flags & FlagBubbles) != 0;
 						flags |= FlagProcessed;

@@ -42,10 +42,13 @@ namespace PrideRen.Tests
 				Assert.Equal(new[] { "Update:MDL:a", "New:MDL:d" }, events);
 				Assert.Equal(2L, root["a"].Container.LongValue);
 
-				// A collection one level deeper is replaced: c, not in the update, is removed.
+				// A collection one level deeper is replaced: c, not in the update, is removed, and b's
+				// subscribers hear of it.
 				events.Clear();
+				root["b"].Subscribe(record);
 				root.ProcessUpdate(null, Dict(("b", Dict(("e", new TreeNode(1.5))))), null);
-				Assert.Equal(new[] { "Update:MDL:b" }, events);
+				root["b"].Unsubscribe(record);
+				Assert.Equal(new[] { "New:MDL:b:e", "Remove:MDL:b:c", "Update:MDL:b" }, events);
 				Assert.Null(root["b"]["c"]);
 				Assert.NotNull(root["b"]["e"]);
 
