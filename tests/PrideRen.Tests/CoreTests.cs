@@ -251,8 +251,10 @@ namespace PrideRen.Tests
 			TestHost.OnMain(() => dispatcher.Update(0.01f));
 			Assert.True(afterThrow);
 
+			// A background task that throws does not stop the worker.
 			int background = 0;
 			using (var done = new ManualResetEventSlim()) {
+				dispatcher.PostBackgroundTask(() => { throw new Exception("background task failed"); });
 				dispatcher.PostBackgroundTask(() => { background = Thread.CurrentThread.ManagedThreadId; done.Set(); });
 				Assert.True(done.Wait(5000));
 			}

@@ -231,11 +231,18 @@ namespace PrideRen.Threading
                 }
 
                 // Tasks run outside the lock, so posters are not blocked by slow work; an
-                // exception here ends the worker thread.
+                // exception is logged and the next task runs.
                 while (queue.Count > 0)
                 {
                     var task = queue.Dequeue();
-                    task();
+                    try
+                    {
+                        task();
+                    }
+                    catch (Exception ex)
+                    {
+                        global::Logs.Add(ex);
+                    }
                 }
             }
         }
