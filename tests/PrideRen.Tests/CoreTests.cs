@@ -259,6 +259,28 @@ namespace PrideRen.Tests
 				Assert.True(done.Wait(5000));
 			}
 			Assert.NotEqual(Thread.CurrentThread.ManagedThreadId, background);
+
+			// A task posts a delayed task while another thread's Update, with a delayed task due,
+			// waits for the queue: both Updates end.
+			var second = new ThreadDispatcher();
+			try {
+				using (var running = new ManualResetEventSlim())
+				using (var go = new ManualResetEventSlim()) {
+					second.PostTask(() => { running.Set(); go.Wait(); second.PostTask(() => {}, TimeSpan.FromSeconds(1)); });
+					var first = new Thread(() => second.Update(0.01f)) { IsBackground = true };
+					first.Start();
+					Assert.True(running.Wait(5000));
+					second.PostTask(() => {}, TimeSpan.FromMilliseconds(1));
+					var next = new Thread(() => second.Update(0.01f)) { IsBackground = true };
+					next.Start();
+					SpinWait.SpinUntil(() => (next.ThreadState & System.Threading.ThreadState.WaitSleepJoin) != 0, 5000);
+					go.Set();
+					Assert.True(first.Join(5000));
+					Assert.True(next.Join(5000));
+				}
+			} finally {
+				second.Dispose();
+			}
 		}
 
 		[Fact]

@@ -142,6 +142,8 @@ namespace PrideRen.Threading
 
         public override void Update(float deltaTime)
         {
+            // _tasks before _delayedTasks, the order of a running task that posts a delayed task.
+            lock (_tasks)
             lock (_delayedTasks)
             {
                 if (_delayedTasks.Count > 0)
