@@ -287,10 +287,20 @@ namespace PrideRen.Tests
 		public void ConsoleHostTicks() {
 			TestHost.FreshEvents();
 			GlobalEvents.Dispose();
+			// The test runner keeps pool threads busy; ticks get free ones, as in a console program.
+			ThreadPool.GetMinThreads(out int workers, out int ports);
+			ThreadPool.SetMinThreads(workers + 8, ports);
 			try {
 				Assert.True(ElmenexModule.Register(new EventSystemForConsole()));
 				int ticks = 0;
 				bool posted = false;
+				// A tick longer than the timer's interval: the next tick does not run beside it.
+				int running = 0, overlaps = 0;
+				GlobalEvents.GetEvent<MainUpdate>().Subscribe(() => {
+					if (Interlocked.Increment(ref running) > 1) Interlocked.Increment(ref overlaps);
+					Thread.Sleep(250);
+					Interlocked.Decrement(ref running);
+				}, ThreadOption.PublisherThread, true);
 				GlobalEvents.GetEvent<MainUpdate>().Subscribe(() => Interlocked.Increment(ref ticks), ThreadOption.PublisherThread, true);
 				var other = new Thread(() => BaseThreadDispatcher.Current.PostTask(() => posted = true));
 				other.Start();
@@ -298,7 +308,9 @@ namespace PrideRen.Tests
 				SpinWait.SpinUntil(() => ticks >= 2 && posted, 5000);
 				Assert.True(ticks >= 2);
 				Assert.True(posted);
+				Assert.Equal(0, overlaps);
 			} finally {
+				ThreadPool.SetMinThreads(workers, ports);
 				ElmenexModule.DisposeAll();
 			}
 		}

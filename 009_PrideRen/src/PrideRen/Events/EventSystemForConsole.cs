@@ -16,6 +16,7 @@ namespace PrideRen.Events
         private DateTime startDateTime;
         private float lastUpdateTime;
         private Timer timer;
+        private int updating;
         private const int UpdateIntervalMs = 100;
 
         public bool Init()
@@ -51,6 +52,9 @@ namespace PrideRen.Events
         }
         private void Update(object state)
         {
+            // A tick that comes while the previous one still runs is skipped; the next delta
+            // covers its time.
+            if (Interlocked.Exchange(ref updating, 1) != 0) return;
             float now = DateTimeNowToFloatTime();
             // Delta is seconds since the previous tick; at the 100 ms interval this is about 0.1.
             BaseThreadDispatcher.Current.Update(now - lastUpdateTime);
@@ -59,6 +63,7 @@ namespace PrideRen.Events
             {
                 mainUpdateEvent.Publish();
             }
+            Interlocked.Exchange(ref updating, 0);
         }
 
         private float DateTimeNowToFloatTime()
