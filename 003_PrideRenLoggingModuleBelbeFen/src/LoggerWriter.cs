@@ -303,10 +303,16 @@ namespace PrideRen.LoggingModule.BelbeFen
 			catch (Exception ex)
 			{
 				// Any I/O failure stops the writer and writes the error to a ".logger.crash" file
-				// next to the log.
+				// next to the log, when that file can be written.
 				this.isRun = false;
 				this.countMyEntry++;
-				File.WriteAllText(text + ".logger.crash", this.Formating("Exception in LoggerWriter: " + ex.Message + "\n" + ex.StackTrace, DateTime.Now, Thread.CurrentThread.ManagedThreadId, LoggerLevel.ERROR, this.countMyEntry));
+				try
+				{
+					File.WriteAllText(text + ".logger.crash", this.Formating("Exception in LoggerWriter: " + ex.Message + "\n" + ex.StackTrace, DateTime.Now, Thread.CurrentThread.ManagedThreadId, LoggerLevel.ERROR, this.countMyEntry));
+				}
+				catch (Exception)
+				{
+				}
 				return;
 			}
 			finally
@@ -649,6 +655,12 @@ namespace PrideRen.LoggingModule.BelbeFen
 			LoggerWriter.waitHandle = null;
 			LoggerWriter.isSleep = false;
 			this.writingThread = null;
+			// A writer stopped by an error, not by Dispose, still holds the one instance; it gives
+			// it up only now, after its wake handle, so the next writer can start.
+			if (LoggerWriter.instance == this)
+			{
+				LoggerWriter.instance = null;
+			}
 			LoggerWriter.isStarted = false;
 		}
 		private void LoggerEntry(string title, FileStream file)

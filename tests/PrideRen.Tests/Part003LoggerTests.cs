@@ -198,6 +198,10 @@ namespace PrideRen.Tests
 		public void ALoggerRefusedItsFolderLeavesNothingBehindForTheNext() {
 			Exception refused = Assert.Throws<Exception>(() => new ElmenexLogger(Path.Combine(dir, "missing", "app.log"), 1));
 			Assert.StartsWith("Directory access write deny!", refused.Message);
+			// The file system refuses the index name and then the crash file's: the writer stops
+			// without taking the process down and gives up its instance.
+			new ElmenexLogger(Path.Combine(dir, new string('a', 250)), 1);
+			Assert.True(SpinWait.SpinUntil(() => LoggerWriter.GetInstance == null, 5000));
 			ElmenexLogger log = Run(1, "after the refused one");
 			Assert.Equal(new[] { "after the refused one\n" }, Titles(Parse(log, 5)));
 		}
