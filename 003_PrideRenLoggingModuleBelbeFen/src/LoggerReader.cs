@@ -613,8 +613,8 @@ namespace PrideRen.LoggingModule.BelbeFen
             }
 
             // Reading waits until the writer has started, so the files and their indexes exist
-            // before they are opened.
-            while (!LoggerWriter.IsStarted)
+            // before they are opened, or until Dispose when the writer never starts.
+            while (!LoggerWriter.IsStarted && isRun)
             {
                 Thread.Sleep(10);
             }
