@@ -68,7 +68,7 @@ namespace PrideRen.LoggingModule.BelbeFen
 
         /// <summary>
         /// A static scratch buffer shared by every EntryReader. It grows but never shrinks, and
-        /// reads touch it only from the reader thread.
+        /// reads touch it only under the LoggerReader's lock, from its thread or the caller's.
         /// </summary>
         private static byte[] bytes = new byte[1024 * 64];
 
@@ -486,7 +486,7 @@ namespace PrideRen.LoggingModule.BelbeFen
                 return 0;
             }
 
-            return reader.Count();
+            lock (lockForAddFileInfo) { return reader.Count(); }
         }
 
         public EntryReaderFilter GetEntryReaderFilter(string filePath)
@@ -520,7 +520,7 @@ namespace PrideRen.LoggingModule.BelbeFen
                 return;
             }
 
-            reader.Filter = filter;
+            lock (lockForAddFileInfo) { reader.Filter = filter; }
         }
 
         public void Dispose()
@@ -629,7 +629,9 @@ namespace PrideRen.LoggingModule.BelbeFen
                     Task task = tasks[i];
                     if (task.isCompleted) { continue; }
 
-                    ExecTask(task);
+                    // A task shares the files' streams and buffers with the caller's thread, which
+                    // counts and filters under the same lock.
+                    lock (lockForAddFileInfo) { ExecTask(task); }
                 }
 
                 // Sleeps only when no task was added during the pass. Otherwise it loops again

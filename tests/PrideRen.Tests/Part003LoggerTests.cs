@@ -282,6 +282,27 @@ namespace PrideRen.Tests
 			Assert.Equal(current, results[0].bytes);
 			Assert.Equal(previous, results[1].bytes);
 			Assert.Null(results[2].bytes);
+
+			// A filter set on this thread while the reader thread exports the same file: the
+			// export and the filter index stay whole.
+			for (int i = 0; i < 3000; i++)
+				Logs.Add("e" + i, LoggerLevel.INFO);
+			WaitCount(log, 3001);
+			current = File.ReadAllBytes(LogPath);
+			EntryReaderFilter filter = AllLevels();
+			filter.text = "e1";
+			for (int round = 0; round < 3; round++) {
+				results.Clear();
+				Assert.True(log.Read(r => results.Add(r), 0));
+				log.SetEntryReaderFilter(filter);
+				Assert.True(TestHost.Pump(() => results.Count == 1));
+				Assert.Equal(1111, log.GetCountEntries());
+				using (ZipArchive zip = new ZipArchive(new MemoryStream(results[0].bytes)))
+				using (MemoryStream copy = new MemoryStream()) {
+					zip.Entries[0].Open().CopyTo(copy);
+					Assert.Equal(current, copy.ToArray());
+				}
+			}
 		}
 
 		[Fact]
