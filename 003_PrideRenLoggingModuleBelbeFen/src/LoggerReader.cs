@@ -868,8 +868,6 @@ namespace PrideRen.LoggingModule.BelbeFen
             public void Insert(ReadTask readCallback, int depth, bool zipped, ParseTask onLinesParsed, Func<ReaderRecordLine, int, string, bool> onLineParsed, 
                 List<ReaderRecordLine> lines, int count, string filename, int offset)
             {
-                isCompleted = false;
-
                 this.readCallback = readCallback;
                 this.depth = depth;
                 this.zipped = zipped;
@@ -881,6 +879,9 @@ namespace PrideRen.LoggingModule.BelbeFen
 
                 filePath = filename;
                 this.offset = offset;
+
+                // Published last: the reader thread runs a slot as soon as it sees it not completed.
+                isCompleted = false;
             }
         }
 
