@@ -276,20 +276,21 @@ namespace PrideRen.LoggingModule.DorraNex
                     || viewingLines.countLines < 1
                     || range.maxViewedEntry > countEntries - 1)
                 {
-                    int countLines = viewingLines.lines.Count;
+                    Lines loadingLines = swapLines[currentLoadLines];
+                    int countLines = loadingLines.lines.Count;
 
                     // The load window is four times the visible span so that small scrolls stay
-                    // inside the cached lines.
+                    // inside the cached lines; the buffer that receives it grows to fit.
                     int linesToVisible = countViewedEntries * 4;
                     if (linesToVisible > countLines)
                     {
                         int countAdd = linesToVisible - countLines;
                         for (int i = 0; i < countAdd; i++)
                         {
-                            viewingLines.lines.Add(new ReaderRecordLine());
+                            loadingLines.lines.Add(new ReaderRecordLine());
                         }
 
-                        countLines = viewingLines.lines.Count;
+                        countLines = loadingLines.lines.Count;
                     }
 
                     // The window is centred on the last visible entry and clamped at the file
@@ -299,8 +300,6 @@ namespace PrideRen.LoggingModule.DorraNex
                     {
                         offset = 0;
                     }
-
-                    Lines loadingLines = swapLines[currentLoadLines];
 
                     // Parse returning true means a parse is underway; isParsed stays false until
                     // OnLinesParsedViewer runs, which blocks any overlapping load.

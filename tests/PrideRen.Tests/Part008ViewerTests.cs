@@ -20,7 +20,6 @@ namespace PrideRen.Tests
 	public class Part008ViewerTests : IDisposable
 	{
 		const float RowHeight = 20;
-		const int VisibleRowCount = 10;
 
 		readonly string dir = Path.Combine(Path.GetTempPath(), "p008-" + Guid.NewGuid().ToString("N"));
 		readonly List<string> engineErrors = new List<string>();
@@ -124,9 +123,9 @@ namespace PrideRen.Tests
 
 		/// <summary>The rows inside the list's viewport, top first.</summary>
 		static List<UIDELoggerEntry> Rows(UIDELogger ui) {
-			float top = ui.carousel.content.anchoredPosition.y;
+			float top = ui.carousel.content.anchoredPosition.y, height = ((RectTransform)ui.carousel.transform).rect.height;
 			return ui.carousel.content.GetComponentsInChildren<UIDELoggerEntry>()
-				.Where(r => -r.rectTransform.offsetMax.y > top - 1 && -r.rectTransform.offsetMax.y < top + RowHeight * VisibleRowCount - 1)
+				.Where(r => -r.rectTransform.offsetMax.y > top - 1 && -r.rectTransform.offsetMax.y < top + height - 1)
 				.OrderByDescending(r => r.rectTransform.offsetMax.y).ToList();
 		}
 
@@ -266,6 +265,26 @@ namespace PrideRen.Tests
 			Assert.True(SpinWait.SpinUntil(() => log.Parse(r => { }, null, probe, 1, null, 0), 5000));
 			Click(ui, 0);
 			Assert.Contains("]: entry 95\n", ui.debugInfo.debugInfo.text);
+		}
+
+		[Fact]
+		public void ATallListLoadsAWindowCoveringEveryRowItShows() {
+			// One reader slot: a Parse of our own is taken only once the viewer's is done.
+			Start(readerTasks: 1);
+			UIDELogger ui = Open(300);
+			TestHost.OnMain(ui.OnBegin);
+			Assert.True(FramesUntil(() => Shows(ui, Entries(Range(0, 10)))));
+			// 50 rows tall at row 150: the frame loads four times the span the list asks for.
+			TestHost.OnMain(() => {
+				((RectTransform)ui.carousel.transform).sizeDelta = new Vector2(800, 50 * RowHeight);
+				ui.carousel.content.anchoredPosition = new Vector2(0, 150 * RowHeight);
+			});
+			Frames(1);
+			List<ReaderRecordLine> probe = new List<ReaderRecordLine> { new ReaderRecordLine() };
+			Assert.True(SpinWait.SpinUntil(() => log.Parse(r => { }, null, probe, 1, null, 0), 5000));
+			// The next frame draws that window.
+			Frames(1);
+			Assert.Equal(Entries(Range(150, 50)), Titles(ui));
 		}
 
 		[Fact]
