@@ -427,8 +427,9 @@ namespace PrideRen.LoggingModule.DorraNex
 			}
 			int minEntry;
 			// The click is mapped to a data index from the scroll offset and the local click
-			// height. The pool slot is that index minus the first visible row.
-			minEntry = Mathf.FloorToInt(content.anchoredPosition.y / uiEntryHeight);
+			// height. The pool slot is that index minus the index of the pool's first row, which
+			// may be placed above the first visible row; rows hang from the content's top.
+			minEntry = uiEntries.Count == 0 ? 0 : Mathf.RoundToInt(-uiEntries[0].rectTransform.offsetMax.y / uiEntryHeight);
 			if (minEntry < 0)
 			{
 				minEntry = 0; 

@@ -170,6 +170,10 @@ namespace UnityEngine
 			return (int)Math.Floor(f);
 		}
 
+		public static int RoundToInt(float f) {
+			return (int)Math.Round(f);
+		}
+
 		/// <summary>
 		/// Equal within a millionth of the larger value, as Unity compares.
 		/// </summary>

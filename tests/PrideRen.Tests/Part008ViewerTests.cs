@@ -246,9 +246,13 @@ namespace PrideRen.Tests
 			Assert.True(FramesUntil(() => Shows(ui, Entries(Range(0, 10)))));
 			TestHost.OnMain(() => ui.carousel.content.anchoredPosition = new Vector2(0, 50 * RowHeight));
 			Assert.True(FramesUntil(() => Shows(ui, Entries(Range(50, 10)))), string.Join("|", Titles(ui)));
+			UIDELoggerEntry clicked = null;
+			TestHost.OnMain(() => ui.carousel.onClickUIEntry += (index, row) => clicked = row);
 			Click(ui, 0);
 			Assert.Equal(50 * RowHeight, ui.carousel.content.anchoredPosition.y);
 			Assert.StartsWith(Rows(ui)[0].title.text, ui.debugInfo.debugInfo.text);
+			// The click's handlers get the clicked row, not the pool's first, placed above it.
+			Assert.Equal(Rows(ui)[0].title.text, clicked.title.text);
 		}
 
 		[Fact]
