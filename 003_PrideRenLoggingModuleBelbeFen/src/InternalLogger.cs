@@ -80,6 +80,7 @@ namespace PrideRen.LoggingModule.BelbeFen
             myThread = null;
             isBlocked = false;
             isDisposed = true;
+            waitHandle.Close();
             waitHandle = null;
             elmenexTime = null;
         }

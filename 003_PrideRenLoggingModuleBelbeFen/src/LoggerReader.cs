@@ -89,7 +89,16 @@ namespace PrideRen.LoggingModule.BelbeFen
             isCreateFilter = false;
 
             logStream = File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            indexStream = File.Open(fileName + ".index", FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            try
+            {
+                indexStream = File.Open(fileName + ".index", FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            }
+            catch (Exception)
+            {
+                // No reader is kept without its index, so the log opened above is closed.
+                logStream.Close();
+                throw;
+            }
             // FileMode.Create truncates any ".filterIndex" file left over from an earlier run.
             filterIndexStream = File.Open(logStream.Name + ".filterIndex", FileMode.Create, FileAccess.ReadWrite);
 

@@ -287,13 +287,13 @@ namespace PrideRen.LoggingModule.BelbeFen
 							this.SortEntries();
 							this.WriteEntries(f, f2);
 							// Bytes are counted only while the stopwatch runs, measured as the
-							// growth of the file length.
+							// growth of the file length, which is followed all the time.
+							long length = f.Length;
 							if (stopwatch.IsRunning)
 							{
-								long length = f.Length;
 								countWriteBytes += length - lastLength;
-								lastLength = length;
 							}
+							lastLength = length;
 						}
 						this.LoggerEntry("Stop Logging.", f);
 					}
