@@ -68,7 +68,7 @@ namespace PrideRen.LoggingModule.BelbeFen
 
         /// <summary>
         /// A static scratch buffer shared by every EntryReader. It grows but never shrinks, and
-        /// reads touch it only from the reader thread.
+        /// reads touch it only under the LoggerReader's lock, from its thread or the caller's.
         /// </summary>
         private static byte[] bytes = new byte[1024 * 64];
 
@@ -89,7 +89,16 @@ namespace PrideRen.LoggingModule.BelbeFen
             isCreateFilter = false;
 
             logStream = File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            indexStream = File.Open(fileName + ".index", FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            try
+            {
+                indexStream = File.Open(fileName + ".index", FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            }
+            catch (Exception)
+            {
+                // No reader is kept without its index, so the log opened above is closed.
+                logStream.Close();
+                throw;
+            }
             // FileMode.Create truncates any ".filterIndex" file left over from an earlier run.
             filterIndexStream = File.Open(logStream.Name + ".filterIndex", FileMode.Create, FileAccess.ReadWrite);
 
@@ -486,7 +495,7 @@ namespace PrideRen.LoggingModule.BelbeFen
                 return 0;
             }
 
-            return reader.Count();
+            lock (lockForAddFileInfo) { return reader.Count(); }
         }
 
         public EntryReaderFilter GetEntryReaderFilter(string filePath)
@@ -520,7 +529,7 @@ namespace PrideRen.LoggingModule.BelbeFen
                 return;
             }
 
-            reader.Filter = filter;
+            lock (lockForAddFileInfo) { reader.Filter = filter; }
         }
 
         public void Dispose()
@@ -613,8 +622,8 @@ namespace PrideRen.LoggingModule.BelbeFen
             }
 
             // Reading waits until the writer has started, so the files and their indexes exist
-            // before they are opened.
-            while (!LoggerWriter.IsStarted)
+            // before they are opened, or until Dispose when the writer never starts.
+            while (!LoggerWriter.IsStarted && isRun)
             {
                 Thread.Sleep(10);
             }
@@ -629,7 +638,9 @@ namespace PrideRen.LoggingModule.BelbeFen
                     Task task = tasks[i];
                     if (task.isCompleted) { continue; }
 
-                    ExecTask(task);
+                    // A task shares the files' streams and buffers with the caller's thread, which
+                    // counts and filters under the same lock.
+                    lock (lockForAddFileInfo) { ExecTask(task); }
                 }
 
                 // Sleeps only when no task was added during the pass. Otherwise it loops again
@@ -866,8 +877,6 @@ namespace PrideRen.LoggingModule.BelbeFen
             public void Insert(ReadTask readCallback, int depth, bool zipped, ParseTask onLinesParsed, Func<ReaderRecordLine, int, string, bool> onLineParsed, 
                 List<ReaderRecordLine> lines, int count, string filename, int offset)
             {
-                isCompleted = false;
-
                 this.readCallback = readCallback;
                 this.depth = depth;
                 this.zipped = zipped;
@@ -879,6 +888,9 @@ namespace PrideRen.LoggingModule.BelbeFen
 
                 filePath = filename;
                 this.offset = offset;
+
+                // Published last: the reader thread runs a slot as soon as it sees it not completed.
+                isCompleted = false;
             }
         }
 

@@ -198,6 +198,10 @@ namespace PrideRen.Tests
 		public void ALoggerRefusedItsFolderLeavesNothingBehindForTheNext() {
 			Exception refused = Assert.Throws<Exception>(() => new ElmenexLogger(Path.Combine(dir, "missing", "app.log"), 1));
 			Assert.StartsWith("Directory access write deny!", refused.Message);
+			// The file system refuses the index name and then the crash file's: the writer stops
+			// without taking the process down and gives up its instance.
+			new ElmenexLogger(Path.Combine(dir, new string('a', 250)), 1);
+			Assert.True(SpinWait.SpinUntil(() => LoggerWriter.GetInstance == null, 5000));
 			ElmenexLogger log = Run(1, "after the refused one");
 			Assert.Equal(new[] { "after the refused one\n" }, Titles(Parse(log, 5)));
 		}
@@ -278,6 +282,27 @@ namespace PrideRen.Tests
 			Assert.Equal(current, results[0].bytes);
 			Assert.Equal(previous, results[1].bytes);
 			Assert.Null(results[2].bytes);
+
+			// A filter set on this thread while the reader thread exports the same file: the
+			// export and the filter index stay whole.
+			for (int i = 0; i < 3000; i++)
+				Logs.Add("e" + i, LoggerLevel.INFO);
+			WaitCount(log, 3001);
+			current = File.ReadAllBytes(LogPath);
+			EntryReaderFilter filter = AllLevels();
+			filter.text = "e1";
+			for (int round = 0; round < 3; round++) {
+				results.Clear();
+				Assert.True(log.Read(r => results.Add(r), 0));
+				log.SetEntryReaderFilter(filter);
+				Assert.True(TestHost.Pump(() => results.Count == 1));
+				Assert.Equal(1111, log.GetCountEntries());
+				using (ZipArchive zip = new ZipArchive(new MemoryStream(results[0].bytes)))
+				using (MemoryStream copy = new MemoryStream()) {
+					zip.Entries[0].Open().CopyTo(copy);
+					Assert.Equal(current, copy.ToArray());
+				}
+			}
 		}
 
 		[Fact]
