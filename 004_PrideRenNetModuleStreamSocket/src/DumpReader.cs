@@ -102,9 +102,10 @@ namespace PrideRen.NetModule.StreamSocket
         public void Break()
         {
             // Setting the handle wakes a pending Wait so the loop sees the flag without sleeping
-            // out the full delay.
+            // out the full delay; there is none once the reading has ended or never started.
             this.isProcessed = false;
-            this.waitHandle.Set();
+            if (this.waitHandle != null)
+                this.waitHandle.Set();
         }
 
 		private void DoingReads()
@@ -160,6 +161,7 @@ namespace PrideRen.NetModule.StreamSocket
 			this.info.receiveBuffer = null;
 			this.info.sendBuffer = null;
 			this.waitHandle.Close();
+			this.waitHandle = null;
 			this.readingThread = null;
 			Action action = Interlocked.Exchange<Action>(ref this.endHandler, Ended);
 			if (action != null)

@@ -203,6 +203,14 @@ namespace PrideRen.Tests
 			Replay(missing, true, 1f, out var sent, out var got);
 			Assert.Empty(sent);
 			Assert.Empty(got);
+
+			// Break after the end, or on a reader refused its arguments, does nothing.
+			var ended = new ManualResetEventSlim();
+			var reader = new DumpReader(missing, new RecordingBuffer(), new RecordingBuffer(), true);
+			reader.End += ended.Set;
+			Wait(ended);
+			reader.Break();
+			new DumpReader(null, new RecordingBuffer(), new RecordingBuffer(), true).Break();
 		}
 
 		[Fact]
