@@ -363,9 +363,14 @@ namespace PrideRen.NetModule.StreamSocket {
                     //пишем дампы, если надо
                     if (!string.IsNullOrEmpty(dumpFileName)) {
                         // Create truncates only on the first connect unless continueDump was
-                        // passed. Later reconnects of the same instance always append.
-                        dumpFile = File.Open(dumpFileName, continueDump ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.Read);
-                        continueDump = true;
+                        // passed. Later reconnects of the same instance always append. A file
+                        // that cannot be opened is logged and the session runs undumped.
+                        try {
+                            dumpFile = File.Open(dumpFileName, continueDump ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.Read);
+                            continueDump = true;
+                        } catch (Exception ex) {
+                            Logs.Add(ex);
+                        }
                     }
                     // Обрабатываем сеанс сокета
                     while (socket.Connected && isRun && isConnected) {
@@ -624,7 +629,9 @@ namespace PrideRen.NetModule.StreamSocket {
 
         private bool Receive(Socket socket, long time) {
             //пробуем получить, выясняем сколько
-            if (socket.Available < 1) {
+            // With nothing to read, a socket that still polls readable was closed by the peer;
+            // the read below then returns 0 bytes or the error.
+            if (socket.Available < 1 && !socket.Poll(0, SelectMode.SelectRead)) {
                 return true;
             }
             // The byte counter is updated before the error check, so bytes from a failed read are
@@ -638,7 +645,7 @@ namespace PrideRen.NetModule.StreamSocket {
                 return false;
             }
             if (recvByte < 1) {
-                return true;
+                return false;
             }
             int receivedOffset = 0;
             // Taken from the buffer up front because a packet body may resume in this read after
@@ -718,7 +725,10 @@ namespace PrideRen.NetModule.StreamSocket {
         /// Освобождает ресурсы при закрытии потока сокета
         /// </summary>
         private void DisposeThread() {
+            // Once the thread is gone Connect and AddCommand refuse, and nothing sets the handle.
+            isRun = false;
             waitHandle.Close();
+            waitHandle = null;
             sendTasks = null;
             pingEnabled = false;
             socketThread = null;

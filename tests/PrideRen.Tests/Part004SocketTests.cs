@@ -3,6 +3,8 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using PrideRen.Net;
 using PrideRen.NetModule.StreamSocket;
@@ -91,10 +93,29 @@ namespace PrideRen.Tests
 
 					socket.Disconnect();
 					Wait(disconnected);
+					// A dump file that cannot be opened leaves the session undumped.
+					socket.DumpFileName = Path.Combine(Path.GetTempPath(), "prideren-004-" + Guid.NewGuid().ToString("N"), "session.tcp");
 					socket.Connect(Loopback(server.TcpPort), ping);
 					Wait(connected);
 					socket.AddCommand(new RawCommand(4));
 					Assert.Equal(4, received.Next()[1]);
+
+					// A peer that closes the connection ends the session, with nothing to send.
+					socket.Disconnect();
+					Wait(disconnected);
+					var listener = new TcpListener(IPAddress.Loopback, 0);
+					listener.Start();
+					socket.Connect(Loopback(((IPEndPoint)listener.LocalEndpoint).Port), null);
+					listener.AcceptTcpClient().Close();
+					listener.Stop();
+					Wait(disconnected);
+
+					// A handler that throws ends the thread: the stream then refuses commands.
+					socket.Connected += () => throw new InvalidOperationException("handler");
+					socket.Connect(Loopback(server.TcpPort), null);
+					Wait(connected);
+					Assert.True(SpinWait.SpinUntil(() => { Thread.Sleep(50); return socket.AddCommand(new RawCommand(5)) == -1; }, 5000), "commands taken after the thread ended");
+					socket.Disconnect();
 				} finally {
 					socket.Dispose();
 				}
