@@ -280,10 +280,18 @@ namespace PrideRen.NetModule.StreamSocket
 
 					if (!string.IsNullOrEmpty(dumpFileName))
 					{
-						dumpFile = File.Open(dumpFileName, continueDump ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.Read); // setting FileShare.Read for read from other program (without exclusive access to file)
-						// Later reconnects in this session append to the same dump instead of
-						// truncating it.
-						continueDump = true;
+						// A file that cannot be opened is logged and the session runs undumped.
+						try
+						{
+							dumpFile = File.Open(dumpFileName, continueDump ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.Read); // setting FileShare.Read for read from other program (without exclusive access to file)
+							// Later reconnects in this session append to the same dump instead of
+							// truncating it.
+							continueDump = true;
+						}
+						catch (Exception e)
+						{
+							Logs.Add(e);
+						}
 					}
 
 					while (isRun && isConnected)
@@ -428,6 +436,7 @@ namespace PrideRen.NetModule.StreamSocket
 					}
 
 
+					socket.Close();
 					socket = null;
 					if (Disconnected != null)
 						Disconnected();
@@ -556,9 +565,9 @@ namespace PrideRen.NetModule.StreamSocket
 
 		/// <summary>
 		/// The datagram is parsed as a sequence of frames, each a 4-byte header whose size
-		/// GetPacketSize reads, followed by the body. The second flag is set on every complete
-		/// frame and is what the caller treats as first-received. A zero-size frame marks entry
-		/// without deserializing.
+		/// GetPacketSize reads, followed by the body. Both flags are set on every complete frame;
+		/// the caller treats the first as first-received and the second as entered. A zero-size
+		/// frame marks entry without deserializing.
 		/// </summary>
 		bool Receive(
 			Socket socket,
@@ -604,6 +613,7 @@ namespace PrideRen.NetModule.StreamSocket
 					{
 						receiveBuffer.Clear();
 						isReceived = true;
+						isFirstReceived = true;
 					}
 
 					offsetDataSize = offset;
@@ -674,12 +684,14 @@ namespace PrideRen.NetModule.StreamSocket
 
 
 		/// <summary>
-		/// Runs on the socket thread after the loop ends; after this AddCommand and Reset would hit
-		/// a null task buffer.
+		/// Runs on the socket thread after the loop ends; after this Connect and AddCommand refuse,
+		/// nothing sets the handle, and Reset would hit a null task buffer.
 		/// </summary>
 		void DisposeThread()
 		{
+			isRun = false;
 			waitHandle.Close();
+			waitHandle = null;
 			sendTasks = null;
 			socketThread = null;
 			isConnected = false;

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace PrideRen.Tests
 {
-	/// <summary>A command whose body is its seq byte, then its bytes.</summary>
+	/// <summary>A command whose body is its seq byte, then its bytes; with null bytes, empty.</summary>
 	class RawCommand : StreamCommand
 	{
 		public readonly byte[] body;
@@ -25,9 +25,11 @@ namespace PrideRen.Tests
 
 		public override void Serialize(StreamCommand command) {
 			stream.Position = startPosition;
-			stream.WriteByte((byte)command.seq);
 			byte[] body = ((RawCommand)command).body;
-			stream.Write(body, 0, body.Length);
+			if (body != null) {
+				stream.WriteByte((byte)command.seq);
+				stream.Write(body, 0, body.Length);
+			}
 			AfterSerialize((int)stream.Position);
 		}
 	}
@@ -155,12 +157,18 @@ namespace PrideRen.Tests
 		public void UdpStreamBindsEntersReceivesAndBindsAgainAfterSilence() {
 			using (var server = new Stubs.GameServer()) {
 				int binds = 0;
-				server.Log = line => { if (line.StartsWith("udp: bind")) Interlocked.Increment(ref binds); };
+				IPEndPoint firstBind = null;
+				server.Log = line => {
+					if (line.StartsWith("udp: bind from ") && Interlocked.Increment(ref binds) == 1)
+						firstBind = IPEndPoint.Parse(line.Substring(15));
+				};
 				var received = new RecordingBuffer();
 				var udp = new ThreadStreamUDP(new RawSendBuffer(), received);
 				var connected = new ManualResetEventSlim();
+				var disconnected = new ManualResetEventSlim();
 				var reconnecting = new ManualResetEventSlim();
 				udp.Connected += connected.Set;
+				udp.Disconnected += disconnected.Set;
 				udp.Reconnecting += reconnecting.Set;
 				try {
 					udp.Connect(Loopback(server.UdpPort), new RawCommand(0xE), null);
@@ -169,11 +177,22 @@ namespace PrideRen.Tests
 					udp.AddCommand(new RawCommand(1, 2));
 					Assert.Equal(new byte[] { 1, 1, 2 }, received.Next());
 
-					// Five seconds without a frame: the stream binds again and re-enters.
+					// Five seconds without a frame: the stream closes its socket, binds again and
+					// re-enters, undumped where the dump file cannot be opened.
+					udp.DumpFileName = Path.Combine(Path.GetTempPath(), "prideren-004-" + Guid.NewGuid().ToString("N"), "session.udp");
 					Assert.True(reconnecting.Wait(8000), "no rebind after silence");
+					using (var probe = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+						probe.Bind(firstBind);
 					Wait(connected);
 					Assert.Equal(0xE, received.Next()[1]);
 					Assert.Equal(2, binds);
+
+					// An empty frame answering enter enters too.
+					disconnected.Reset();
+					udp.Disconnect();
+					Wait(disconnected);
+					udp.Connect(Loopback(server.UdpPort), new RawCommand(null), null);
+					Wait(connected);
 				} finally {
 					udp.Dispose();
 				}
