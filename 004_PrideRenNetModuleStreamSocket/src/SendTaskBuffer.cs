@@ -84,10 +84,13 @@ namespace PrideRen.NetModule.StreamSocket
 				}
 				else
 				{
-					// The sequence is bumped before Insert, so a null command still consumes a
-					// number and the next command leaves a gap.
-					this.sequence++;
-					seq = sendTask.Insert(command, this.sequence);
+					// A null command is refused by Insert and takes neither a number nor a slot.
+					seq = sendTask.Insert(command, this.sequence + 1);
+					if (seq < 0)
+					{
+						return seq;
+					}
+					this.sequence = seq;
 					this.nextInsertTask++;
 					if (this.nextInsertTask >= this.capacity)
 					{
@@ -105,7 +108,9 @@ namespace PrideRen.NetModule.StreamSocket
 			{
 				return null;
 			}
-			int seq = sendTask.streamCommand.seq;
+			// Read once: after Run a producer may put the next command in this slot.
+			StreamCommand command = sendTask.streamCommand;
+			int seq = command.seq;
 			// Accepts only lastSendedSequence + 1; a repeat or a gap stops the queue at this slot
 			// without advancing.
 			if (this.lastSendedSequence > -1 && (seq <= this.lastSendedSequence || seq - this.lastSendedSequence > 1))
@@ -120,7 +125,7 @@ namespace PrideRen.NetModule.StreamSocket
 			{
 				this.nextRunTask = 0;
 			}
-            return sendTask.streamCommand;
+            return command;
 		}
 
 		private class SendTask
