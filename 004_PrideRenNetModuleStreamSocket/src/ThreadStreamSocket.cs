@@ -496,6 +496,7 @@ namespace PrideRen.NetModule.StreamSocket {
                         Logs.Add(ex);
                     }
                     //осовбождаем сокет
+                    socket.Close();
                     socket = null;
                     //сообщаем о дисконнекте
                     if (Disconnected != null) {
@@ -576,7 +577,12 @@ namespace PrideRen.NetModule.StreamSocket {
                     } catch (Exception ex) {
                         Logs.Add(ex);
                         // After a write failure, dumping stops for the rest of this session and
-                        // the file reference is dropped without being closed.
+                        // the file is closed.
+                        try {
+                            dumpFile.Close();
+                        } catch (Exception) {
+                            // Close releases the file even when its flush fails again.
+                        }
                         dumpFile = null;
                     }
                 }
@@ -710,6 +716,11 @@ namespace PrideRen.NetModule.StreamSocket {
                                 dumpFile.Write(receiveBuffer.GetBuffer, 0, receiveBuffer.Size);
                             } catch (Exception ex) {
                                 Logs.Add(ex);
+                                try {
+                                    dumpFile.Close();
+                                } catch (Exception) {
+                                    // Close releases the file even when its flush fails again.
+                                }
                                 dumpFile = null;
                             }
                         }
@@ -771,6 +782,8 @@ namespace PrideRen.NetModule.StreamSocket {
                     } catch (Exception se) {
                         Logs.Add("Exception in Socket::Shutdown", LoggerLevel.ERROR);
                         Logs.Add(se);
+                        // An unconnected socket refuses Shutdown; it is closed all the same.
+                        socket.Close();
                     }
                     socket = null;
                 }

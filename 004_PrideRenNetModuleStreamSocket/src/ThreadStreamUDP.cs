@@ -548,6 +548,14 @@ namespace PrideRen.NetModule.StreamSocket
 					catch (Exception e)
 					{
 						Logs.Add(e);
+						try
+						{
+							dumpFile.Close();
+						}
+						catch (Exception)
+						{
+							// Close releases the file even when its flush fails again.
+						}
 						dumpFile = null;
 					}
 				}
@@ -658,6 +666,14 @@ namespace PrideRen.NetModule.StreamSocket
 							catch (Exception e)
 							{
 								Logs.Add(e);
+								try
+								{
+									dumpFile.Close();
+								}
+								catch (Exception)
+								{
+									// Close releases the file even when its flush fails again.
+								}
 								dumpFile = null;
 							}
 						}
@@ -780,6 +796,7 @@ namespace PrideRen.NetModule.StreamSocket
 				if (iterator < 0)
 				{
 					Logs.Add("ThreadStreamUDP.Bind(): Socket not available!", LoggerLevel.FATAL);
+					socket.Close();
 					socket = null;
 					receiveEndPoint = null;
 					return null;
@@ -790,6 +807,7 @@ namespace PrideRen.NetModule.StreamSocket
 			if (count != 2)
 			{
 				Logs.Add("ThreadStreamUDP.Bind(): Can't receive udp port!", LoggerLevel.FATAL);
+				socket.Close();
 				socket = null;
 				receiveEndPoint = null;
 				return null;
