@@ -363,9 +363,14 @@ namespace PrideRen.NetModule.StreamSocket {
                     //пишем дампы, если надо
                     if (!string.IsNullOrEmpty(dumpFileName)) {
                         // Create truncates only on the first connect unless continueDump was
-                        // passed. Later reconnects of the same instance always append.
-                        dumpFile = File.Open(dumpFileName, continueDump ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.Read);
-                        continueDump = true;
+                        // passed. Later reconnects of the same instance always append. A file
+                        // that cannot be opened is logged and the session runs undumped.
+                        try {
+                            dumpFile = File.Open(dumpFileName, continueDump ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.Read);
+                            continueDump = true;
+                        } catch (Exception ex) {
+                            Logs.Add(ex);
+                        }
                     }
                     // Обрабатываем сеанс сокета
                     while (socket.Connected && isRun && isConnected) {
@@ -491,6 +496,7 @@ namespace PrideRen.NetModule.StreamSocket {
                         Logs.Add(ex);
                     }
                     //осовбождаем сокет
+                    socket.Close();
                     socket = null;
                     //сообщаем о дисконнекте
                     if (Disconnected != null) {
@@ -571,7 +577,12 @@ namespace PrideRen.NetModule.StreamSocket {
                     } catch (Exception ex) {
                         Logs.Add(ex);
                         // After a write failure, dumping stops for the rest of this session and
-                        // the file reference is dropped without being closed.
+                        // the file is closed.
+                        try {
+                            dumpFile.Close();
+                        } catch (Exception) {
+                            // Close releases the file even when its flush fails again.
+                        }
                         dumpFile = null;
                     }
                 }
@@ -624,7 +635,9 @@ namespace PrideRen.NetModule.StreamSocket {
 
         private bool Receive(Socket socket, long time) {
             //пробуем получить, выясняем сколько
-            if (socket.Available < 1) {
+            // With nothing to read, a socket that still polls readable was closed by the peer;
+            // the read below then returns 0 bytes or the error.
+            if (socket.Available < 1 && !socket.Poll(0, SelectMode.SelectRead)) {
                 return true;
             }
             // The byte counter is updated before the error check, so bytes from a failed read are
@@ -638,7 +651,7 @@ namespace PrideRen.NetModule.StreamSocket {
                 return false;
             }
             if (recvByte < 1) {
-                return true;
+                return false;
             }
             int receivedOffset = 0;
             // Taken from the buffer up front because a packet body may resume in this read after
@@ -703,6 +716,11 @@ namespace PrideRen.NetModule.StreamSocket {
                                 dumpFile.Write(receiveBuffer.GetBuffer, 0, receiveBuffer.Size);
                             } catch (Exception ex) {
                                 Logs.Add(ex);
+                                try {
+                                    dumpFile.Close();
+                                } catch (Exception) {
+                                    // Close releases the file even when its flush fails again.
+                                }
                                 dumpFile = null;
                             }
                         }
@@ -718,7 +736,10 @@ namespace PrideRen.NetModule.StreamSocket {
         /// Освобождает ресурсы при закрытии потока сокета
         /// </summary>
         private void DisposeThread() {
+            // Once the thread is gone Connect and AddCommand refuse, and nothing sets the handle.
+            isRun = false;
             waitHandle.Close();
+            waitHandle = null;
             sendTasks = null;
             pingEnabled = false;
             socketThread = null;
@@ -761,6 +782,8 @@ namespace PrideRen.NetModule.StreamSocket {
                     } catch (Exception se) {
                         Logs.Add("Exception in Socket::Shutdown", LoggerLevel.ERROR);
                         Logs.Add(se);
+                        // An unconnected socket refuses Shutdown; it is closed all the same.
+                        socket.Close();
                     }
                     socket = null;
                 }

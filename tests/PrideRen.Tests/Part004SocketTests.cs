@@ -3,6 +3,8 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using PrideRen.Net;
 using PrideRen.NetModule.StreamSocket;
@@ -10,7 +12,7 @@ using Xunit;
 
 namespace PrideRen.Tests
 {
-	/// <summary>A command whose body is its seq byte, then its bytes.</summary>
+	/// <summary>A command whose body is its seq byte, then its bytes; with null bytes, empty.</summary>
 	class RawCommand : StreamCommand
 	{
 		public readonly byte[] body;
@@ -23,9 +25,11 @@ namespace PrideRen.Tests
 
 		public override void Serialize(StreamCommand command) {
 			stream.Position = startPosition;
-			stream.WriteByte((byte)command.seq);
 			byte[] body = ((RawCommand)command).body;
-			stream.Write(body, 0, body.Length);
+			if (body != null) {
+				stream.WriteByte((byte)command.seq);
+				stream.Write(body, 0, body.Length);
+			}
 			AfterSerialize((int)stream.Position);
 		}
 	}
@@ -91,10 +95,29 @@ namespace PrideRen.Tests
 
 					socket.Disconnect();
 					Wait(disconnected);
+					// A dump file that cannot be opened leaves the session undumped.
+					socket.DumpFileName = Path.Combine(Path.GetTempPath(), "prideren-004-" + Guid.NewGuid().ToString("N"), "session.tcp");
 					socket.Connect(Loopback(server.TcpPort), ping);
 					Wait(connected);
 					socket.AddCommand(new RawCommand(4));
 					Assert.Equal(4, received.Next()[1]);
+
+					// A peer that closes the connection ends the session, with nothing to send.
+					socket.Disconnect();
+					Wait(disconnected);
+					var listener = new TcpListener(IPAddress.Loopback, 0);
+					listener.Start();
+					socket.Connect(Loopback(((IPEndPoint)listener.LocalEndpoint).Port), null);
+					listener.AcceptTcpClient().Close();
+					listener.Stop();
+					Wait(disconnected);
+
+					// A handler that throws ends the thread: the stream then refuses commands.
+					socket.Connected += () => throw new InvalidOperationException("handler");
+					socket.Connect(Loopback(server.TcpPort), null);
+					Wait(connected);
+					Assert.True(SpinWait.SpinUntil(() => { Thread.Sleep(50); return socket.AddCommand(new RawCommand(5)) == -1; }, 5000), "commands taken after the thread ended");
+					socket.Disconnect();
 				} finally {
 					socket.Dispose();
 				}
@@ -134,12 +157,18 @@ namespace PrideRen.Tests
 		public void UdpStreamBindsEntersReceivesAndBindsAgainAfterSilence() {
 			using (var server = new Stubs.GameServer()) {
 				int binds = 0;
-				server.Log = line => { if (line.StartsWith("udp: bind")) Interlocked.Increment(ref binds); };
+				IPEndPoint firstBind = null;
+				server.Log = line => {
+					if (line.StartsWith("udp: bind from ") && Interlocked.Increment(ref binds) == 1)
+						firstBind = IPEndPoint.Parse(line.Substring(15));
+				};
 				var received = new RecordingBuffer();
 				var udp = new ThreadStreamUDP(new RawSendBuffer(), received);
 				var connected = new ManualResetEventSlim();
+				var disconnected = new ManualResetEventSlim();
 				var reconnecting = new ManualResetEventSlim();
 				udp.Connected += connected.Set;
+				udp.Disconnected += disconnected.Set;
 				udp.Reconnecting += reconnecting.Set;
 				try {
 					udp.Connect(Loopback(server.UdpPort), new RawCommand(0xE), null);
@@ -148,11 +177,22 @@ namespace PrideRen.Tests
 					udp.AddCommand(new RawCommand(1, 2));
 					Assert.Equal(new byte[] { 1, 1, 2 }, received.Next());
 
-					// Five seconds without a frame: the stream binds again and re-enters.
+					// Five seconds without a frame: the stream closes its socket, binds again and
+					// re-enters, undumped where the dump file cannot be opened.
+					udp.DumpFileName = Path.Combine(Path.GetTempPath(), "prideren-004-" + Guid.NewGuid().ToString("N"), "session.udp");
 					Assert.True(reconnecting.Wait(8000), "no rebind after silence");
+					using (var probe = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+						probe.Bind(firstBind);
 					Wait(connected);
 					Assert.Equal(0xE, received.Next()[1]);
 					Assert.Equal(2, binds);
+
+					// An empty frame answering enter enters too.
+					disconnected.Reset();
+					udp.Disconnect();
+					Wait(disconnected);
+					udp.Connect(Loopback(server.UdpPort), new RawCommand(null), null);
+					Wait(connected);
 				} finally {
 					udp.Dispose();
 				}
@@ -203,6 +243,14 @@ namespace PrideRen.Tests
 			Replay(missing, true, 1f, out var sent, out var got);
 			Assert.Empty(sent);
 			Assert.Empty(got);
+
+			// Break after the end, or on a reader refused its arguments, does nothing.
+			var ended = new ManualResetEventSlim();
+			var reader = new DumpReader(missing, new RecordingBuffer(), new RecordingBuffer(), true);
+			reader.End += ended.Set;
+			Wait(ended);
+			reader.Break();
+			new DumpReader(null, new RecordingBuffer(), new RecordingBuffer(), true).Break();
 		}
 
 		[Fact]
