@@ -251,9 +251,13 @@ namespace PrideRen.LoggingModule.BelbeFen
 				return;
 			}
 			// Waits until no file with this name exists, so an earlier log of the same name is
-			// never overwritten.
+			// never overwritten; Dispose ends the wait.
 			while (File.Exists(text))
 			{
+				if (!this.isRun)
+				{
+					return;
+				}
 				Thread.Sleep(10);
 			}
 			try

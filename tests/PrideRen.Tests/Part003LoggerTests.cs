@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -192,6 +193,16 @@ namespace PrideRen.Tests
 			log = Run(0, "depth zero");
 			Assert.Equal(new[] { "depth zero\n" }, Titles(Parse(log, 5)));
 			Assert.True(LoggerWriter.IsStarted);
+			Stop();
+
+			// A writer built on a log that is still there waits for it to go; Dispose ends the
+			// wait and leaves the log as it was.
+			byte[] kept = File.ReadAllBytes(LogPath);
+			LoggerWriter writer = new LoggerWriter(LogPath, 16, 4);
+			Thread thread = (Thread)typeof(LoggerWriter).GetField("writingThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(writer);
+			writer.Dispose();
+			Assert.True(thread.Join(5000));
+			Assert.Equal(kept, File.ReadAllBytes(LogPath));
 		}
 
 		[Fact]
