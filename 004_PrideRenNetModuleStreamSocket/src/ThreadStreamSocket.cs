@@ -576,14 +576,7 @@ namespace PrideRen.NetModule.StreamSocket {
                         dumpFile.Write(data, 0, size);
                     } catch (Exception ex) {
                         Logs.Add(ex);
-                        // After a write failure, dumping stops for the rest of this session and
-                        // the file is closed.
-                        try {
-                            dumpFile.Close();
-                        } catch (Exception) {
-                            // Close releases the file even when its flush fails again.
-                        }
-                        dumpFile = null;
+                        CloseDumpAfterFailedWrite();
                     }
                 }
                 count++;
@@ -716,12 +709,7 @@ namespace PrideRen.NetModule.StreamSocket {
                                 dumpFile.Write(receiveBuffer.GetBuffer, 0, receiveBuffer.Size);
                             } catch (Exception ex) {
                                 Logs.Add(ex);
-                                try {
-                                    dumpFile.Close();
-                                } catch (Exception) {
-                                    // Close releases the file even when its flush fails again.
-                                }
-                                dumpFile = null;
+                                CloseDumpAfterFailedWrite();
                             }
                         }
                         //Десериализуем пакет в конкретную команду и добавляем а список задач
@@ -731,6 +719,17 @@ namespace PrideRen.NetModule.StreamSocket {
                 }
             }
             return true;
+        }
+        /// <summary>
+        /// After a write failure, dumping stops for the rest of this session and the file is
+        /// closed; Close releases the file even when its flush fails again.
+        /// </summary>
+        private void CloseDumpAfterFailedWrite() {
+            try {
+                dumpFile.Close();
+            } catch (Exception) {
+            }
+            dumpFile = null;
         }
         /// <summary>
         /// Освобождает ресурсы при закрытии потока сокета

@@ -548,15 +548,7 @@ namespace PrideRen.NetModule.StreamSocket
 					catch (Exception e)
 					{
 						Logs.Add(e);
-						try
-						{
-							dumpFile.Close();
-						}
-						catch (Exception)
-						{
-							// Close releases the file even when its flush fails again.
-						}
-						dumpFile = null;
+						CloseDumpAfterFailedWrite();
 					}
 				}
 
@@ -666,15 +658,7 @@ namespace PrideRen.NetModule.StreamSocket
 							catch (Exception e)
 							{
 								Logs.Add(e);
-								try
-								{
-									dumpFile.Close();
-								}
-								catch (Exception)
-								{
-									// Close releases the file even when its flush fails again.
-								}
-								dumpFile = null;
+								CloseDumpAfterFailedWrite();
 							}
 						}
 
@@ -698,6 +682,22 @@ namespace PrideRen.NetModule.StreamSocket
 			return true;
 		}
 
+
+		/// <summary>
+		/// After a write failure, dumping stops for the rest of this session and the file is
+		/// closed; Close releases the file even when its flush fails again.
+		/// </summary>
+		void CloseDumpAfterFailedWrite()
+		{
+			try
+			{
+				dumpFile.Close();
+			}
+			catch (Exception)
+			{
+			}
+			dumpFile = null;
+		}
 
 		/// <summary>
 		/// Runs on the socket thread after the loop ends; after this Connect and AddCommand refuse,
