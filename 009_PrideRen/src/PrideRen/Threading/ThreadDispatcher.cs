@@ -142,7 +142,8 @@ namespace PrideRen.Threading
 
         public override void Update(float deltaTime)
         {
-            // _tasks before _delayedTasks, the order of a running task that posts a delayed task.
+            // _tasks before _delayedTasks, the order of a running task that posts a delayed task;
+            // it also covers moving due tasks to the queue.
             lock (_tasks)
             lock (_delayedTasks)
             {
@@ -159,10 +160,7 @@ namespace PrideRen.Threading
 
                         if (task.delay <= TimeSpan.Zero)
                         {
-                            lock (_tasks)
-                            {
-                                _tasks.Enqueue(task.action);
-                            }
+                            _tasks.Enqueue(task.action);
                             _delayedTasks.RemoveAt(i);
                         }
                     }
