@@ -9,7 +9,7 @@
 //     "components": [                       in order; the transform is always there and is only
 //       { "type": "UnityEngine.RectTransform",   listed to make it a RectTransform or set fields
 //         "fields": { "sizeDelta": [400, 300] } },
-//       { "type": "PrideRen.DebugToolsUnity.LiveLog, 007_DebugToolsUnity" }
+//       { "type": "PrideRen.DebugToolsUnity.LiveLog, PrideRen.DebugToolsUnity" }
 //     ],
 //     "children": [ { "name": "bg", ... } ]
 //   }
