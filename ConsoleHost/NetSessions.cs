@@ -4,7 +4,7 @@ using PrideRen.EventModel;
 using PrideRen.Net;
 using PrideRen.NetModule.StreamLuasrv;
 using PrideRen.StreamSerialization;
-using PrideRen.StreamSerialization.BriterexSerialization;
+using PrideRen.StreamSerialization.Amf3Serialization;
 using PrideRen.StreamSerialization.TreeNodeContainer;
 using Transport = PrideRen.NetModule.StreamTransport;
 
@@ -75,7 +75,7 @@ namespace ConsoleHost
 
             public bool IsHandshaked { get { return isHandshaked; } }
 
-            public void Deserialize(BriterexParser parser, byte[] buffer, int startKey, int count)
+            public void Deserialize(Amf3Parser parser, byte[] buffer, int startKey, int count)
             {
                 if (parser == null)
                 {

@@ -5,7 +5,7 @@ using PrideRen.NetModule.StreamLuasrv.Ionic.Zlib;
 using PrideRen.NetModule.StreamLuasrv.Compression;
 using PrideRen.StreamSerialization;
 using PrideRen.StreamSerialization.TreeNodeContainer;
-using PrideRen.StreamSerialization.BriterexSerialization;
+using PrideRen.StreamSerialization.Amf3Serialization;
 using PrideRen.NetModule.StreamSocket;
 using PrideRen.Net;
 using PrideRen.Threading;
@@ -38,8 +38,8 @@ namespace PrideRen.NetModule.StreamLuasrv
         private IHandler handler;
         private ThreadStreamSocket socket;
 
-        private BriterexSendStreamLuasrvBuffer socketSendBuffer;
-        private BriterexReceiveStreamLuasrvBuffer socketReceiveBuffer;
+        private Amf3SendStreamLuasrvBuffer socketSendBuffer;
+        private Amf3ReceiveStreamLuasrvBuffer socketReceiveBuffer;
 
         /// <summary>
         /// Kept so each reconnection can resend the same login command.
@@ -187,9 +187,9 @@ namespace PrideRen.NetModule.StreamLuasrv
             processor = useCompression ? new CompressionProcessor(CompressionLevel.Default) : null;
             this.handler = handler;
 
-            socketSendBuffer = new BriterexSendStreamLuasrvBuffer(startSendBufferSize, processor);
+            socketSendBuffer = new Amf3SendStreamLuasrvBuffer(startSendBufferSize, processor);
             // handler must not be null here because its OnDeserialize is bound at construction.
-            socketReceiveBuffer = new BriterexReceiveStreamLuasrvBuffer(handler.OnDeserialize, startReceiveBufferSize, processor);
+            socketReceiveBuffer = new Amf3ReceiveStreamLuasrvBuffer(handler.OnDeserialize, startReceiveBufferSize, processor);
 
             isSocketConnected = false;
             
@@ -284,7 +284,7 @@ namespace PrideRen.NetModule.StreamLuasrv
             if (reader == null) {
                 // Send records are dumped as sent, so the replay buffer inflates them as the session
                 // did.
-                var buffer = new BriterexReceiveStreamLuasrvBuffer(onReadSend, startBufferSize, processor == null ? null : new CompressionProcessor(CompressionLevel.Default));
+                var buffer = new Amf3ReceiveStreamLuasrvBuffer(onReadSend, startBufferSize, processor == null ? null : new CompressionProcessor(CompressionLevel.Default));
                 reader = new DumpReader(socket.DumpFileName, buffer, socketReceiveBuffer, notWait, scale);
                 reader.End += () => {
                     if (onReadEnd != null) onReadEnd();

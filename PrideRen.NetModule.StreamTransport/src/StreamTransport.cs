@@ -4,7 +4,7 @@ using System.Net.Sockets;
 using PrideRen.Net;
 using PrideRen.NetModule.StreamSocket;
 using PrideRen.Threading;
-using PrideRen.StreamSerialization.BriterexSerialization;
+using PrideRen.StreamSerialization.Amf3Serialization;
 
 using PrideRen.EventModel;
 
@@ -19,7 +19,7 @@ namespace PrideRen.NetModule.StreamTransport
         public interface IHandler
         {
             bool IsHandshaked { get; }
-            void Deserialize(BriterexParser parser, byte[] buffer, int startKey, int count);
+            void Deserialize(Amf3Parser parser, byte[] buffer, int startKey, int count);
         }
 
         // Singleton
@@ -36,8 +36,8 @@ namespace PrideRen.NetModule.StreamTransport
 
         // Socket fields
         private ThreadStreamSocket socket;
-        private BriterexSendStreamTransportBuffer socketSendBuffer;
-        private BriterexReceiveStreamTransportBuffer socketReceiveBuffer;
+        private Amf3SendStreamTransportBuffer socketSendBuffer;
+        private Amf3ReceiveStreamTransportBuffer socketReceiveBuffer;
         private StreamCommand socketEnter = null;
         private ConnectionInfo socketInfo;
         private bool isSocketConnected = false;
@@ -52,8 +52,8 @@ namespace PrideRen.NetModule.StreamTransport
         private bool isDatagramConnected;
         private StreamCommand datagramEnter = null;
         private int countDatagramReconnections = 0;
-        private BriterexSendStreamTransportBuffer datagramSendBuffer;
-        private BriterexReceiveStreamTransportBuffer datagramReceiveBuffer;
+        private Amf3SendStreamTransportBuffer datagramSendBuffer;
+        private Amf3ReceiveStreamTransportBuffer datagramReceiveBuffer;
         private IHandler udp = null;
         private bool disableDatagram = false;
         private bool continueDumpDatagram;
@@ -203,10 +203,10 @@ namespace PrideRen.NetModule.StreamTransport
 
             instance = this;
 
-            socketSendBuffer = new BriterexSendStreamTransportBuffer(startSendBufferSize, null);
+            socketSendBuffer = new Amf3SendStreamTransportBuffer(startSendBufferSize, null);
             // The receive buffers forward frames to main.Deserialize and udp.Deserialize, so both
             // handlers must be non-null.
-            socketReceiveBuffer = new BriterexReceiveStreamTransportBuffer(main.Deserialize, startReceiveBufferSize, null);
+            socketReceiveBuffer = new Amf3ReceiveStreamTransportBuffer(main.Deserialize, startReceiveBufferSize, null);
 
             isSocketConnected = isDatagramConnected = false;
             countSocketReconnections = 0;
@@ -221,8 +221,8 @@ namespace PrideRen.NetModule.StreamTransport
             socket.Ping += OnPing;
             socket.Error += OnSocketError;
 
-            datagramSendBuffer = new BriterexSendStreamTransportBuffer(startSendBufferSize, null);
-            datagramReceiveBuffer = new BriterexReceiveStreamTransportBuffer(udp.Deserialize, startReceiveBufferSize, null);
+            datagramSendBuffer = new Amf3SendStreamTransportBuffer(startSendBufferSize, null);
+            datagramReceiveBuffer = new Amf3ReceiveStreamTransportBuffer(udp.Deserialize, startReceiveBufferSize, null);
 
             datagram = new ThreadStreamUDP(datagramSendBuffer, datagramReceiveBuffer, socketReceiveDataSize, sleepTime, tasksBufferSize, udpPingInterval, metricsUpdateInterval);
             udpInfo = null;
@@ -310,7 +310,7 @@ namespace PrideRen.NetModule.StreamTransport
         /// is connected. While it runs, Send, Connect and DatagramConnect do nothing and Disconnect
         /// breaks the replay.
         /// </summary>
-        public void ReadSocketDump(Action<BriterexParser, byte[], int, int> onReadSend, Action onReadEnd = null, bool notWait = false, float scale = 1f, int startBufferSize = 16 * 1024) {
+        public void ReadSocketDump(Action<Amf3Parser, byte[], int, int> onReadSend, Action onReadEnd = null, bool notWait = false, float scale = 1f, int startBufferSize = 16 * 1024) {
             if (socket == null || socket.DumpFileName == null) {
                 return;
             }
@@ -327,7 +327,7 @@ namespace PrideRen.NetModule.StreamTransport
             if (tcpReader == null) {
                 GlobalEvents.GetEvent<StreamTransportConnecting>().Publish();
 
-                var buffer = new BriterexReceiveStreamTransportBuffer(onReadSend, startBufferSize, null);
+                var buffer = new Amf3ReceiveStreamTransportBuffer(onReadSend, startBufferSize, null);
 
                 tcpReader = new PrideRen.NetModule.StreamSocket.DumpReader(socket.DumpFileName, buffer, socketReceiveBuffer, notWait, scale, 32768);
                 // On end, flags are cleared, disconnect events are queued for the main thread,
@@ -355,7 +355,7 @@ namespace PrideRen.NetModule.StreamTransport
         /// Unlike the TCP replay, this does not check the handshake, publishes no events and uses
         /// the current ReadScale.
         /// </summary>
-        public void ReadDatagramDump(Action<BriterexParser, byte[], int, int> onReadSend, Action onReadEnd = null, bool notWait = false, int startBufferSize = 16 * 1024) {
+        public void ReadDatagramDump(Action<Amf3Parser, byte[], int, int> onReadSend, Action onReadEnd = null, bool notWait = false, int startBufferSize = 16 * 1024) {
             if (datagram == null || datagram.DumpFileName == null) {
                 return;
             }
@@ -364,7 +364,7 @@ namespace PrideRen.NetModule.StreamTransport
             }
 
             if (udpReader == null) {
-                var buffer = new BriterexReceiveStreamTransportBuffer(onReadSend, startBufferSize, null);
+                var buffer = new Amf3ReceiveStreamTransportBuffer(onReadSend, startBufferSize, null);
 
                 udpReader = new PrideRen.NetModule.StreamSocket.DumpReader(datagram.DumpFileName, buffer, datagramReceiveBuffer, notWait, scale, 32768);
                 udpReader.End += () => {

@@ -7,7 +7,7 @@ using System.Text;
 using System.Threading;
 using PrideRen.LoggingModule;
 using PrideRen.StreamSerialization;
-using PrideRen.StreamSerialization.BriterexSerialization;
+using PrideRen.StreamSerialization.Amf3Serialization;
 using PrideRen.StreamSerialization.HexTreeNode;
 using PrideRen.StreamSerialization.TreeNodeContainer;
 using Xunit;
@@ -42,7 +42,7 @@ namespace PrideRen.Tests
 		/// <summary>Serializes through the registry as the send buffers do, static type given by T.</summary>
 		static byte[] Compose<T>(T value) {
 			MemoryStream stream = new MemoryStream();
-			BriterexComposer composer = new BriterexComposer(stream);
+			Amf3Composer composer = new Amf3Composer(stream);
 			Serialization.Serialize(composer, value);
 			int end = (int)stream.Position;
 			composer.Write();
@@ -50,7 +50,7 @@ namespace PrideRen.Tests
 		}
 
 		/// <summary>Reads one value as the receive buffers do: a reused parser, a longer stream.</summary>
-		static TreeNode Parse(BriterexParser parser, MemoryStream stream, int start) {
+		static TreeNode Parse(Amf3Parser parser, MemoryStream stream, int start) {
 			parser.Clear();
 			stream.Position = start;
 			return Serialization.Deserialize<TreeNode>(parser);
@@ -77,7 +77,7 @@ namespace PrideRen.Tests
 				stream.Write(new byte[] { 0, 0, 0, 0 });
 				stream.Write(bytes);
 				stream.Write(Hex("0A0B010378040101"));
-				BriterexParser parser = new BriterexParser(stream);
+				Amf3Parser parser = new Amf3Parser(stream);
 				TreeNode back = Parse(parser, stream, 4);
 				Assert.True(tree.Equals(back));
 				Assert.Equal(4 + bytes.Length, stream.Position);
@@ -104,12 +104,12 @@ namespace PrideRen.Tests
 			WithRegistry(() => {
 				// The second object refers to the first one's traits and to the string "a"; so does the last value.
 				MemoryStream stream = new MemoryStream(Hex("0907010A0B010361040101" + "0A0100040201" + "0600"));
-				TreeNode read = Parse(new BriterexParser(stream), stream, 0);
+				TreeNode read = Parse(new Amf3Parser(stream), stream, 0);
 				Assert.True(List(Dict(("a", new TreeNode(1L))), Dict(("a", new TreeNode(2L))), new TreeNode("a")).Equals(read));
 
 				// Date marker, string reference not read yet, truncated object, array reference, sealed traits.
 				foreach (string hex in new[] { "0801", "0602", "0A0B010361", "0900", "0A130103610361" }) {
-					BriterexParser parser = new BriterexParser();
+					Amf3Parser parser = new Amf3Parser();
 					parser.SetStream(new MemoryStream(Hex(hex)));
 					Assert.ThrowsAny<Exception>(() => Serialization.Deserialize<TreeNode>(parser));
 				}
@@ -145,7 +145,7 @@ namespace PrideRen.Tests
 			WithRegistry(() => {
 				byte[] bytes = Compose(Dict(("v", new TreeNode(5L)), ("on", new TreeNode(true))));
 				Flagged flagged = new Flagged();
-				Serialization.Update(new BriterexParser(new MemoryStream(bytes)), ref flagged);
+				Serialization.Update(new Amf3Parser(new MemoryStream(bytes)), ref flagged);
 				Assert.Equal(5, flagged.v);
 				Assert.True(flagged.on);
 			}, new FlaggedSerializer());
@@ -172,16 +172,16 @@ namespace PrideRen.Tests
 				}
 				HexTreeNodeCreator creator = new HexTreeNodeCreator();
 				string error;
-				Assert.Equal("[(Dictionary)]\n    \"cmd\" = ping\n[/(Dictionary)]\n", creator.TransformLine<BriterexParser>(line, out error));
+				Assert.Equal("[(Dictionary)]\n    \"cmd\" = ping\n[/(Dictionary)]\n", creator.TransformLine<Amf3Parser>(line, out error));
 				Assert.Null(error);
 
 				// Lines it does not take are given back unchanged: empty, lowercase, odd length, not hex, not an object.
 				foreach (string other in new[] { "", "0a0b0107636d64060970696e6701", "0A0B0", "0A0B01X7", "060B68656C6C6F" }) {
-					Assert.Equal(other, creator.TransformLine<BriterexParser>(other, out error));
+					Assert.Equal(other, creator.TransformLine<Amf3Parser>(other, out error));
 					Assert.Null(error);
 				}
 				// A line that fails to parse is given back with the details in error.
-				Assert.Equal("0A0B0103", creator.TransformLine<BriterexParser>("0A0B0103", out error));
+				Assert.Equal("0A0B0103", creator.TransformLine<Amf3Parser>("0A0B0103", out error));
 				Assert.Contains("0A0B0103", error);
 			});
 		}

@@ -5,7 +5,7 @@ using System.Text;
 using System.Threading;
 using PrideRen.NetModule.StreamTransport;
 using PrideRen.StreamSerialization;
-using PrideRen.StreamSerialization.BriterexSerialization;
+using PrideRen.StreamSerialization.Amf3Serialization;
 using PrideRen.StreamSerialization.TreeNodeContainer;
 using Xunit;
 
@@ -19,11 +19,11 @@ namespace PrideRen.Tests
 
 		public bool IsHandshaked { get { return handshaked; } }
 
-		public void Deserialize(BriterexParser parser, byte[] buffer, int startKey, int count) {
+		public void Deserialize(Amf3Parser parser, byte[] buffer, int startKey, int count) {
 			frames.Add(Read(parser, buffer, startKey, count));
 		}
 
-		public (string, TreeNode) Read(BriterexParser parser, byte[] buffer, int startKey, int count) {
+		public (string, TreeNode) Read(Amf3Parser parser, byte[] buffer, int startKey, int count) {
 			TreeNode message = parser == null ? null : Serialization.Deserialize<TreeNode>(parser);
 			if (message.ExtractString("cmd") == "enter") handshaked = true;
 			return (buffer == null ? null : Encoding.UTF8.GetString(buffer, startKey, count), message);

@@ -1,5 +1,5 @@
 using System;
-using PrideRen.StreamSerialization.BriterexSerialization;
+using PrideRen.StreamSerialization.Amf3Serialization;
 using PrideRen.NetModule.StreamSocket;
 
 namespace PrideRen.NetModule.StreamTransport
@@ -7,7 +7,7 @@ namespace PrideRen.NetModule.StreamTransport
     /// <summary>
     /// Receive buffer. Contains read logic: read bytes from stream then parse stream object and handle response.
     /// </summary>
-    public class BriterexReceiveStreamTransportBuffer : StreamSocketBuffer
+    public class Amf3ReceiveStreamTransportBuffer : StreamSocketBuffer
     {
         /// <summary>
         /// Pattern looked for near the start of a frame; the run of letters right after it is
@@ -20,12 +20,12 @@ namespace PrideRen.NetModule.StreamTransport
         /// </summary>
         private static int findInFirstBytes = 15;
 
-        private BriterexParser parser;
-        private Action<BriterexParser, byte[], int, int> onStreamDeserialize;
+        private Amf3Parser parser;
+        private Action<Amf3Parser, byte[], int, int> onStreamDeserialize;
 
-        public BriterexReceiveStreamTransportBuffer(Action<BriterexParser, byte[], int, int> onStreamDeserialize, int size, PrideRen.NetModule.StreamSocket.IProcessor processor) : base(size, processor) {
+        public Amf3ReceiveStreamTransportBuffer(Action<Amf3Parser, byte[], int, int> onStreamDeserialize, int size, PrideRen.NetModule.StreamSocket.IProcessor processor) : base(size, processor) {
             this.onStreamDeserialize = onStreamDeserialize;
-            parser = new BriterexParser(stream);
+            parser = new Amf3Parser(stream);
         }
 
         /// <summary>
@@ -107,7 +107,7 @@ namespace PrideRen.NetModule.StreamTransport
                 if (isNeedLogBuffer)
                 {
                     var size = Size;
-                    Logs.HexDump(string.Format("BriterexReceiveStreamTransportBuffer.Deserialize: size={0}", size), LoggerLevel.DEBUG, stream.GetBuffer(), 0, size, Logs.FormatHexDump.Full);
+                    Logs.HexDump(string.Format("Amf3ReceiveStreamTransportBuffer.Deserialize: size={0}", size), LoggerLevel.DEBUG, stream.GetBuffer(), 0, size, Logs.FormatHexDump.Full);
                 }
             }
         }

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 
-namespace PrideRen.StreamSerialization.BriterexSerialization
+namespace PrideRen.StreamSerialization.Amf3Serialization
 {
 	/// <summary>
 	/// Writes one value as AMF3 into the stream from its current position. The bytes are written
@@ -12,7 +12,7 @@ namespace PrideRen.StreamSerialization.BriterexSerialization
 	/// Objects are dynamic anonymous objects, lists are dense arrays (the count is taken from the
 	/// object given to AddListBegin, an ICollection), strings are written inline.
 	/// </summary>
-	public class BriterexComposer : IStreamComposer
+	public class Amf3Composer : IStreamComposer
 	{
 		private Stream stream;
 		private Buffer buffer;
@@ -22,7 +22,7 @@ namespace PrideRen.StreamSerialization.BriterexSerialization
 		/// </summary>
 		private readonly Stack<bool> levels = new Stack<bool>();
 
-		public BriterexComposer(MemoryStream stream)
+		public Amf3Composer(MemoryStream stream)
 		{
 			this.stream = stream;
 			buffer = new Buffer();

@@ -1,23 +1,23 @@
 using System;
 using PrideRen.NetModule.StreamSocket;
 using PrideRen.StreamSerialization;
-using PrideRen.StreamSerialization.BriterexSerialization;
+using PrideRen.StreamSerialization.Amf3Serialization;
 
 namespace PrideRen.NetModule.StreamLuasrv
 {
     /// <summary>
     /// Буфер TCP Socket для Send()
     /// </summary>
-	public class BriterexSendStreamLuasrvBuffer : StreamSocketBuffer
+	public class Amf3SendStreamLuasrvBuffer : StreamSocketBuffer
     {
-        BriterexComposer composer;
+        Amf3Composer composer;
 
         /// <summary>
         /// Ctor
         /// </summary>
-		public BriterexSendStreamLuasrvBuffer(int size, IProcessor processor) : base(size, processor)
+		public Amf3SendStreamLuasrvBuffer(int size, IProcessor processor) : base(size, processor)
         {
-            composer = new BriterexComposer(stream);
+            composer = new Amf3Composer(stream);
         }
 
         /// <summary>
@@ -42,7 +42,7 @@ namespace PrideRen.NetModule.StreamLuasrv
                 // off is still dumped when IsDebug is set.
                 if (IsDebug || serializableObject.needVerbose) {
                     var count = size - startPosition;
-                    Logs.HexDump(String.Format("BriterexSendStreamLuasrvBuffer.Serialize: '{0}', size = {1}", 
+                    Logs.HexDump(String.Format("Amf3SendStreamLuasrvBuffer.Serialize: '{0}', size = {1}", 
                                                     serializableObject.GetType(), 
                                                     count),
                                       serializableObject.needVerbose ? LoggerLevel.LUASRV_SEND : LoggerLevel.DEBUG,

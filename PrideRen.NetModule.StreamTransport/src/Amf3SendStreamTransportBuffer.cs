@@ -1,6 +1,6 @@
 using System;
 using PrideRen.StreamSerialization;
-using PrideRen.StreamSerialization.BriterexSerialization;
+using PrideRen.StreamSerialization.Amf3Serialization;
 using PrideRen.NetModule.StreamSocket;
 
 namespace PrideRen.NetModule.StreamTransport
@@ -8,13 +8,13 @@ namespace PrideRen.NetModule.StreamTransport
     /// <summary>
     /// Send buffer. Contains write logic: write stream bytes from object to stream.
     /// </summary>
-    public class BriterexSendStreamTransportBuffer : StreamSocketBuffer
+    public class Amf3SendStreamTransportBuffer : StreamSocketBuffer
     {
-        private BriterexComposer composer;
+        private Amf3Composer composer;
 
-        public BriterexSendStreamTransportBuffer(int size, IProcessor processor) : base(size, processor) {
+        public Amf3SendStreamTransportBuffer(int size, IProcessor processor) : base(size, processor) {
 
-            composer = new BriterexComposer(stream);
+            composer = new Amf3Composer(stream);
         }
 
         /// <summary>
@@ -42,7 +42,7 @@ namespace PrideRen.NetModule.StreamTransport
                 if (IsDebug || serializableObject.needVerbose)
                 {
                     var size = writePosition - startPosition;
-                    Logs.HexDump(string.Format("BriterexSendStreamTransportBuffer.Serialize: '{0}', size = {1}", serializableObject.GetType(), size), serializableObject.needVerbose ? LoggerLevel.TRANSPORT_SEND : LoggerLevel.DEBUG, stream.GetBuffer(), startPosition, size, Logs.FormatHexDump.ASCII_ONLY_WITHOUT_ADDRESS);
+                    Logs.HexDump(string.Format("Amf3SendStreamTransportBuffer.Serialize: '{0}', size = {1}", serializableObject.GetType(), size), serializableObject.needVerbose ? LoggerLevel.TRANSPORT_SEND : LoggerLevel.DEBUG, stream.GetBuffer(), startPosition, size, Logs.FormatHexDump.ASCII_ONLY_WITHOUT_ADDRESS);
                 }
 
                 AfterSerialize(writePosition);

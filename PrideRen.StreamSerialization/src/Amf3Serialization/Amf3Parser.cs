@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 
-namespace PrideRen.StreamSerialization.BriterexSerialization
+namespace PrideRen.StreamSerialization.Amf3Serialization
 {
 	/// <summary>
 	/// Reads one AMF3 value from the stream's current position, a byte at a time and never past
@@ -13,7 +13,7 @@ namespace PrideRen.StreamSerialization.BriterexSerialization
 	/// A container start leaves the buffer Undefined; its elements are read with ParseListElement /
 	/// ParseObjectElement, and a nested container is read to its end before the next element.
 	/// </summary>
-	public class BriterexParser : IStreamParser
+	public class Amf3Parser : IStreamParser
 	{
 		private Stream stream;
 		private Buffer buffer;
@@ -28,12 +28,12 @@ namespace PrideRen.StreamSerialization.BriterexSerialization
 		private readonly List<string> strings = new List<string>();
 		private int traitsCount;
 
-		public BriterexParser()
+		public Amf3Parser()
 		{
 			buffer = new Buffer();
 		}
 
-		public BriterexParser(MemoryStream stream) : this()
+		public Amf3Parser(MemoryStream stream) : this()
 		{
 			this.stream = stream;
 		}

@@ -1,7 +1,7 @@
 using System;
 using PrideRen.NetModule.StreamSocket;
 using PrideRen.StreamSerialization;
-using PrideRen.StreamSerialization.BriterexSerialization;
+using PrideRen.StreamSerialization.Amf3Serialization;
 using PrideRen.StreamSerialization.TreeNodeContainer;
 
 namespace PrideRen.NetModule.StreamLuasrv
@@ -9,9 +9,9 @@ namespace PrideRen.NetModule.StreamLuasrv
     /// <summary>
     /// Буфер TCP Socket для Receive()
     /// </summary>
-	public class BriterexReceiveStreamLuasrvBuffer : StreamSocketBuffer
+	public class Amf3ReceiveStreamLuasrvBuffer : StreamSocketBuffer
     {
-        BriterexParser parser;
+        Amf3Parser parser;
 
         /// <summary>
         /// May be null; then the message is positioned but never parsed.
@@ -22,12 +22,12 @@ namespace PrideRen.NetModule.StreamLuasrv
         /// Ctor
         /// </summary>
         /// <param name="onStreamDeserialize">Функция для десериализации</param>
-		public BriterexReceiveStreamLuasrvBuffer(Action<TreeNode> onStreamDeserialize, int size, IProcessor processor) : base(size, processor)
+		public Amf3ReceiveStreamLuasrvBuffer(Action<TreeNode> onStreamDeserialize, int size, IProcessor processor) : base(size, processor)
         {
             this.onStreamDeserialize = onStreamDeserialize;
             // The parser reads the inherited stream directly, so it sees whatever bytes the base
             // class fills it with.
-            parser = new BriterexParser(stream);
+            parser = new Amf3Parser(stream);
         }
 
         /// <summary>
@@ -64,7 +64,7 @@ namespace PrideRen.NetModule.StreamLuasrv
                 if (needLog) {
                     // The dump covers Size bytes from offset 0, not from startPosition.
                     var count = Size;
-                    Logs.HexDump(String.Format("BriterexReceiveStreamLuasrvBuffer.Deserialize: size={0}", count),
+                    Logs.HexDump(String.Format("Amf3ReceiveStreamLuasrvBuffer.Deserialize: size={0}", count),
                                       LoggerLevel.DEBUG, 
                                       stream.GetBuffer(), 
                                       0,
