@@ -73,16 +73,16 @@ namespace PrideRen.BelleRio.NewJsTree
             // A node must be a dictionary holding a "func" string and may hold an optional "args"
             // node.
             Dictionary<string, TreeNode> hash = array?.DictionaryValue;
-            if (hash == null || !hash.ContainsKey("func"))
-                throw new MalformedJsTree($"JsTree node missed {"func"} field. This field is mandatory");
+            if (hash == null || !hash.ContainsKey(JsTreeConstants.MethodNameKey))
+                throw new MalformedJsTree($"JsTree node missed {JsTreeConstants.MethodNameKey} field. This field is mandatory");
 
-            string func = hash["func"].StringValue;
+            string func = hash[JsTreeConstants.MethodNameKey].StringValue;
 
             JsMethod jsMethod = _registry.GetMethodByCode(func);
 
-            if (hash.ContainsKey("args"))
+            if (hash.ContainsKey(JsTreeConstants.ArgumentsKey))
             {
-                TreeNode argsArray = hash["args"];
+                TreeNode argsArray = hash[JsTreeConstants.ArgumentsKey];
                 // Passing this method as the parser makes argument parsing recurse into child
                 // nodes.
                 jsMethod.ParseArguments(argsArray, DeserializeJsTreeMethod);

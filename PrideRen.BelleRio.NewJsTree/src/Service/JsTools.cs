@@ -180,7 +180,7 @@ namespace PrideRen.BelleRio.NewJsTree.Service
 
             if (value != null && value.DictionaryValue != null)
             {
-                isJsTreeDefinition = value.DictionaryValue.ContainsKey("func") && !(value.DictionaryValue["func"] == null);
+                isJsTreeDefinition = value.DictionaryValue.ContainsKey(JsTreeConstants.MethodNameKey) && !(value.DictionaryValue[JsTreeConstants.MethodNameKey] == null);
             }
             return isJsTreeDefinition;
         }
