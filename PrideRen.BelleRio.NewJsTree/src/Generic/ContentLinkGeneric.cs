@@ -48,7 +48,7 @@ namespace PrideRen.BelleRio.NewJsTree.Generic
                 // is converted to a double.
                 if (node != null && node.DictionaryValue != null)
                 {
-                    JsMethod jsMethod = _parser(rawResult as TreeNode);
+                    JsMethod jsMethod = _parser(node);
                     result = jsMethod.BlindInvoke(context);
                 }
                 else

@@ -16,8 +16,7 @@ namespace PrideRen.BelleRio.NewJsTree.Service
 		{
 			// Equal odds no matter the fraction, so 2.9 still gives 2 half the time; whole numbers
 			// are unchanged.
-			double result = JsRandom.RollChance(0.5) ? Math.Floor(source) : Math.Ceiling(source);
-			return result;
+			return JsRandom.RollChance(0.5) ? Math.Floor(source) : Math.Ceiling(source);
 		}
 
 		#endregion

@@ -169,7 +169,7 @@ namespace PrideRen.BelleRio.NewJsTree.Service
 
             // Random trimming is skipped only when every member gets exactly one impact.
             int? resultRandCount = (members.Count == impacts.Length && members.Count == count) ?
-                (int?)null : (int?)count;
+                (int?)null : count;
 
             return GenericEach(context, members, dynamicImpact, condition, resultRandCount);
         }
@@ -180,7 +180,7 @@ namespace PrideRen.BelleRio.NewJsTree.Service
 
             if (value != null && value.DictionaryValue != null)
             {
-                isJsTreeDefinition = value.DictionaryValue.ContainsKey(JsTreeConstants.MethodNameKey) && !(value.DictionaryValue[JsTreeConstants.MethodNameKey] == null);
+                isJsTreeDefinition = value.DictionaryValue.ContainsKey(JsTreeConstants.MethodNameKey) && value.DictionaryValue[JsTreeConstants.MethodNameKey] != null;
             }
             return isJsTreeDefinition;
         }
