@@ -35,7 +35,7 @@ namespace PrideRen.BelleRio.NewJsTree.Conditions
 			for (int i = 0; i < _valuesSet.Length; i++)
 			{
 				// Equality uses a tolerance of 1e-05, so 2.000001 matches 2.
-				result = result || JsMath.ApproximatelyEqual(_valuesSet[i].Invoke(context), checkValue, 1e-05);
+				result = result || JsMath.ApproximatelyEqual(_valuesSet[i].Invoke(context), checkValue, JsMath.EpsilonD);
 
 				if (result)
 				{
