@@ -21,15 +21,15 @@ namespace PrideRen.BelleRio.NewJsTree.Conditions
 		{
 			// Each member becomes the current object while the child condition runs; the aggregate
 			// is put back afterwards.
-			IAggregatable content = context.Object as IAggregatable;
-			if (content == null)
+			IAggregatable aggregatable = context.Object as IAggregatable;
+			if (aggregatable == null)
 			{
 				throw new BadContextException(this, typeof(IAggregatable));
 			}
 
 			bool result = true;
 
-			List<object> members = content.GetMembers();
+			List<object> members = aggregatable.GetMembers();
 
 			// With no members, or a null list, the result stays true, as for a conjunction over
 			// nothing.
@@ -48,7 +48,7 @@ namespace PrideRen.BelleRio.NewJsTree.Conditions
 				}
 			}
 
-			context.Object = content;
+			context.Object = aggregatable;
 			return result;
 		}
 

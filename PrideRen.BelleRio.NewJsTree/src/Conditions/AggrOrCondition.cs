@@ -24,15 +24,15 @@ namespace PrideRen.BelleRio.NewJsTree.Conditions
 		{
 			// The current object must be aggregatable; each member is made the current object in
 			// turn while the child condition runs.
-			IAggregatable content = context.Object as IAggregatable;
-			if (content == null)
+			IAggregatable aggregatable = context.Object as IAggregatable;
+			if (aggregatable == null)
 			{
 				throw new BadContextException(this, typeof(IAggregatable));
 			}
 
 			bool result = false;
 
-			List<object> members = content.GetMembers();
+			List<object> members = aggregatable.GetMembers();
 
 			// With no members, or a null list, the result stays false.
 			if (members != null && members.Count > 0)
@@ -52,7 +52,7 @@ namespace PrideRen.BelleRio.NewJsTree.Conditions
 
 			// Restores the aggregate as the current object, so whatever follows sees the same
 			// object as before.
-			context.Object = content;
+			context.Object = aggregatable;
 			return result;
 		}
 

@@ -29,18 +29,18 @@ namespace PrideRen.BelleRio.NewJsTree.Impacts
         public override bool Invoke(IContext context)
         {
             base.Invoke(context);
-            var obj = context.Object as IAggregatable;
-            if (obj == null && context.Members == null)
+            var aggregatable = context.Object as IAggregatable;
+            if (aggregatable == null && context.Members == null)
                 throw new BadContextException(this, typeof(IAggregatable));
             List<Object> members;
             // When the all flag is set and the object can aggregate, its full member list takes
             // priority over the members already on the context.
-            if (_all == true && obj != null) 
-                members = obj.GetMembers();
+            if (_all == true && aggregatable != null) 
+                members = aggregatable.GetMembers();
             else
                 if (context.Members != null)
                     members = context.Members;
-                else members = obj.GetMembers();
+                else members = aggregatable.GetMembers();
             return JsTools.GenericEach(context, members, _impactToApply, _condition, _randCount);
         }
 
