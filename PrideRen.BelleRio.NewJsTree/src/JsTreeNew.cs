@@ -68,11 +68,11 @@ namespace PrideRen.BelleRio.NewJsTree
             }
         }
 
-        private JsMethod DeserializeJsTreeMethod(TreeNode array)
+        private JsMethod DeserializeJsTreeMethod(TreeNode node)
         {
             // A node must be a dictionary holding a "func" string and may hold an optional "args"
             // node.
-            Dictionary<string, TreeNode> hash = array?.DictionaryValue;
+            Dictionary<string, TreeNode> hash = node?.DictionaryValue;
             if (hash == null || !hash.ContainsKey(JsTreeConstants.MethodNameKey))
                 throw new MalformedJsTree($"JsTree node missed {JsTreeConstants.MethodNameKey} field. This field is mandatory");
 
