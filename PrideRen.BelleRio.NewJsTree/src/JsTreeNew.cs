@@ -68,21 +68,21 @@ namespace PrideRen.BelleRio.NewJsTree
             }
         }
 
-        private JsMethod DeserializeJsTreeMethod(TreeNode array)
+        private JsMethod DeserializeJsTreeMethod(TreeNode node)
         {
             // A node must be a dictionary holding a "func" string and may hold an optional "args"
             // node.
-            Dictionary<string, TreeNode> hash = array?.DictionaryValue;
-            if (hash == null || !hash.ContainsKey("func"))
-                throw new MalformedJsTree($"JsTree node missed {"func"} field. This field is mandatory");
+            Dictionary<string, TreeNode> hash = node?.DictionaryValue;
+            if (hash == null || !hash.ContainsKey(JsTreeConstants.MethodNameKey))
+                throw new MalformedJsTree($"JsTree node missed {JsTreeConstants.MethodNameKey} field. This field is mandatory");
 
-            string func = hash["func"].StringValue;
+            string func = hash[JsTreeConstants.MethodNameKey].StringValue;
 
             JsMethod jsMethod = _registry.GetMethodByCode(func);
 
-            if (hash.ContainsKey("args"))
+            if (hash.ContainsKey(JsTreeConstants.ArgumentsKey))
             {
-                TreeNode argsArray = hash["args"];
+                TreeNode argsArray = hash[JsTreeConstants.ArgumentsKey];
                 // Passing this method as the parser makes argument parsing recurse into child
                 // nodes.
                 jsMethod.ParseArguments(argsArray, DeserializeJsTreeMethod);
