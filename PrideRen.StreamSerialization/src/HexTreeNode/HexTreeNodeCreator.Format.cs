@@ -4,18 +4,18 @@ namespace PrideRen.StreamSerialization.HexTreeNode
     {
         /// <summary>
         /// True for an empty line, an odd number of characters, anything but uppercase hex digits,
-        /// or a line that does not start with briterexPattern ("0A0B", a dynamic object).
+        /// or a line that does not start with amf3Pattern ("0A0B", a dynamic object).
         /// </summary>
         private bool IsEmptyOrWrongFormat(string line)
         {
-            if (string.IsNullOrEmpty(line) || line.Length % 2 != 0 || line.Length < briterexPattern.Length)
+            if (string.IsNullOrEmpty(line) || line.Length % 2 != 0 || line.Length < amf3Pattern.Length)
             {
                 return true;
             }
 
-            for (int i = 0; i < briterexPattern.Length; i++)
+            for (int i = 0; i < amf3Pattern.Length; i++)
             {
-                if (line[i] != briterexPattern[i])
+                if (line[i] != amf3Pattern[i])
                 {
                     return true;
                 }

@@ -11,7 +11,7 @@ namespace PrideRen.StreamSerialization.HexTreeNode
         /// <summary>
         /// "0A0B" in ASCII: the start of an AMF3 dynamic object, which a line must begin with.
         /// </summary>
-        private static readonly byte[] briterexPattern = new byte[] { 48, 65, 48, 66 };
+        private static readonly byte[] amf3Pattern = new byte[] { 48, 65, 48, 66 };
 
         public HexTreeNodeCreator()
         {
