@@ -257,9 +257,7 @@ namespace PrideRen.StreamSerialization
 
 			DesiredTypeMatchToValueTypeCheck(typeof(T), streamParser.GetBuffer().ValueType);
 
-			var result = GetValueAs<T>(streamParser.GetBuffer());
-
-			return result;
+			return GetValueAs<T>(streamParser.GetBuffer());
 		}
 
 		public static double DeserializeDouble(IStreamParser streamParser)

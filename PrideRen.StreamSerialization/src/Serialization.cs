@@ -28,9 +28,7 @@ namespace PrideRen.StreamSerialization
         public static T Deserialize<T>(IStreamParser streamParser)
         {
             IStreamSerializer streamSerializer = GetStreamSerializer(typeof(T));
-            T result = (T)streamSerializer.Deserialize(streamParser);
-
-            return result;
+            return (T)streamSerializer.Deserialize(streamParser);
         }
 
         public static void Update<T>(IStreamParser streamParser, ref T updatableData)
