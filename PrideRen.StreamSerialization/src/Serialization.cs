@@ -34,9 +34,9 @@ namespace PrideRen.StreamSerialization
         public static void Update<T>(IStreamParser streamParser, ref T updatableData)
         {
             IStreamSerializer streamSerializer = GetStreamSerializer(typeof(T));
-            object obj = updatableData;
-            streamSerializer.Update(streamParser, ref obj);
-            updatableData = (T)obj;
+            object updatableObject = updatableData;
+            streamSerializer.Update(streamParser, ref updatableObject);
+            updatableData = (T)updatableObject;
         }
 
         /// <summary>
