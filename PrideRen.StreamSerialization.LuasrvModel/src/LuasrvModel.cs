@@ -330,7 +330,7 @@ namespace PrideRen.StreamSerialization.LuasrvModel
 				{
 					if (maxDepth - 1 != depth)
 					{
-						Logs.AddFormat("Create child from path {0} with key: {1}", LoggerLevel.WARNING, path.DumpToString(true, ':'), key);
+						Logs.AddFormat("Create child from path {0} with key: {1}", LoggerLevel.WARNING, path.DumpToString(true, PathSeparator), key);
 						container = DefaultContainer;
 						node = AddChild(key, null, extra, parentBubbles);
 					}
