@@ -28,17 +28,15 @@ namespace PrideRen.StreamSerialization
         public static T Deserialize<T>(IStreamParser streamParser)
         {
             IStreamSerializer streamSerializer = GetStreamSerializer(typeof(T));
-            T result = (T)streamSerializer.Deserialize(streamParser);
-
-            return result;
+            return (T)streamSerializer.Deserialize(streamParser);
         }
 
         public static void Update<T>(IStreamParser streamParser, ref T updatableData)
         {
             IStreamSerializer streamSerializer = GetStreamSerializer(typeof(T));
-            object obj = updatableData;
-            streamSerializer.Update(streamParser, ref obj);
-            updatableData = (T)obj;
+            object updatableObject = updatableData;
+            streamSerializer.Update(streamParser, ref updatableObject);
+            updatableData = (T)updatableObject;
         }
 
         /// <summary>
