@@ -90,8 +90,7 @@ namespace PrideRen.DebugToolsUnity
 		public static string ToHex(this Color32 color32)
 		{
 			// Output is RRGGBBAA in uppercase, e.g. opaque red gives "FF0000FF".
-			string hex = color32.r.ToString("X2") + color32.g.ToString("X2") + color32.b.ToString("X2") + color32.a.ToString("X2");
-			return hex;
+			return color32.r.ToString("X2") + color32.g.ToString("X2") + color32.b.ToString("X2") + color32.a.ToString("X2");
 		}
 
 		public static Color ToColor(this string hex)
