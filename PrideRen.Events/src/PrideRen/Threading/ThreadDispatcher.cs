@@ -150,7 +150,7 @@ namespace PrideRen.Threading
                 if (_delayedTasks.Count > 0)
                 {
                     // Seconds to milliseconds: 0.1 becomes 100 ms, taken off every pending delay.
-                    TimeSpan delta = TimeSpan.FromMilliseconds(deltaTime * 1000);
+                    TimeSpan delta = TimeSpan.FromMilliseconds(deltaTime * TimeSpan.MillisecondsPerSecond);
 
                     // Iterating backwards keeps indices valid while RemoveAt shrinks the list.
                     for (int i = _delayedTasks.Count - 1; i >= 0; i--)
@@ -209,8 +209,7 @@ namespace PrideRen.Threading
 
         private void BackgroundWork()
         {
-            Thread thread = Thread.CurrentThread;
-            thread.Name = string.Format("ThreadDispatcher background thread {0}", Counter++);
+            Thread.CurrentThread.Name = string.Format("ThreadDispatcher background thread {0}", Counter++);
 
             Queue<Action> queue = new Queue<Action>();
             while (!_shouldStopBackground)
