@@ -38,8 +38,8 @@ namespace PrideRen.Unity.Events
 			if (BaseThreadDispatcher.Current == null) throw new System.Exception("ThreadDispatcher.Current is null");
 			BaseThreadDispatcher.Current.InvokeOnMainThread(() => {});
 
-			var world = new GameObject(typeof(EventsSystemHost).Name);
-			Host = world.AddComponent<EventsSystemHost>();
+			var hostObject = new GameObject(typeof(EventsSystemHost).Name);
+			Host = hostObject.AddComponent<EventsSystemHost>();
 			// This runs right after AddComponent, before Unity calls the host's Start, so the
 			// thread check has a value.
 			Host.SetInitThread(Thread.CurrentThread.ManagedThreadId, GetType());
