@@ -81,12 +81,11 @@ public static partial class Logs
             lowIndex = 0;
         else
             lowIndex = 1;
-        int j = lowIndex;
         int highIndex = !BitConverter.IsLittleEndian ? 0 : 1;
         for (int i = 0; i < 256; i++)
         {
-            string text = i.ToString("X2");
-            byteToHexBuffer[i] = (short)(text[j] | text[highIndex] << 8);
+            string hexDigits = i.ToString("X2");
+            byteToHexBuffer[i] = (short)(hexDigits[lowIndex] | hexDigits[highIndex] << 8);
         }
         
         // The table is built before the logger is set. HexDump returns while iLogger is null, so
