@@ -74,7 +74,7 @@ namespace PrideRen.EventModel
 			{
 				// Action resolves the weak reference, so an entry whose target is gone yields null
 				// and never matches.
-				eventSubscription = Subscriptions.Cast<EventSubscription<TPayload>>().FirstOrDefault(evt => evt.Action == subscriber);
+				eventSubscription = Subscriptions.Cast<EventSubscription<TPayload>>().FirstOrDefault(subscription => subscription.Action == subscriber);
 				if (eventSubscription != null)
 					Subscriptions.Remove(eventSubscription);
 			}
@@ -88,7 +88,7 @@ namespace PrideRen.EventModel
 			lock (Subscriptions)
 				eventSubscription = Subscriptions
 					.Cast<EventSubscription<TPayload>>()
-					.FirstOrDefault(evt => evt.Action == subscriber);
+					.FirstOrDefault(subscription => subscription.Action == subscriber);
 
 			return eventSubscription != null;
 		}
@@ -103,23 +103,23 @@ namespace PrideRen.EventModel
 		/// </summary>
 		private EventSubscription<TPayload> GetSubscription(IDelegateReference actionRef, IDelegateReference filterRef,
 			ThreadOption threadOption) {
-			EventSubscription<TPayload> instanceSubscriptionType;
+			EventSubscription<TPayload> subscription;
 			switch (threadOption) {
 				case ThreadOption.PublisherThread:
-					instanceSubscriptionType = new EventSubscription<TPayload>(actionRef, filterRef, -1);
+					subscription = new EventSubscription<TPayload>(actionRef, filterRef, -1);
 					break;
 				// UIThreadOncePerFrame is not handled and falls to the default branch.
 				case ThreadOption.UIThread:
-					instanceSubscriptionType = new MainThreadEventSubscription<TPayload>(actionRef, filterRef);
+					subscription = new MainThreadEventSubscription<TPayload>(actionRef, filterRef);
 					break;
 				case ThreadOption.BackgroundThread:
-					instanceSubscriptionType = new BackgroundEventSubscription<TPayload>(actionRef, filterRef);
+					subscription = new BackgroundEventSubscription<TPayload>(actionRef, filterRef);
 					break;
 				default:
-					instanceSubscriptionType = new EventSubscription<TPayload>(actionRef, filterRef, System.Threading.Thread.CurrentThread.ManagedThreadId);
+					subscription = new EventSubscription<TPayload>(actionRef, filterRef, System.Threading.Thread.CurrentThread.ManagedThreadId);
 					break;
 			}
-			return instanceSubscriptionType;
+			return subscription;
 		}
 	}
 
@@ -183,7 +183,7 @@ namespace PrideRen.EventModel
 
 			lock (Subscriptions)
 			{
-				eventSubscription = Subscriptions.Cast<EventSubscription>().FirstOrDefault(evt => evt.Action == subscriber);
+				eventSubscription = Subscriptions.Cast<EventSubscription>().FirstOrDefault(subscription => subscription.Action == subscriber);
 				if (eventSubscription != null)
 					Subscriptions.Remove(eventSubscription);
 			}
@@ -197,7 +197,7 @@ namespace PrideRen.EventModel
 			lock (Subscriptions)
 				eventSubscription = Subscriptions
 					.Cast<EventSubscription>()
-					.FirstOrDefault(evt => evt.Action == subscriber);
+					.FirstOrDefault(subscription => subscription.Action == subscriber);
 
 			return eventSubscription != null;
 		}
@@ -211,22 +211,22 @@ namespace PrideRen.EventModel
 		/// </summary>
 		private EventSubscription GetSubscription(IDelegateReference actionRef, IDelegateReference filterRef,
 			ThreadOption threadOption) {
-			EventSubscription instanceSubscriptionType;
+			EventSubscription subscription;
 			switch (threadOption) {
 				case ThreadOption.PublisherThread:
-					instanceSubscriptionType = new EventSubscription(actionRef, filterRef, -1);
+					subscription = new EventSubscription(actionRef, filterRef, -1);
 					break;
 				case ThreadOption.UIThread:
-					instanceSubscriptionType = new MainThreadEventSubscription(actionRef, filterRef);
+					subscription = new MainThreadEventSubscription(actionRef, filterRef);
 					break;
 				case ThreadOption.BackgroundThread:
-					instanceSubscriptionType = new BackgroundEventSubscription(actionRef, filterRef);
+					subscription = new BackgroundEventSubscription(actionRef, filterRef);
 					break;
 				default:
-					instanceSubscriptionType = new EventSubscription(actionRef, filterRef, System.Threading.Thread.CurrentThread.ManagedThreadId);
+					subscription = new EventSubscription(actionRef, filterRef, System.Threading.Thread.CurrentThread.ManagedThreadId);
 					break;
 			}
-			return instanceSubscriptionType;
+			return subscription;
 		}
 	}
 }

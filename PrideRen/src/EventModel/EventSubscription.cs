@@ -159,8 +159,8 @@ namespace PrideRen.EventModel
 		public BackgroundEventSubscription(IDelegateReference actionRef, IDelegateReference filterRef)
 			: base(actionRef, filterRef, -1) { }
 
-		public override void InvokeAction(Action<TPayload> Action, TPayload argument) {
-			System.Threading.ThreadPool.QueueUserWorkItem(o => Action(argument));
+		public override void InvokeAction(Action<TPayload> action, TPayload argument) {
+			System.Threading.ThreadPool.QueueUserWorkItem(o => action(argument));
 		}
 	}
 
@@ -169,8 +169,8 @@ namespace PrideRen.EventModel
 		public BackgroundEventSubscription(IDelegateReference actionRef, IDelegateReference filterRef)
 			: base(actionRef, filterRef, -1) { }
 
-		public override void InvokeAction(Action Action) {
-			System.Threading.ThreadPool.QueueUserWorkItem(o => Action());
+		public override void InvokeAction(Action action) {
+			System.Threading.ThreadPool.QueueUserWorkItem(o => action());
 		}
 	}
 }

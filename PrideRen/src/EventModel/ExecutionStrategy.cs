@@ -54,17 +54,17 @@ namespace PrideRen.EventModel
 		public void Execute(object arg) {
 			// The cast throws if arg is not a TPayload, and a null arg also throws when TPayload
 			// is a value type.
-			var a = (TPayload)arg;
-			if (filter(a)) {
-				invokeAction(action, a);
+			var payload = (TPayload)arg;
+			if (filter(payload)) {
+				invokeAction(action, payload);
 			}
 		}
 
 		public void Execute() {
 			// Runs with default(TPayload) for callers that publish without a payload.
-			TPayload a = default(TPayload);
-			if (filter(a)) {
-				invokeAction(action, a);
+			TPayload payload = default(TPayload);
+			if (filter(payload)) {
+				invokeAction(action, payload);
 			}
 		}
 
