@@ -225,13 +225,13 @@ namespace PrideRen.StreamSerialization {
 			/// of bytes written.
 			/// </summary>
 			public unsafe int Copy(byte* otherBytes) {
-				fixed(byte* pDst = bytes) {
-					byte* src = otherBytes;
-					byte* dst = pDst;
+				fixed(byte* pSrc = bytes) {
+					byte* dst = otherBytes;
+					byte* src = pSrc;
 					for(int i=0; i<lengthKey; ++i) {
-						*src = *dst;
-						++src;
+						*dst = *src;
 						++dst;
+						++src;
 					}
 				}
 				return lengthKey;
