@@ -143,16 +143,16 @@ namespace PrideRen.Net.AddressDiscovery
             if (ipAddress.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6)
                 return;
 
-            var values = ipAddress.Address;
-            var _IPv6 = new byte[BytesInIpAdress];
+            var ipv4 = ipAddress.Address;
+            var ipv6Bytes = new byte[BytesInIpAdress];
             // Bytes 10 and 11 set to 0xFF, with bytes 0 to 9 left zero, form the ::ffff: prefix.
-            _IPv6[10] = 255;
-            _IPv6[11] = 255;
-            _IPv6[12] = (byte)(values & 0x000000ff);
-            _IPv6[13] = (byte)((values & 0x0000ff00) >> 8);
-            _IPv6[14] = (byte)((values & 0x00ff0000) >> 16);
-            _IPv6[15] = (byte)((values & 0xff000000) >> 24);
-            IPAddress extraAddr = new IPAddress(_IPv6);
+            ipv6Bytes[10] = 255;
+            ipv6Bytes[11] = 255;
+            ipv6Bytes[12] = (byte)(ipv4 & 0x000000ff);
+            ipv6Bytes[13] = (byte)((ipv4 & 0x0000ff00) >> 8);
+            ipv6Bytes[14] = (byte)((ipv4 & 0x00ff0000) >> 16);
+            ipv6Bytes[15] = (byte)((ipv4 & 0xff000000) >> 24);
+            IPAddress extraAddr = new IPAddress(ipv6Bytes);
             result.Add(extraAddr);
         }
     }
