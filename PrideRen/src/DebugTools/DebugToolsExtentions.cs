@@ -88,9 +88,9 @@ namespace PrideRen.DebugTools
 
 		public static string DumpToString<T>(this IEnumerable<T> enumerable, bool inline = false, char separator = ':') {
 			StringBuilder sb = new StringBuilder();
-			var e = enumerable.GetEnumerator();
-			while(e.MoveNext()) {
-				T item = e.Current;
+			var enumerator = enumerable.GetEnumerator();
+			while(enumerator.MoveNext()) {
+				T item = enumerator.Current;
 				sb.Append(item != null ? item.ToString() : "null");
 				if (inline) {
 					sb.Append(separator);
@@ -98,7 +98,7 @@ namespace PrideRen.DebugTools
 					sb.AppendLine();
 				}
 			}
-			e.Dispose();
+			enumerator.Dispose();
 			// Drops the trailing separator; "a:b:" becomes "a:b".
 			if (inline && sb.Length > 0) {
 				sb.Length -= 1;
