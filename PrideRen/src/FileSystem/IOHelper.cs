@@ -114,7 +114,7 @@ namespace PrideRen.FileSystem
             long seconds = secs % SECS_DAY;
             long days = secs / SECS_DAY;           // number or days since the start of year(1970) = datenum = days
 
-            long hours = seconds / (long)(60 * 60);  // number of hours (of the current day) since the start of the day = hours
+            long hours = seconds / (60 * 60);  // number of hours (of the current day) since the start of the day = hours
             long minutes = (seconds % (60 * 60)) / 60;   // number of minutes (of the current hour) since the start of the hour = minutes
             long secs_of_min = seconds % 60; // number of seconds (of the current minute) since the start of the minutes = seconds
 
