@@ -23,9 +23,8 @@ namespace PrideRen.Net.AddressDiscovery
 		static AddressDiscoveryService()
 		{
 			DefaultAdapter = new DefaultDiscoveryAdapter();
-			var adapters = new List<IAdapter>();
-			adapters.Add(DefaultAdapter);
-			_adapters = adapters;
+			_adapters = new List<IAdapter>();
+			_adapters.Add(DefaultAdapter);
 		}
 
 		/// <summary>
