@@ -394,10 +394,9 @@ namespace PrideRen.StreamSerialization.TreeNodeContainer {
 		}
 
 		public static int ExtractInt(this TreeNode node, string key, int defValue = 0) {
-			var result = defValue;
 			if (null == node)
 			{
-				return result;
+				return defValue;
 			}
 			var dictionary = node.DictionaryValue;
 			TreeNode valueNode;
@@ -406,49 +405,46 @@ namespace PrideRen.StreamSerialization.TreeNodeContainer {
 				// gives 0, false or null, never defValue.
 				return valueNode.IntValue;
 			}
-			return result;
+			return defValue;
 		}
 
 		public static bool ExtractBool(this TreeNode node, string key, bool defValue = false) {
-			var result = defValue;
 			if (null == node)
 			{
-				return result;
+				return defValue;
 			}
 			var dictionary = node.DictionaryValue;
 			TreeNode valueNode;
 			if (dictionary!=null && dictionary.TryGetValue (key, out valueNode)) {
 				return valueNode.BoolValue;
 			}
-			return result;
+			return defValue;
 		}
 
 		public static double ExtractDouble(this TreeNode node, string key, double defValue = 0) {
-			var result = defValue;
 			if (null == node)
 			{
-				return result;
+				return defValue;
 			}
 			var dictionary = node.DictionaryValue;
 			TreeNode valueNode;
 			if (dictionary!=null && dictionary.TryGetValue (key, out valueNode)) {
 				return valueNode.DoubleValue;
 			}
-			return result;
+			return defValue;
 		}
 
 		public static string ExtractString(this TreeNode node, string key, string defValue = null) {
-			var result = defValue;
 			if (null == node)
 			{
-				return result;
+				return defValue;
 			}
 			var dictionary = node.DictionaryValue;
 			TreeNode valueNode;
 			if (dictionary!=null && dictionary.TryGetValue (key, out valueNode)) {
 				return valueNode.StringValue;
 			}
-			return result;
+			return defValue;
 		}
 	}
 }
