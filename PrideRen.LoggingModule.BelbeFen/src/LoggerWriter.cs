@@ -166,11 +166,11 @@ namespace PrideRen.LoggingModule.BelbeFen
 		{
 			try
 			{
-				string text = Path.Combine(path, "write.test.log");
-				using (File.Create(text, 1, FileOptions.None))
+				string testFileName = Path.Combine(path, "write.test.log");
+				using (File.Create(testFileName, 1, FileOptions.None))
 				{
 				}
-				File.Delete(text);
+				File.Delete(testFileName);
 			}
 			catch (Exception ex)
 			{
@@ -238,21 +238,21 @@ namespace PrideRen.LoggingModule.BelbeFen
 		}
 		private void DoingWrites(object parameters)
 		{
-			string text = null;
+			string fileName = null;
 			if (parameters != null)
 			{
 				if (parameters is string)
 				{
-					text = (string)parameters;
+					fileName = (string)parameters;
 				}
 			}
-			if (string.IsNullOrEmpty(text))
+			if (string.IsNullOrEmpty(fileName))
 			{
 				return;
 			}
 			// Waits until no file with this name exists, so an earlier log of the same name is
 			// never overwritten; Dispose ends the wait.
-			while (File.Exists(text))
+			while (File.Exists(fileName))
 			{
 				if (!this.isRun)
 				{
@@ -262,10 +262,10 @@ namespace PrideRen.LoggingModule.BelbeFen
 			}
 			try
 			{
-				string path = text + ".index";
-				using (FileStream f = File.Open(text, FileMode.Create, FileAccess.Write, FileShare.Read))
+				string indexFileName = fileName + ".index";
+				using (FileStream file = File.Open(fileName, FileMode.Create, FileAccess.Write, FileShare.Read))
 				{
-					using (FileStream f2 = File.Open(path, FileMode.Create, FileAccess.Write, FileShare.Read))
+					using (FileStream fileIndex = File.Open(indexFileName, FileMode.Create, FileAccess.Write, FileShare.Read))
 					{
 						// isStarted is set only after both files are open; the constructor of a
 						// later instance spins until the previous writer thread has cleared it.
@@ -289,17 +289,17 @@ namespace PrideRen.LoggingModule.BelbeFen
 							// The sort must come before the write so each batch goes out in time
 							// order; order is only guaranteed within one batch.
 							this.SortEntries();
-							this.WriteEntries(f, f2);
+							this.WriteEntries(file, fileIndex);
 							// Bytes are counted only while the stopwatch runs, measured as the
 							// growth of the file length, which is followed all the time.
-							long length = f.Length;
+							long length = file.Length;
 							if (stopwatch.IsRunning)
 							{
 								countWriteBytes += length - lastLength;
 							}
 							lastLength = length;
 						}
-						this.LoggerEntry("Stop Logging.", f);
+						this.LoggerEntry("Stop Logging.", file);
 					}
 				}
 				return;
@@ -312,7 +312,7 @@ namespace PrideRen.LoggingModule.BelbeFen
 				this.countMyEntry++;
 				try
 				{
-					File.WriteAllText(text + ".logger.crash", this.Formating("Exception in LoggerWriter: " + ex.Message + "\n" + ex.StackTrace, DateTime.Now, Thread.CurrentThread.ManagedThreadId, LoggerLevel.ERROR, this.countMyEntry));
+					File.WriteAllText(fileName + ".logger.crash", this.Formating("Exception in LoggerWriter: " + ex.Message + "\n" + ex.StackTrace, DateTime.Now, Thread.CurrentThread.ManagedThreadId, LoggerLevel.ERROR, this.countMyEntry));
 				}
 				catch (Exception)
 				{
@@ -355,8 +355,8 @@ namespace PrideRen.LoggingModule.BelbeFen
 		private void AddEntries(ref bool statesNotEmpty)
 		{
 			statesNotEmpty = false;
-			int num = this.countStates;
-			for (int i = 0; i < num; i++)
+			int count = this.countStates;
+			for (int i = 0; i < count; i++)
 			{
 				LoggerWriter.LoggerState loggerState = this.states[i];
 				if (loggerState.isEnable)
@@ -364,7 +364,7 @@ namespace PrideRen.LoggingModule.BelbeFen
 					statesNotEmpty = true;
 					InternalLogger logger = loggerState.logger;
 					RecordLine[] records = logger.records;
-					bool flag;
+					bool isDrained;
 					if (!logger.isResetting)
 					{
 						int start = loggerState.start;
@@ -409,7 +409,7 @@ namespace PrideRen.LoggingModule.BelbeFen
 							logger.isBlocked = false;
 							loggerState.start = 0;
 						}
-						flag = (start >= logger.next);
+						isDrained = (start >= logger.next);
 						// A full entry buffer ends the pass; the states not yet visited are read
 						// on the next loop.
 						if (this.countEntry >= this.entriesBufferSize)
@@ -420,13 +420,13 @@ namespace PrideRen.LoggingModule.BelbeFen
 					else
 					{
 						logger.isBlocked = false;
-						flag = true;
+						isDrained = true;
 					}
 					// A logger is released only after everything it buffered has been read, and
 					// only when the writer is stopping or the owning thread has died.
 					if (!this.isRun || !loggerState.logger.myThread.IsAlive)
 					{
-						if (flag)
+						if (isDrained)
 						{
 							loggerState.logger.Dispose();
 							loggerState.logger = null;
@@ -446,10 +446,10 @@ namespace PrideRen.LoggingModule.BelbeFen
 				LoggerWriter.Entry entry = this.entries[i];
 				int threadId = entry.threadId;
 				int number = entry.number;
-				uint value = entry.level.Value;
+				uint levelValue = entry.level.Value;
 				// Record start offset in the text log; it is stored in the index so a reader can
 				// seek straight to this record.
-				long position = file.Position;
+				long recordStart = file.Position;
 				file.WriteByte(LoggerWriter.openBlock);
 				IOHelper.WriteDate(entry.time, file, this.writeBuffer);
 				file.Write(LoggerWriter.reopenBlock1, 0, 3);
@@ -461,9 +461,9 @@ namespace PrideRen.LoggingModule.BelbeFen
 				file.Write(LoggerWriter.closeBlock, 0, 4);
 				// The header runs from the opening bracket through the closing `"]: `; the title
 				// starts here.
-				long position2 = file.Position;
+				long titleStart = file.Position;
 				IOHelper.WriteText(entry.title, file, this.writeBuffer, true);
-				long position3 = file.Position;
+				long tailStart = file.Position;
 				if (entry.debugData != null)
 				{
 					IOHelper.WriteText(entry.debugData, file, this.writeBuffer, true);
@@ -513,8 +513,8 @@ namespace PrideRen.LoggingModule.BelbeFen
 									file.WriteByte(40);
 									ParameterInfo[] parameters = method.GetParameters();
 									int l = 0;
-									int num = parameters.Length;
-									while (l < num)
+									int parameterCount = parameters.Length;
+									while (l < parameterCount)
 									{
 										if (l > 0)
 										{
@@ -544,7 +544,7 @@ namespace PrideRen.LoggingModule.BelbeFen
 					}
 					IOHelper.WriteNewLine(file, this.writeBuffer);
 				}
-				long position4 = file.Position;
+				long recordEnd = file.Position;
 				// Index entry, little-endian: time, thread id, number, level value, text offset,
 				// then the three section lengths; this must stay in step with IndexEntrySize.
 				this.indexWriteBuffer[0] = (byte)entry.time;
@@ -566,37 +566,37 @@ namespace PrideRen.LoggingModule.BelbeFen
 				this.indexWriteBuffer[2] = (byte)(number >> 16);
 				this.indexWriteBuffer[3] = (byte)(number >> 24);
 				fileIndex.Write(this.indexWriteBuffer, 0, 4);
-				this.indexWriteBuffer[0] = (byte)value;
-				this.indexWriteBuffer[1] = (byte)(value >> 8);
-				this.indexWriteBuffer[2] = (byte)(value >> 16);
-				this.indexWriteBuffer[3] = (byte)(value >> 24);
+				this.indexWriteBuffer[0] = (byte)levelValue;
+				this.indexWriteBuffer[1] = (byte)(levelValue >> 8);
+				this.indexWriteBuffer[2] = (byte)(levelValue >> 16);
+				this.indexWriteBuffer[3] = (byte)(levelValue >> 24);
 				fileIndex.Write(this.indexWriteBuffer, 0, 4);
-				this.indexWriteBuffer[0] = (byte)position;
-				this.indexWriteBuffer[1] = (byte)(position >> 8);
-				this.indexWriteBuffer[2] = (byte)(position >> 16);
-				this.indexWriteBuffer[3] = (byte)(position >> 24);
-				this.indexWriteBuffer[4] = (byte)(position >> 32);
-				this.indexWriteBuffer[5] = (byte)(position >> 40);
-				this.indexWriteBuffer[6] = (byte)(position >> 48);
-				this.indexWriteBuffer[7] = (byte)(position >> 56);
+				this.indexWriteBuffer[0] = (byte)recordStart;
+				this.indexWriteBuffer[1] = (byte)(recordStart >> 8);
+				this.indexWriteBuffer[2] = (byte)(recordStart >> 16);
+				this.indexWriteBuffer[3] = (byte)(recordStart >> 24);
+				this.indexWriteBuffer[4] = (byte)(recordStart >> 32);
+				this.indexWriteBuffer[5] = (byte)(recordStart >> 40);
+				this.indexWriteBuffer[6] = (byte)(recordStart >> 48);
+				this.indexWriteBuffer[7] = (byte)(recordStart >> 56);
 				fileIndex.Write(this.indexWriteBuffer, 0, 8);
 				// The header length is stored in one byte, so a header of 256 bytes or more wraps;
 				// level names and numbers must stay short enough to keep it below 256.
-				this.indexWriteBuffer[0] = (byte)(position2 - position);
+				this.indexWriteBuffer[0] = (byte)(titleStart - recordStart);
 				fileIndex.Write(this.indexWriteBuffer, 0, 1);
-				int num2 = (int)(position3 - position2);
-				this.indexWriteBuffer[0] = (byte)num2;
-				this.indexWriteBuffer[1] = (byte)(num2 >> 8);
-				this.indexWriteBuffer[2] = (byte)(num2 >> 16);
-				this.indexWriteBuffer[3] = (byte)(num2 >> 24);
+				int titleLength = (int)(tailStart - titleStart);
+				this.indexWriteBuffer[0] = (byte)titleLength;
+				this.indexWriteBuffer[1] = (byte)(titleLength >> 8);
+				this.indexWriteBuffer[2] = (byte)(titleLength >> 16);
+				this.indexWriteBuffer[3] = (byte)(titleLength >> 24);
 				fileIndex.Write(this.indexWriteBuffer, 0, 4);
 				// The tail length covers debug data, debug lines and stack trace together, from
 				// the end of the title to the end of the record.
-				num2 = (int)(position4 - position3);
-				this.indexWriteBuffer[0] = (byte)num2;
-				this.indexWriteBuffer[1] = (byte)(num2 >> 8);
-				this.indexWriteBuffer[2] = (byte)(num2 >> 16);
-				this.indexWriteBuffer[3] = (byte)(num2 >> 24);
+				int tailLength = (int)(recordEnd - tailStart);
+				this.indexWriteBuffer[0] = (byte)tailLength;
+				this.indexWriteBuffer[1] = (byte)(tailLength >> 8);
+				this.indexWriteBuffer[2] = (byte)(tailLength >> 16);
+				this.indexWriteBuffer[3] = (byte)(tailLength >> 24);
 				fileIndex.Write(this.indexWriteBuffer, 0, 4);
 			}
 			this.countEntry = 0;
@@ -608,28 +608,28 @@ namespace PrideRen.LoggingModule.BelbeFen
 		private void SortEntries()
 		{
 			int i = 0;
-			int num = this.countEntry - 1;
-			while (i <= num)
+			int last = this.countEntry - 1;
+			while (i <= last)
 			{
-				for (int j = i; j < num; j++)
+				for (int j = i; j < last; j++)
 				{
-					int num2 = j + 1;
-					if (this.entries[j].time > this.entries[num2].time)
+					int next = j + 1;
+					if (this.entries[j].time > this.entries[next].time)
 					{
 						this.tmpEntry = this.entries[j];
-						this.entries[j] = this.entries[num2];
-						this.entries[num2] = this.tmpEntry;
+						this.entries[j] = this.entries[next];
+						this.entries[next] = this.tmpEntry;
 					}
 				}
-				num--;
-				for (int k = num; k > i; k--)
+				last--;
+				for (int k = last; k > i; k--)
 				{
-					int num3 = k - 1;
-					if (this.entries[num3].time > this.entries[k].time)
+					int previous = k - 1;
+					if (this.entries[previous].time > this.entries[k].time)
 					{
 						this.tmpEntry = this.entries[k];
-						this.entries[k] = this.entries[num3];
-						this.entries[num3] = this.tmpEntry;
+						this.entries[k] = this.entries[previous];
+						this.entries[previous] = this.tmpEntry;
 					}
 				}
 				i++;
