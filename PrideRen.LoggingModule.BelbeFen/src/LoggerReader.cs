@@ -145,7 +145,7 @@ namespace PrideRen.LoggingModule.BelbeFen
         /// Returns the index record's byte offset when the entry matches, -1 when the filter
         /// rejects it, and -2 when the offset is out of range, the stream is unreadable, or the
         /// callback asks to stop. Little-endian layout of an index record: time (8 bytes), thread
-        /// (4), block (4), level (4), file position (8), title length (1), debug length (4), trace
+        /// (4), block (4), level (4), file position (8), header length (1), title length (4), tail
         /// length (4).
         /// </summary>
         private long Read(int offset, ReaderRecordLine line, FileStream indexStream, Func<ReaderRecordLine, int, string, bool> onLineParsed, IRecordLineTransformer recordLineTransformer)
@@ -184,12 +184,12 @@ namespace PrideRen.LoggingModule.BelbeFen
             int block = ((buffer[startIndex] | (buffer[startIndex + 1] << 8)) | (buffer[startIndex + 2] << 0x10)) | (buffer[startIndex + 3] << 0x18);
             startIndex += 4;
 
-            uint l = (((uint) (((buffer[startIndex] | (buffer[startIndex + 1] << 8)) | (buffer[startIndex + 2] << 0x10)) | (buffer[startIndex + 3] << 0x18))));
+            uint levelValue = (((uint) (((buffer[startIndex] | (buffer[startIndex + 1] << 8)) | (buffer[startIndex + 2] << 0x10)) | (buffer[startIndex + 3] << 0x18))));
             startIndex += 4;
 
             // The level is checked before the log file is read, so entries rejected by level never
             // cost a seek or a UTF-8 decode.
-            if (filter != null && !filter.levels[l])
+            if (filter != null && !filter.levels[levelValue])
             {
                 return -1;
             }
@@ -200,41 +200,41 @@ namespace PrideRen.LoggingModule.BelbeFen
             startIndex += 8;
             long filePos = ((long) iHi) << 32 | iLow;
 
-            byte title = buffer[startIndex];
+            byte headerLength = buffer[startIndex];
             startIndex++;
 
-            int debug = ((buffer[startIndex] | (buffer[startIndex + 1] << 8)) | (buffer[startIndex + 2] << 0x10)) | (buffer[startIndex + 3] << 0x18);
+            int titleLength = ((buffer[startIndex] | (buffer[startIndex + 1] << 8)) | (buffer[startIndex + 2] << 0x10)) | (buffer[startIndex + 3] << 0x18);
             startIndex += 4;
 
-            int trackLen = ((buffer[startIndex] | (buffer[startIndex + 1] << 8)) | (buffer[startIndex + 2] << 0x10)) | (buffer[startIndex + 3] << 0x18);
+            int tailLength = ((buffer[startIndex] | (buffer[startIndex + 1] << 8)) | (buffer[startIndex + 2] << 0x10)) | (buffer[startIndex + 3] << 0x18);
             
             logStream.Position = filePos;
-            int overLen = (title + debug + trackLen);
-            if (overLen > bytes.Length)
+            int recordLength = (headerLength + titleLength + tailLength);
+            if (recordLength > bytes.Length)
             {
                 // Grows the buffer to the next whole multiple of its current size that is larger
                 // than the entry. With 64 KiB and a 100 000-byte entry, that gives 131 072.
-                int overcnt = (overLen/bytes.Length) * bytes.Length + bytes.Length;
-                bytes = new byte[overcnt];
+                int newSize = (recordLength/bytes.Length) * bytes.Length + bytes.Length;
+                bytes = new byte[newSize];
             }
 
-            logStream.Read(bytes, 0, overLen);
+            logStream.Read(bytes, 0, recordLength);
 
-            string line2 = Encoding.UTF8.GetString(bytes, 0, overLen);
+            string recordText = Encoding.UTF8.GetString(bytes, 0, recordLength);
 
 
             if (filter != null)
             {
                 if (filter.regex != null)
                 {
-                    if (!filter.regex.IsMatch(line2))
+                    if (!filter.regex.IsMatch(recordText))
                     {
                         return -1;
                     }
                 }
                 else if (filter.wholeWord != null)
                 {
-                    if (!filter.wholeWord.IsMatch(line2))
+                    if (!filter.wholeWord.IsMatch(recordText))
                     {
                         return -1;
                     }
@@ -242,7 +242,7 @@ namespace PrideRen.LoggingModule.BelbeFen
                 else if (!string.IsNullOrEmpty(filter.text))
                 {
                     var stringComp = filter.caseSensitivity == false ? StringComparison.InvariantCultureIgnoreCase : StringComparison.InvariantCulture;
-                    if (line2.IndexOf(filter.text, stringComp) < 0)
+                    if (recordText.IndexOf(filter.text, stringComp) < 0)
                     {
                         return -1;
                     }
@@ -253,20 +253,19 @@ namespace PrideRen.LoggingModule.BelbeFen
             {
                 line.InsertTime(timeStamp);
                 line.InsertThreadBlock(thread, block);
-                line.InsertLevel(LoggerLevel.ValueLevels[l]);
+                line.InsertLevel(LoggerLevel.ValueLevels[levelValue]);
 
-                // Only the debug and trace parts go into the line. The first title bytes are
-                // skipped. The part called debug is stored as the title, and the part called trace
-                // as the debug data.
+                // Only the title and tail parts go into the line, as its title and its debug data;
+                // the header bytes are skipped.
                 // The lengths in the index are byte counts, so each part is decoded on its own.
-                if (debug > 0)
+                if (titleLength > 0)
                 {
-                    line.InsertTitle(Encoding.UTF8.GetString(bytes, title, debug));
+                    line.InsertTitle(Encoding.UTF8.GetString(bytes, headerLength, titleLength));
                 }
 
-                if (trackLen > 0)
+                if (tailLength > 0)
                 {
-                    line.InsertDebugData(Encoding.UTF8.GetString(bytes, title + debug, trackLen));
+                    line.InsertDebugData(Encoding.UTF8.GetString(bytes, headerLength + titleLength, tailLength));
                 }
 
                 
@@ -283,7 +282,7 @@ namespace PrideRen.LoggingModule.BelbeFen
                 {
                     if (onLineParsed != null)
                     {
-                        if (!onLineParsed(line, offset, line2))
+                        if (!onLineParsed(line, offset, recordText))
                         {
                             return -2;
                         }
