@@ -118,15 +118,14 @@ namespace PrideRen.LoggingModule.BelbeFen
             {
                 try
                 {
-                    // In effect this flag means "still needs the ToString fallback". It is cleared
-                    // once a typed overload has stored the entry.
-                    bool dataInserted = true;
+                    // Cleared once a typed overload has stored the entry.
+                    bool needsToString = true;
 
                     IDebug iDebug = data as IDebug;
                     if (iDebug != null)
                     {
                         records[next].Insert(title, iDebug.ToDebug(0), level, recordCount, elmenexTime.GetTimeInMicroseconds());
-                        dataInserted = false;
+                        needsToString = false;
                     }
                     else
                     {
@@ -134,11 +133,11 @@ namespace PrideRen.LoggingModule.BelbeFen
                         if (bData != null)
                         {
                             records[next].Insert(title, bData, level, recordCount, elmenexTime.GetTimeInMicroseconds());
-                            dataInserted = false;
+                            needsToString = false;
                         }
                     }
 
-                    if (dataInserted)
+                    if (needsToString)
                     {
                         records[next].Insert(title, data.ToString(), level, recordCount, elmenexTime.GetTimeInMicroseconds());
                     }

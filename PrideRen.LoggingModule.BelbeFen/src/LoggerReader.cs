@@ -742,8 +742,8 @@ namespace PrideRen.LoggingModule.BelbeFen
                 result.depth = fileDepth;
                 result.zipped = false;
 
-                ReadTask dispatcher = task.readCallback;
-                BaseThreadDispatcher.Current.InvokeOnMainThread(() => dispatcher(result));
+                ReadTask callback = task.readCallback;
+                BaseThreadDispatcher.Current.InvokeOnMainThread(() => callback(result));
             }
         }
 
@@ -789,8 +789,8 @@ namespace PrideRen.LoggingModule.BelbeFen
                 result.depth = task.depth;
                 result.zipped = true;
 
-                ReadTask dispatcher = task.readCallback;
-                BaseThreadDispatcher.Current.InvokeOnMainThread(() => dispatcher(result));
+                ReadTask callback = task.readCallback;
+                BaseThreadDispatcher.Current.InvokeOnMainThread(() => callback(result));
             }
         }
 
@@ -828,11 +828,11 @@ namespace PrideRen.LoggingModule.BelbeFen
         private void ExecParseTask(Task task)
         {
             IEntryReader reader = GetOrCreateFileRead(task.filePath);
-            ParseTask dispatcher = task.onLinesParsed;
+            ParseTask callback = task.onLinesParsed;
 
             if (reader == null || task.lines == null)
             {
-                BaseThreadDispatcher.Current.InvokeOnMainThread(() => dispatcher(null));
+                BaseThreadDispatcher.Current.InvokeOnMainThread(() => callback(null));
                 return;
             }
             
@@ -846,15 +846,15 @@ namespace PrideRen.LoggingModule.BelbeFen
             // consequence is that an entry rejected by the filter also ends the batch.
             for (int all = task.lines.Count; i < task.count && i < all; i++)
             {
-                ReaderRecordLine rw = task.lines[i];
-                rw.Clear();
-                if (!reader.Read(i + task.offset, rw, task.onLineParsed, recordLineTransformer)) { break; }
+                ReaderRecordLine line = task.lines[i];
+                line.Clear();
+                if (!reader.Read(i + task.offset, line, task.onLineParsed, recordLineTransformer)) { break; }
             }
 
             result.count = i;
             result.offset = task.offset;
 
-            BaseThreadDispatcher.Current.InvokeOnMainThread(() => dispatcher(result));
+            BaseThreadDispatcher.Current.InvokeOnMainThread(() => callback(result));
         }
 
 
