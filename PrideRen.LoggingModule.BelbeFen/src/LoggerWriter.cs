@@ -331,11 +331,11 @@ namespace PrideRen.LoggingModule.BelbeFen
 			if (stopwatchBPS.IsRunning)
 			{
 				long elapsedMilliseconds = stopwatchBPS.ElapsedMilliseconds;
-				if (elapsedMilliseconds > (long)this.bpsUpdateInterval)
+				if (elapsedMilliseconds > this.bpsUpdateInterval)
 				{
 					// Bytes per second = bytes written / elapsed seconds; for example, 3000 bytes
 					// over 600 ms gives 5000.
-					this.bytesPerSecond = (int)((double)countWriteBytes / ((double)elapsedMilliseconds * 0.001f));
+					this.bytesPerSecond = (int)(countWriteBytes / ((double)elapsedMilliseconds * 0.001f));
 					stopwatchBPS.Reset();
 					countWriteBytes = 0L;
 					if (this.enabledBPS)
@@ -690,9 +690,8 @@ namespace PrideRen.LoggingModule.BelbeFen
 		}
 		static LoggerWriter()
 		{
-			DateTime dateTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 			// Tick count of 1970-01-01 UTC.
-			UnixEpoch = dateTime.Ticks;
+			UnixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).Ticks;
 		}
 		private sealed class Entry
 		{
