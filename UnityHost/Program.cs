@@ -128,7 +128,7 @@ namespace UnityHost
         /// The drawn rows inside the list's viewport: rows hang from the content's top, one
         /// row height each.
         /// </summary>
-        static List<UIDELoggerEntry> VisibleRows(UIDEСarousel carousel)
+        static List<UIDELoggerEntry> VisibleRows(UIDECarousel carousel)
         {
             float top = carousel.content.anchoredPosition.y;
             float bottom = top + ((RectTransform)carousel.transform).rect.height;

@@ -25,7 +25,7 @@ namespace PrideRen.LoggingModule.DorraNex
         public static readonly long TicksPerMicrosecond = TimeSpan.TicksPerMillisecond / 1000;
 
         public UIDEDebugInfo debugInfo;
-        public UIDEСarousel carousel;
+        public UIDECarousel carousel;
         public UIDEFilterMenu filterMenu;
         public UIDESearchMenu searchMenu;
         public Toggle lastToggle;
@@ -236,7 +236,7 @@ namespace PrideRen.LoggingModule.DorraNex
         /// Carousel callback that clamps the requested range to the loaded window, starts a
         /// background parse if the window misses, and returns the total entry count.
         /// </summary>
-        private int OnCountEntry(UIDEСarousel.EntryRange range)
+        private int OnCountEntry(UIDECarousel.EntryRange range)
         {
             Lines viewingLines = swapLines[currentViewLines];
 

@@ -12,7 +12,7 @@ namespace PrideRen.LoggingModule.DorraNex
 	/// Скроллящий список-карусель с виртуализованным кол-вом записей.
 	/// </summary>
 	[PublicAPI]
-	public class UIDEСarousel : UIBehaviour, IPointerClickHandler, IPointerDownHandler, IPointerUpHandler
+	public class UIDECarousel : UIBehaviour, IPointerClickHandler, IPointerDownHandler, IPointerUpHandler
 	{
 		/// <summary>
 		/// Префаб записи лога
