@@ -402,7 +402,7 @@ namespace PrideRen.LoggingModule.DorraNex
 		/// </summary>
 		private void CreateUIEntry()
 		{
-			GameObject entryGo = (GameObject) Instantiate(entryPrefab, content, false);
+			GameObject entryGo = Instantiate(entryPrefab, content, false);
 			var entryComponent = entryGo.transform.GetComponent<UIDELoggerEntry>();
 			if (uiEntryHeight < 1)
 			{

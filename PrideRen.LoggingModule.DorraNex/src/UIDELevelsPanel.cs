@@ -26,7 +26,7 @@ namespace PrideRen.LoggingModule.DorraNex
             {
                 if (count % 2 == 0)
                 {
-                    var row = (GameObject)Instantiate(twoLevelPrefab, rows, false);
+                    var row = Instantiate(twoLevelPrefab, rows, false);
                     prevRow = row.transform.GetComponent<UIDELoggerTwoLevel>();
                     AddLevel(count, prevRow.level1, level.Value);
                 }
@@ -65,7 +65,6 @@ namespace PrideRen.LoggingModule.DorraNex
         /// </summary>
         public void OnClickSelectAll()
         {
-            var count = uiLevels.Length;
             foreach (var item in uiLevels)
             {
                 item.toggle.isOn = true;
@@ -74,7 +73,6 @@ namespace PrideRen.LoggingModule.DorraNex
 
         public void OnClickClearAll()
         {
-            var count = uiLevels.Length;
             foreach (var item in uiLevels)
             {
                 item.toggle.isOn = false;
