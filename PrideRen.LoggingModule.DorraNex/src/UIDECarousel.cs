@@ -12,7 +12,7 @@ namespace PrideRen.LoggingModule.DorraNex
 	/// Скроллящий список-карусель с виртуализованным кол-вом записей.
 	/// </summary>
 	[PublicAPI]
-	public class UIDEСarousel : UIBehaviour, IPointerClickHandler, IPointerDownHandler, IPointerUpHandler
+	public class UIDECarousel : UIBehaviour, IPointerClickHandler, IPointerDownHandler, IPointerUpHandler
 	{
 		/// <summary>
 		/// Префаб записи лога
@@ -402,7 +402,7 @@ namespace PrideRen.LoggingModule.DorraNex
 		/// </summary>
 		private void CreateUIEntry()
 		{
-			GameObject entryGo = (GameObject) Instantiate(entryPrefab, content, false);
+			GameObject entryGo = Instantiate(entryPrefab, content, false);
 			var entryComponent = entryGo.transform.GetComponent<UIDELoggerEntry>();
 			if (uiEntryHeight < 1)
 			{
