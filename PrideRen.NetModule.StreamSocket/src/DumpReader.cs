@@ -33,34 +33,34 @@ namespace PrideRen.NetModule.StreamSocket
 		{
 			add
 			{
-				Action action2;
-				Action action = this.endHandler;
+				Action expected;
+				Action current = this.endHandler;
 				do
 				{
 					// The reading thread starts in the constructor and may be done before the
 					// caller subscribes: a handler added after the end runs at once.
-					if ((object)action == Ended)
+					if ((object)current == Ended)
 					{
 						value();
 						return;
 					}
-					action2 = action;
+					expected = current;
 					// Lock-free subscribe: retries until no other thread changed the handler list
 					// between the read and the swap.
-					action = Interlocked.CompareExchange<Action>(ref this.endHandler, (Action)Delegate.Combine(action2, value), action);
+					current = Interlocked.CompareExchange<Action>(ref this.endHandler, (Action)Delegate.Combine(expected, value), current);
 				}
-				while ((object)action != action2);
+				while ((object)current != expected);
 			}
 			remove
 			{
-				Action action2;
-				Action action = this.endHandler;
+				Action expected;
+				Action current = this.endHandler;
 				do
 				{
-					action2 = action;
-					action = Interlocked.CompareExchange<Action>(ref this.endHandler, (Action)Delegate.Remove(action2, value), action);
+					expected = current;
+					current = Interlocked.CompareExchange<Action>(ref this.endHandler, (Action)Delegate.Remove(expected, value), current);
 				}
-				while ((object)action != action2);
+				while ((object)current != expected);
 			}
 		}
 
@@ -94,7 +94,7 @@ namespace PrideRen.NetModule.StreamSocket
 			this.waitHandle = new EventWaitHandle(false, EventResetMode.AutoReset);
 			// Must be set before the thread starts, or the read loop would exit at once.
 			this.isProcessed = true;
-			this.readingThread = new Thread(new ThreadStart(this.DoingReads));
+			this.readingThread = new Thread(this.DoingReads);
 			this.readingThread.Name = "LoggerReader";
 			this.readingThread.Start();
 		}
@@ -180,10 +180,9 @@ namespace PrideRen.NetModule.StreamSocket
 			}
 			streamInfo.marker = this.buffer[0];
 			// Little-endian low 32 bits of the timestamp, then the high 32 bits below.
-			uint num = (uint)((((int)this.buffer[1] | this.buffer[2] << 8) | (this.buffer[3] << 16)) | (this.buffer[4] << 24));
-			uint num2 = (uint)((((int)this.buffer[5] | this.buffer[6] << 8) | (this.buffer[7] << 16)) | (this.buffer[8] << 24));
-			long num3 = ((long)num2 << 32) | num;
-			streamInfo.time = num3;
+			uint low = (uint)(((this.buffer[1] | this.buffer[2] << 8) | (this.buffer[3] << 16)) | (this.buffer[4] << 24));
+			uint high = (uint)(((this.buffer[5] | this.buffer[6] << 8) | (this.buffer[7] << 16)) | (this.buffer[8] << 24));
+			streamInfo.time = ((long)high << 32) | low;
 			return false;
 		}
 
@@ -195,16 +194,16 @@ namespace PrideRen.NetModule.StreamSocket
 			}
 			// Delay = recorded gap scaled minus time already spent. Example: gap 100, scale 0.5,
 			// spent 10 gives 40.
-			long num = (long)((streamInfo.time - this.oldTime) * this.scale) - updateTime;
+			long delay = (long)((streamInfo.time - this.oldTime) * this.scale) - updateTime;
 			// Accumulated oversleep is paid back by shortening this delay, but only when the delay
 			// is longer than the debt.
-			if (this.errorTime < num)
+			if (this.errorTime < delay)
 			{
-				num -= this.errorTime;
+				delay -= this.errorTime;
 			}
 			// A negative delay means playback is behind, which grows the debt; the debt never goes
 			// below zero.
-			this.errorTime += -num;
+			this.errorTime += -delay;
 			if (this.errorTime < 0L)
 			{
 				this.errorTime = 0L;
@@ -214,13 +213,13 @@ namespace PrideRen.NetModule.StreamSocket
 
             // The first record never waits because oldTime is still -1; timestamps of 0 also skip
             // waiting.
-            if (this.oldTime > 0 && num > 0L)
+            if (this.oldTime > 0 && delay > 0L)
             {
                 long elapsedMilliseconds = this.timeStopwatch.ElapsedMilliseconds;
-                this.waitHandle.WaitOne((int)num);
+                this.waitHandle.WaitOne((int)delay);
                 // Records how much the actual sleep overran the requested one, to be taken off
                 // later delays.
-                this.errorTime += this.timeStopwatch.ElapsedMilliseconds - elapsedMilliseconds - num;
+                this.errorTime += this.timeStopwatch.ElapsedMilliseconds - elapsedMilliseconds - delay;
             }
 			this.oldTime = streamInfo.time;
 		}
@@ -248,21 +247,21 @@ namespace PrideRen.NetModule.StreamSocket
 				this.isProcessed = false;
 				return true;
 			}
-			int num = 0;
-			while (num < packetSize)
+			int read = 0;
+			while (read < packetSize)
 			{
-				int num2 = packetSize - num;
+				int chunkSize = packetSize - read;
 				// Reads in chunks no larger than the scratch buffer; a short read just loops
 				// again.
-				num2 = ((num2 > this.buffer.Length) ? this.buffer.Length : num2);
-				streamInfo.size = streamInfo.file.Read(this.buffer, 0, num2);
+				chunkSize = ((chunkSize > this.buffer.Length) ? this.buffer.Length : chunkSize);
+				streamInfo.size = streamInfo.file.Read(this.buffer, 0, chunkSize);
 				if (streamInfo.size <= 0)
 				{
 					this.isProcessed = false;
 					return true;
 				}
 				streamSocketBuffer.AddToBuffer(this.buffer, 0, streamInfo.size);
-				num += streamInfo.size;
+				read += streamInfo.size;
 			}
 			streamSocketBuffer.Deserialize();
 			return false;
