@@ -82,11 +82,6 @@ namespace PrideRen.NetModule.StreamSocket
 			this.oldTime = -1L;
 			this.info = new StreamInfo();
 			this.info.fileName = fileName;
-			// These two assignments are overwritten just below; the final mapping is receive to
-			// receive and send to send.
-			this.info.receiveBuffer = sendBuffer;
-			this.info.sendBuffer = receiveBuffer;
-			this.info.fileName = fileName;
 			this.info.receiveBuffer = receiveBuffer;
 			this.info.sendBuffer = sendBuffer;
             this.info.time = -1L;
