@@ -94,7 +94,7 @@ namespace PrideRen.NetModule.StreamSocket
 
 			isRun = true;
 			isConnected = false;
-			socketThread = new Thread(new ParameterizedThreadStart(DoingSocket));
+			socketThread = new Thread(DoingSocket);
 			socketThread.Name = "StreamSocket";
 			// connectionInfo is still null here; the thread reads the field set later by Connect,
 			// not this parameter.
@@ -226,7 +226,7 @@ namespace PrideRen.NetModule.StreamSocket
 				// byte (0 sent, 1 received) and the time as little-endian Int64.
 				dumpHeaderBuffer = new byte[1 + 8 /* byte (0 - send, 1 - receive) + long (time in ms) */];
 
-				int framePing_maxSentBytes = 0;
+				int frameMaxSentCommands = 0;
 				long frameTime_maxPing = 0;
 
 				long metricsSw_frameTime = 0;
@@ -312,7 +312,7 @@ namespace PrideRen.NetModule.StreamSocket
 							// this same frame.
 							if (!Receive(socket, offsetTime, ref receiveEndPoint, ref isFirstReceived, ref isEntered)
 								||
-								!Send(socket, offsetTime, ipEndPoint, out var frameSentBytes))
+								!Send(socket, offsetTime, ipEndPoint, out var frameSentCommands))
 							{
 								Error?.Invoke(null);
 								break;
@@ -320,8 +320,8 @@ namespace PrideRen.NetModule.StreamSocket
 
 							if (this.Metrics != null)
 							{
-								if (framePing_maxSentBytes < frameSentBytes)
-									framePing_maxSentBytes = frameSentBytes;
+								if (frameMaxSentCommands < frameSentCommands)
+									frameMaxSentCommands = frameSentCommands;
 
 								if (frameTime_maxPing < metricsSw.ElapsedMilliseconds)
 									frameTime_maxPing = metricsSw.ElapsedMilliseconds;
@@ -360,7 +360,7 @@ namespace PrideRen.NetModule.StreamSocket
 								double sentBytesPerSec = (sentBytes - metricsSw_sentBytes) / elapsedSeconds;
 								double receiveBytesPerSec = (receivedBytes - metricsSw_receiveBytes) / elapsedSeconds;
 
-								Metrics(frameTime_maxPing, sentBytesPerSec, receiveBytesPerSec, framePing_maxSentBytes);
+								Metrics(frameTime_maxPing, sentBytesPerSec, receiveBytesPerSec, frameMaxSentCommands);
 
 								frameTime_maxPing = 0;
 								metricsSw_frameTime = 0;
@@ -368,7 +368,7 @@ namespace PrideRen.NetModule.StreamSocket
 								metricsSw_sentBytes = sentBytes;
 								metricsSw_receiveBytes = receivedBytes;
 
-								framePing_maxSentBytes = 0;
+								frameMaxSentCommands = 0;
 							}
 						}
 
@@ -504,7 +504,7 @@ namespace PrideRen.NetModule.StreamSocket
 		bool Send(Socket socket, long time, IPEndPoint ipEndPoint, out int count)
 		{
 			count = 0;
-			var framePingBytes = 0;
+			var frameSentBytes = 0;
 
 			var sendBuffer = sendTasks.sendBuffer;
 
@@ -527,7 +527,7 @@ namespace PrideRen.NetModule.StreamSocket
 
 				// The first 4 bytes of the buffer are skipped on the wire, yet the dump below
 				// writes the whole buffer including them.
-				framePingBytes += socket.SendTo(data, 4, size - 4, SocketFlags.None, ipEndPoint);
+				frameSentBytes += socket.SendTo(data, 4, size - 4, SocketFlags.None, ipEndPoint);
 
 				if (dumpFile != null)
 				{
@@ -555,8 +555,8 @@ namespace PrideRen.NetModule.StreamSocket
 				count++;
 			}
 
-			if (framePingBytes > 0)
-				Interlocked.Add(ref sentBytes, framePingBytes);
+			if (frameSentBytes > 0)
+				Interlocked.Add(ref sentBytes, frameSentBytes);
 
 			return true;
 		}
@@ -574,7 +574,7 @@ namespace PrideRen.NetModule.StreamSocket
 			long time,
 			ref EndPoint ipEndPoint,
 			ref bool isReceived,
-			ref bool isFirstReceived
+			ref bool isEntered
 		)
 		{
 			if (socket.Available < 1)
@@ -613,7 +613,7 @@ namespace PrideRen.NetModule.StreamSocket
 					{
 						receiveBuffer.Clear();
 						isReceived = true;
-						isFirstReceived = true;
+						isEntered = true;
 					}
 
 					offsetDataSize = offset;
@@ -664,7 +664,7 @@ namespace PrideRen.NetModule.StreamSocket
 
 						receiveBuffer.Clear();
 
-						isFirstReceived = true;
+						isEntered = true;
 						isReceived = true;
 
 						offsetDataSize = offset;
