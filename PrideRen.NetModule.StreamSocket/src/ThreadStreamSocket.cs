@@ -326,7 +326,7 @@ namespace PrideRen.NetModule.StreamSocket {
                 // tick that system clock changes do not affect.
                 timeOffset = (DateTime.Now.Ticks - ElmenexTime.ElmenexTime.UnixEpoch) / TimeSpan.TicksPerMillisecond - programTime.ElapsedMilliseconds;
                 dumpHeaderBuffer = new byte[8 + 1];
-                int metricsRecvByte = 0;
+                int metricsMaxSentCommands = 0;
                 long metricsPing = 0;
                 long metricsSentBytes = 0;
                 long metricsReceivedBytes = 0;
@@ -425,10 +425,8 @@ namespace PrideRen.NetModule.StreamSocket {
 
                             //метрика
                             if (Metrics != null) {
-                                // metricsRecvByte actually keeps the peak number of commands sent
-                                // in one iteration during the interval.
-                                if (metricsRecvByte < sendCount) {
-                                    metricsRecvByte = sendCount;
+                                if (metricsMaxSentCommands < sendCount) {
+                                    metricsMaxSentCommands = sendCount;
                                 }
                                 // The peak duration of a send/receive pass within the interval is
                                 // reported as the ping value.
@@ -465,12 +463,12 @@ namespace PrideRen.NetModule.StreamSocket {
                                 double sec = metricsIterationTime * 0.001;
                                 double sendSpeedBytes = (sentBytes - metricsSentBytes) / sec;
                                 double recvSpeedBytes = (receivedBytes - metricsReceivedBytes) / sec;
-                                Metrics(metricsPing, sendSpeedBytes, recvSpeedBytes, metricsRecvByte);
+                                Metrics(metricsPing, sendSpeedBytes, recvSpeedBytes, metricsMaxSentCommands);
                                 metricsPing = 0;
                                 metricsIterationTime = 0;
                                 metricsSentBytes = sentBytes;
                                 metricsReceivedBytes = receivedBytes;
-                                metricsRecvByte = 0;
+                                metricsMaxSentCommands = 0;
                             }
                         }
                         iterationTime.Reset();
@@ -764,10 +762,10 @@ namespace PrideRen.NetModule.StreamSocket {
                     // Ждем подключения не дольше SendReceiveTimeout
                     bool success = result.AsyncWaitHandle.WaitOne(SendReceiveTimeout, true);
                     if (!success) {
-                        throw new SocketException(10060);
+                        throw new SocketException((int)SocketError.TimedOut);
                     }
                     if (!socket.Connected) {
-                        throw new SocketException(10057);
+                        throw new SocketException((int)SocketError.NotConnected);
                     }
                 } catch (Exception e) {
                     Logs.AddFormat("Failed to Connect by socket; explicitly Closing connection; Address = {0}, {1} of {2}", LoggerLevel.ERROR, address, i + 1, count);
@@ -802,8 +800,7 @@ namespace PrideRen.NetModule.StreamSocket {
             return socket;
         }
         private IPEndPoint PrepareEndPoint(System.Net.IPAddress ipAddress) {
-            var ipEndPoint = new IPEndPoint(ipAddress, connectionInfo.Port);
-            return ipEndPoint;
+            return new IPEndPoint(ipAddress, connectionInfo.Port);
         }
         private Socket PrepareConnection(IPEndPoint ipEndPoint) {
             var socket = new Socket(ipEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
