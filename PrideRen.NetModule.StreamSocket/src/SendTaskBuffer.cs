@@ -71,13 +71,13 @@ namespace PrideRen.NetModule.StreamSocket
 				if (!sendTask.isCompleted)
 				{
 					Logs.Add("ThreadStreamSocket.SendTaskBuffer.Add(): tasksBuffer overflow! Waiting...", LoggerLevel.WARNING);
-					int num = 0;
-					while (!sendTask.isCompleted && num < 100)
+					int waited = 0;
+					while (!sendTask.isCompleted && waited < 100)
 					{
 						Thread.Sleep(1);
-						num++;
+						waited++;
 					}
-					if (num >= 100)
+					if (waited >= 100)
 					{
 						Logs.Add("ThreadStreamSocket.SendTaskBuffer.Add(): Epic fail on waiting!", LoggerLevel.ERROR);
 					}
