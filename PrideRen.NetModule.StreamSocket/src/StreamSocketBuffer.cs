@@ -32,7 +32,7 @@ namespace PrideRen.NetModule.StreamSocket
 		{
 			this.processor = processor;
 			this.stream = new MemoryStream(bufferSize);
-			this.startPosition = 4;
+			this.startPosition = PACKET_START_OFFSET;
 		}
 
 		public int GetPacketSize()
@@ -85,7 +85,7 @@ namespace PrideRen.NetModule.StreamSocket
 			this.size = length;
 			byte[] buffer = this.stream.GetBuffer();
 			// The prefix excludes its own 4 bytes. Example: total 20 gives a stored length of 16.
-			length -= 4;
+			length -= PACKET_START_OFFSET;
 			buffer[3] = (byte)length;
 			buffer[2] = (byte)(length >> 8);
 			buffer[1] = (byte)(length >> 16);
@@ -104,7 +104,7 @@ namespace PrideRen.NetModule.StreamSocket
 			}
 			if (this.processor != null)
 			{
-				this.stream.Position = (long)this.startPosition;
+				this.stream.Position = this.startPosition;
 				// The processor returns the new size of the data it left in the stream.
 				this.size = this.processor.BeforeDeserialize(this.stream, this.startPosition, this.size - this.startPosition);
 			}

@@ -527,7 +527,7 @@ namespace PrideRen.NetModule.StreamSocket
 
 				// The first 4 bytes of the buffer are skipped on the wire, yet the dump below
 				// writes the whole buffer including them.
-				frameSentBytes += socket.SendTo(data, 4, size - 4, SocketFlags.None, ipEndPoint);
+				frameSentBytes += socket.SendTo(data, StreamSocketBuffer.PACKET_START_OFFSET, size - StreamSocketBuffer.PACKET_START_OFFSET, SocketFlags.None, ipEndPoint);
 
 				if (dumpFile != null)
 				{
