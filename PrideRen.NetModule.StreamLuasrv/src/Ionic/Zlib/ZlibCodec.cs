@@ -26,13 +26,13 @@ namespace PrideRen.NetModule.StreamLuasrv.Ionic.Zlib
 
         public CompressionStrategy Strategy
         {
-            get { return (CompressionStrategy)(int)codec.Strategy; }
-            set { codec.Strategy = (global::Ionic.Zlib.CompressionStrategy)(int)value; }
+            get { return (CompressionStrategy)codec.Strategy; }
+            set { codec.Strategy = (global::Ionic.Zlib.CompressionStrategy)value; }
         }
 
         public int InitializeDeflate(CompressionLevel level, bool wantRfc1950Header)
         {
-            return codec.InitializeDeflate((global::Ionic.Zlib.CompressionLevel)(int)level, wantRfc1950Header);
+            return codec.InitializeDeflate((global::Ionic.Zlib.CompressionLevel)level, wantRfc1950Header);
         }
 
         public int InitializeInflate(bool expectRfc1950Header)
@@ -43,12 +43,12 @@ namespace PrideRen.NetModule.StreamLuasrv.Ionic.Zlib
 
         public int Deflate(FlushType flush)
         {
-            return codec.Deflate((global::Ionic.Zlib.FlushType)(int)flush);
+            return codec.Deflate((global::Ionic.Zlib.FlushType)flush);
         }
 
         public int Inflate(FlushType flush)
         {
-            return codec.Inflate((global::Ionic.Zlib.FlushType)(int)flush);
+            return codec.Inflate((global::Ionic.Zlib.FlushType)flush);
         }
 
         public void ResetDeflate()
