@@ -66,7 +66,7 @@ namespace PrideRen.NetModule.StreamLuasrv.Compression
 			System.Threading.Interlocked.Add(ref sizeBeforeCompressing, size);
 			
 			int rc = 0;
-			int compressionOutputBufferLen = 0x4000;
+			int compressionOutputBufferLen = Ionic.Zlib.ZlibConstants.WorkingBufferSizeDefault;
 			int totalOffset = 0;
 			do
 			{
@@ -121,7 +121,7 @@ namespace PrideRen.NetModule.StreamLuasrv.Compression
 			System.Threading.Interlocked.Add(ref sizeBeforeDecompressing, size);
 
 			int rc = 0;
-			int compressionOutputBufferLen = 0x4000;
+			int compressionOutputBufferLen = Ionic.Zlib.ZlibConstants.WorkingBufferSizeDefault;
 			int totalOffset = 0;
 			do
 			{
