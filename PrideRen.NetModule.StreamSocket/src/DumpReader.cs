@@ -224,8 +224,8 @@ namespace PrideRen.NetModule.StreamSocket
 			// Marker 0 routes the record to the send buffer; any other value to the receive
 			// buffer.
 			StreamSocketBuffer streamSocketBuffer = streamInfo.marker == 0 ? streamInfo.sendBuffer : streamInfo.receiveBuffer;
-			streamInfo.size = streamInfo.file.Read(this.buffer, 0, 4);
-			if (streamInfo.size < 4)
+			streamInfo.size = streamInfo.file.Read(this.buffer, 0, StreamSocketBuffer.PACKET_START_OFFSET);
+			if (streamInfo.size < StreamSocketBuffer.PACKET_START_OFFSET)
 			{
 				this.isProcessed = false;
 				return true;

@@ -652,13 +652,13 @@ namespace PrideRen.NetModule.StreamSocket {
             while (receivedOffset < recvByte) {
                 int dataLeft = recvByte - receivedOffset;
                 //то заполняем буфер заголовка (4 байта)
-                if (receiveBuffer.Size < 4) {
+                if (receiveBuffer.Size < StreamSocketBuffer.PACKET_START_OFFSET) {
                     // Only the bytes still missing from the 4-byte header are copied, capped by
                     // what is left in this read, so a header split across two reads is completed
                     // on the next call. Because receiveBuffer persists between calls, a partial
                     // packet survives across reads.
-                    receivedOffset += receiveBuffer.AddToBuffer(receiveData, receivedOffset, Math.Min(4 - receiveBuffer.Size, dataLeft));
-                    if (receiveBuffer.Size < 4) {
+                    receivedOffset += receiveBuffer.AddToBuffer(receiveData, receivedOffset, Math.Min(StreamSocketBuffer.PACKET_START_OFFSET - receiveBuffer.Size, dataLeft));
+                    if (receiveBuffer.Size < StreamSocketBuffer.PACKET_START_OFFSET) {
                         // Continuing here is only reached when dataLeft ran out, so the loop
                         // condition then ends the loop rather than spinning.
                         continue;
@@ -671,7 +671,7 @@ namespace PrideRen.NetModule.StreamSocket {
                     }
                 } else {//если же заголовок уже получен, то начинаем заполнять тело пакета
                     //Сколько данных уже принято
-                    int bufferSize = receiveBuffer.Size - 4;
+                    int bufferSize = receiveBuffer.Size - StreamSocketBuffer.PACKET_START_OFFSET;
                     // сколько данных нужно принять чтоб завершить пакет
                     int dataNeed = packetSize - bufferSize;
                     // если принятых данных не хватает на весь пакет, берем сколько есть

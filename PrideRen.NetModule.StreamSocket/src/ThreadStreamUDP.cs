@@ -600,11 +600,11 @@ namespace PrideRen.NetModule.StreamSocket
 			{
 				int realCount = count - offset;
 
-				if (receiveBuffer.Size < 4)
+				if (receiveBuffer.Size < StreamSocketBuffer.PACKET_START_OFFSET)
 				{
-					offset += receiveBuffer.AddToBuffer(receiveData, offset, Math.Min(4 - receiveBuffer.Size, realCount)); // add 4 byte to buffer
+					offset += receiveBuffer.AddToBuffer(receiveData, offset, Math.Min(StreamSocketBuffer.PACKET_START_OFFSET - receiveBuffer.Size, realCount)); // add 4 byte to buffer
 
-					if (receiveBuffer.Size < 4)
+					if (receiveBuffer.Size < StreamSocketBuffer.PACKET_START_OFFSET)
 						continue; // wait next packet with last 4 header bytes
 
 					expectedPacketSize = receiveBuffer.GetPacketSize();
@@ -620,7 +620,7 @@ namespace PrideRen.NetModule.StreamSocket
 				}
 				else
 				{
-					var size = receiveBuffer.Size - 4;
+					var size = receiveBuffer.Size - StreamSocketBuffer.PACKET_START_OFFSET;
 					var needsize = expectedPacketSize - size;
 
 					if (needsize > realCount)
